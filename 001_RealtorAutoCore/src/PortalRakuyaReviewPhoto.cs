@@ -1,0 +1,5 @@
+namespace RealtorAuto.Core;
+
+public sealed record PortalRakuyaReviewPhoto(
+    string SourceUrl,
+    PhotoFile File);

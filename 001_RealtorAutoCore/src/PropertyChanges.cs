@@ -1,0 +1,26 @@
+/*
+ * Lists each field whose value differs between two versions of a listing, marketing copy included,
+ * as one line with key, old value and new value.
+ */
+namespace RealtorAuto.Core;
+
+public static class PropertyChanges
+{
+    public static string[] Between(PublicProperty before, PublicProperty after)
+    {
+        var prior = before.Facts().ToDictionary();
+        prior["行銷文案"] = before.MarketingCopy;
+        var current = after.Facts().ToDictionary();
+        current["行銷文案"] = after.MarketingCopy;
+
+        // A key missing on one side compares as empty, so absent and empty are equal; blank values
+        // print as the placeholder.
+        return prior.Keys.Union(current.Keys)
+            .Where(key => prior.GetValueOrDefault(key, "") != current.GetValueOrDefault(key, ""))
+            .Select(key => $"{key}：{Value(prior, key)} → {Value(current, key)}")
+            .ToArray();
+    }
+
+    private static string Value(Dictionary<string, string> values, string key) =>
+        values.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value) ? value : "未填";
+}

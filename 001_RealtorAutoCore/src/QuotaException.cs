@@ -1,0 +1,13 @@
+/*
+ * An invalid-operation exception exposing a QuotaDecision through a read-only property.
+ */
+using Microsoft.Playwright;
+using System.Net.Mail;
+using System.Text.Json;
+
+namespace RealtorAuto.Core;
+
+public sealed class QuotaException : InvalidOperationException
+{
+    public QuotaDecision Decision { get; }
+}

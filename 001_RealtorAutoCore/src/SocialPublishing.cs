@@ -1,0 +1,14 @@
+/*
+ * Immutable records passed around the publishing code: account profiles and posts, connection
+ * state and requests, and photo payloads in the form SocialMedia.Upload produces.
+ */
+namespace RealtorAuto.Core;
+
+public sealed record SocialProfile(string UserId, string Username, string ProfileUrl);
+public sealed record SocialPost(string Id, string Url, string Text, string OwnerId, string Username, DateTimeOffset PlatformAt, int PhotoCount);
+public sealed record SocialConnectionStatus(SocialPlatform Platform, bool Configured, string Username, string ProfileUrl, DateTimeOffset? ExpiresAt, bool NeedsReconnect, string Message);
+public sealed record SocialConnectRequest(SocialPlatform Platform, string ExpectedUsername, bool RequestDeletion = false);
+/// <summary>
+/// Decode compares Sha256 case-insensitively.
+/// </summary>
+public sealed record SocialUploadPhoto(string Sha256, string JpegBase64);

@@ -1,0 +1,6 @@
+namespace RealtorAuto.Desktop
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}

@@ -1,0 +1,3 @@
+using System.Security.Cryptography;
+
+namespace RealtorAuto.Core;
