@@ -63,7 +63,7 @@ public sealed class Achievements
             INSERT OR IGNORE INTO MonsterEvents
             SELECT 'timeline:post:'||json_extract(data_json,'$.postUrl'),'TimelinePost',created_at FROM TimelineActions
             WHERE kind='Publish' AND state='Verified' AND json_extract(data_json,'$.postUrl') IS NOT NULL;
-            """, new("$now", LocalStore.Ms(DateTimeOffset.UtcNow)));
+            """, ("$now", LocalStore.Ms(DateTimeOffset.UtcNow)));
         var values = new Dictionary<string, int>();
         int xp = 0;
         using (var command = LocalStore.Command(c, tx, "SELECT kind,COUNT(*),SUM(xp) FROM AchievementEvents GROUP BY kind"))
@@ -123,7 +123,7 @@ public sealed class Achievements
             SELECT 'monster:mature','Evolution',$at
             WHERE (SELECT COUNT(*) FROM AchievementEvents WHERE kind IN ('Publish','Share'))+
                   (SELECT COUNT(*) FROM MonsterEvents WHERE kind IN ('TimelinePost','SocialPost'))>=10000
-            """, new("$at", LocalStore.Ms(DateTimeOffset.UtcNow))) == 1;
+            """, ("$at", LocalStore.Ms(DateTimeOffset.UtcNow))) == 1;
     }
 
     /// <summary>

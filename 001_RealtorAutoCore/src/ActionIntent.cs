@@ -26,7 +26,7 @@ public sealed record ActionIntent(
     /// any unrelated follow-up mutation is invoked.
     /// </summary>
     public bool AwaitingListingReceipt =>
-        Kind == ActionKind.CreateListing &&
+        Kind == ActionKind.Publish &&
         SubmittedAt.HasValue &&
         (State == IntentState.Unknown ||
          (State == IntentState.Failed && EvidenceUrl is null && ExternalId is null));

@@ -141,7 +141,7 @@ public sealed partial class ActionLedger(LocalStore store)
     }
 
     /// <summary>
-    /// Runs the full quota check in a transaction begun with readOnly: true, so every count comes
+    /// Runs the full quota check in a deferred transaction, so every count comes
     /// from one snapshot, and records nothing. insideBatch, exactRenewal and deferGroupChoice keep
     /// their false defaults here.
     /// </summary>
@@ -150,7 +150,7 @@ public sealed partial class ActionLedger(LocalStore store)
         bool needsRenewalDelete = false, bool wholeWithdrawal = false, bool marketplaceRenewal = false)
     {
         using var db = store.Open();
-        using var tx = db.BeginTransaction(readOnly: true);
+        using var tx = db.BeginTransaction(deferred: true);
         return CheckQuota(db, tx, propertyId, accountId, groupId, kind, now, jitterSeconds, accountActionsRequired,
             needsRenewalDelete, wholeWithdrawal: wholeWithdrawal, marketplaceRenewal: marketplaceRenewal);
     }
@@ -159,7 +159,7 @@ public sealed partial class ActionLedger(LocalStore store)
     public QuotaDecision CheckNativeBatchQuota(Guid property, string account, DateTimeOffset now)
     {
         using var db = store.Open();
-        using var tx = db.BeginTransaction(readOnly: true);
+        using var tx = db.BeginTransaction(deferred: true);
         // deferGroupChoice lets the group be null and skips the per-group limits. The duplicate,
         // claim, daily account and property caps, and batch cooldown checks still run for a single
         // share.
@@ -181,7 +181,7 @@ public sealed partial class ActionLedger(LocalStore store)
     public int NativeBatchTarget(Guid property, string account, int eligibleGroups, DateTimeOffset now, out int roundRemaining)
     {
         using var db = store.Open();
-        using var tx = db.BeginTransaction(readOnly: true);
+        using var tx = db.BeginTransaction(deferred: true);
         bool Fits(int count) => CheckQuota(
             db, tx, property, account, null, ActionKind.Share, now, 0, count, false,
             deferGroupChoice: true).Allowed;
@@ -205,6 +205,12 @@ public sealed partial class ActionLedger(LocalStore store)
         }
         return low;
     }
+
+    /// <summary>
+    /// An intent uses quota unless it ended Failed or ProvenAbsent without being submitted.
+    /// </summary>
+    static bool Counts(ActionIntent intent) =>
+        intent.State is not (IntentState.Failed or IntentState.ProvenAbsent) || intent.SubmittedAt is not null;
 
     /// <summary>
     /// Counts today's FacebookInteractions rows for one account, or for all accounts when accountId
@@ -237,7 +243,7 @@ public sealed partial class ActionLedger(LocalStore store)
         IEnumerable<string> accountIds, DateTimeOffset now)
     {
         using var db = store.Open();
-        using var tx = db.BeginTransaction(readOnly: true);
+        using var tx = db.BeginTransaction(deferred: true);
         var (start, end) = TaiwanClock.DayRange(now);
         var used = ReadIntents(db, tx).Where(i => i.Kind == ActionKind.Share && Counts(i)
             && i.CreatedAt >= start && i.CreatedAt < end).ToArray();
@@ -517,7 +523,7 @@ public sealed partial class ActionLedger(LocalStore store)
         // A priority listing deletion bypasses the worker pause and the account hold, and is
         // quota-checked as a whole withdrawal.
         var priorityListing = kind == ActionKind.DeleteListing && taskId is { } taskForPriority &&
-            PropertyCleanup.IsPriorityListing(db, tx, taskForPriority, plan.Id, listingOnly: true);
+            PropertyCleanup.IsPriorityListing(db, tx, taskForPriority, plan.Id, running: true);
         bool marketplaceRenewal = false;
         // For a DeleteListing whose task is Running with reshare_after_delete=1, the query returns
         // 1 when the listing still qualifies for republishing and 0 otherwise. It qualifies if
@@ -637,7 +643,7 @@ public sealed partial class ActionLedger(LocalStore store)
             using var membership = LocalStore.Command(db, tx,
                 "SELECT state FROM GroupMemberships WHERE account_id=$a AND group_id=$g AND needs_reconciliation=0",
                 ("$a", plan.AccountId), ("$g", tasks[0].GroupId!));
-            if (tasks.Count != 1 || membership.ExecuteScalar() as string != GroupMembershipState.Joined.ToString())
+            if (tasks.Count != 1 || membership.ExecuteScalar() as string != MembershipState.Joined.ToString())
                 throw new InvalidOperationException("單筆實測需要一個此帳號已加入的社團。");
         }
         var ids = new List<Guid>(tasks.Count);
@@ -1097,7 +1103,7 @@ public sealed partial class ActionLedger(LocalStore store)
     public void RecordListingDeleted(ActionIntent intent, string listingUrl, DateTimeOffset now)
     {
         var listingId = FacebookUrls.ListingId(listingUrl) ?? throw new ArgumentException("Marketplace ID 無效。");
-        var cleanupTarget = new PropertyCleanup(store).Target(intentId: intent.Id);
+        var cleanupTarget = new PropertyCleanup(store).Target(null, intent: intent.Id);
         // GetGroupPosts reads through its own connection before this method's transaction begins.
         if (intent.Kind != ActionKind.DeleteListing || (cleanupTarget is not null
             ? cleanupTarget != listingUrl
@@ -1174,7 +1180,7 @@ public sealed partial class ActionLedger(LocalStore store)
         var cleanup = new PropertyCleanup(store);
         // whole requires the cleanup target recorded for this intent to equal this target, and
         // paused deletions stop both kinds.
-        if (whole && cleanup.Target(intentId: intent.Id) != target || cleanup.DeletionsPaused)
+        if (whole && cleanup.Target(null, intent: intent.Id) != target || cleanup.DeletionsPaused)
             throw new InvalidOperationException("原清理目標已變更或刪除已暫停。");
         using var db = store.Open();
         using var tx = db.BeginTransaction();

@@ -189,7 +189,7 @@ public sealed class CloudClient : IDisposable
     {
         var binding = Binding ?? throw new InvalidOperationException("請先在「我的」綁定這台電腦。");
         var usage = new ResourceUsage(
-            store.GetAccounts(includeArchived: false).Count,
+            store.GetAccounts(includeRemoved: false).Count,
             new PropertyAutomation(store).EnabledIds().Count,
             store.GetGroups().Count(g => g.Enabled));
         var ticket = await RequestAsync<ExecutionTicket>(

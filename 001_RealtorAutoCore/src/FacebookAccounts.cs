@@ -96,7 +96,8 @@ public sealed record FacebookAccountPause(string? AccountId, string Reason)
 
     /// <summary>
     /// This is a subset of the messages Read accepts. Login, 2FA, untrusted-page and
-    /// identity-mismatch messages can be read but are not confirmed restrictions.
+    /// identity-mismatch messages can be read but are not confirmed restrictions. The
+    /// ConfirmedFacebookRestrictions view in LocalStore lists the same messages.
     /// </summary>
     public bool IsConfirmedRestriction => Reason is
         "Facebook 顯示因過度使用而暫時功能受限。已停止操作，等待 Facebook 解除限制。" or

@@ -64,6 +64,24 @@ public sealed record FieldPropertyDocument
     public override string ToString() => $"現場草稿 {Id:D}（版本 {Version}）";
 }
 
+/// <summary>使用者選的分類；舊版分類原值留在 <see cref="LegacyValues"/>。</summary>
+public sealed record FieldClassification
+{
+    public string LegalUse { get; init; } = "";
+    public string Category { get; init; } = "";
+    public string BuildingForm { get; init; } = "";
+    public Dictionary<string, string> LegacyValues { get; init; } = [];
+}
+
+/// <summary>一個詳述欄位的答案：狀態加上文字、數值或數量。</summary>
+public sealed record FieldAnswer
+{
+    public FieldAnswerState State { get; init; }
+    public string Text { get; init; } = "";
+    public decimal? Number { get; init; }
+    public int? Quantity { get; init; }
+}
+
 public sealed record FieldEntrance
 {
     public Guid Id { get; init; } = Guid.NewGuid();

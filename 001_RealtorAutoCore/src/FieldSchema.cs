@@ -790,7 +790,7 @@ public static class FieldSchema
         var publicFacts = new PublicProperty
         {
             Kind = f.Kind,
-            Template = rental ? d.Classification.Category is "店面" or "住辦" or "廠房" ? PropertyTemplate.Commercial : PropertyTemplate.Rental : d.Classification.Category == "店面" ? PropertyTemplate.Shop : PropertyTemplate.Residential,
+            Template = rental ? d.Classification.Category is "店面" or "住辦" or "廠房" ? PropertyTemplate.RentalShop : PropertyTemplate.RentalHome : d.Classification.Category == "店面" ? PropertyTemplate.Shop : PropertyTemplate.SaleHome,
             Title = f.Title, Region = f.Region, Address = f.Address,
             SalePriceWan = rental ? null : f.SalePriceWan, MonthlyRent = rental ? f.MonthlyRent : null,
             BuildingPing = f.BuildingPing, LandPing = f.LandPing, Layout = f.Layout, Floor = f.Floor, Age = f.Age, Parking = PublicParking(d),

@@ -461,6 +461,14 @@ public sealed class LocalStore
             CREATE TABLE IF NOT EXISTS FacebookAccountHolds(id TEXT PRIMARY KEY, reason TEXT, revision INTEGER NOT NULL DEFAULT 1,
                 next_at INTEGER NOT NULL DEFAULT 0, last_resume INTEGER NOT NULL DEFAULT 0, note TEXT, human_account TEXT, task_id TEXT);
             CREATE VIEW IF NOT EXISTS HeldFacebookAccounts AS SELECT * FROM FacebookAccountHolds WHERE reason IS NOT NULL;
+            CREATE VIEW IF NOT EXISTS ConfirmedFacebookRestrictions AS SELECT * FROM HeldFacebookAccounts
+              WHERE reason LIKE 'Facebook/account/%' AND substr(reason,instr(reason,char(10))+1) IN (
+                'Facebook 顯示因過度使用而暫時功能受限。已停止操作，等待 Facebook 解除限制。',
+                'Facebook 顯示帳號功能受限，已暫停自動操作。請查看 Facebook 的限制通知。',
+                'Facebook 的 Marketplace 權限內頁顯示功能受限。',
+                'Facebook 帳號狀態顯示社團功能受限，正在等待官方解除。',
+                'Facebook 顯示帳號已被鎖住、停用或暫時封鎖。',
+                'Facebook 已限制這個帳號，並提供本人申訴或複查的入口。');
             CREATE TRIGGER IF NOT EXISTS invalidate_account_probes AFTER UPDATE ON WorkerState
               WHEN NEW.paused=1 AND OLD.paused=0 BEGIN
                 UPDATE FacebookAccountHolds SET revision=revision+1 WHERE reason IS NOT NULL;
@@ -697,7 +705,7 @@ public sealed class LocalStore
         // it, that carry the earlier quota message become due now. Tasks deferred to any other
         // time keep their time.
         if (Execute(db, runtimeMigration, "INSERT OR IGNORE INTO LocalMigrations VALUES('raise-daily-share-budget-to-600')") == 1) {
-            var now = DateTimeOffset.UtcNow, midnight = TaiwanClock.DayRange(now).End;
+            DateTimeOffset now = DateTimeOffset.UtcNow, midnight = TaiwanClock.DayRange(now).End;
             Execute(db, runtimeMigration, """
                 UPDATE TaskQueue SET not_before=$now,error=NULL
                 WHERE kind='Share' AND state='Queued' AND intent_id IS NULL AND not_before=$midnight
@@ -1221,8 +1229,8 @@ public sealed class LocalStore
         tx.Commit();
     }
     /// <summary>
-    /// A draft whose source is a marketplace item URL on that host is validated with the
-    /// configurable local fields required. The id must not be empty and there may be at most 30
+    /// A draft whose source is a marketplace item URL on that host is validated with a missing
+    /// region allowed. The id must not be empty and there may be at most 30
     /// photos. Each photo path must exist as a file at the time of the call.
     /// </summary>
     static void ValidateDraft(PropertyDraft draft)
@@ -1230,7 +1238,7 @@ public sealed class LocalStore
         draft.Facts.RequireSupportedProperty();
         bool facebookSource = Uri.TryCreate(draft.Facts.SourceUrl, UriKind.Absolute, out var source)
             && source.Host == "www.facebook.com" && source.AbsolutePath.StartsWith("/marketplace/item/", StringComparison.Ordinal);
-        draft.Facts.Validate(requireConfigurableLocalFields: facebookSource);
+        draft.Facts.Validate(allowMissingRegion: facebookSource);
         if (draft.Id == Guid.Empty) throw new ArgumentException("物件 ID 無效。");
         if (draft.OriginalPhotos.Length > 30) throw new ArgumentException("單一物件最多 30 張照片。");
         foreach (var photo in draft.OriginalPhotos)

@@ -138,12 +138,12 @@ public static class MarketplaceImportFacts
         // m²". When nothing matches, nothing is added.
         if (!fields.Has("物件面積")) Add("物件面積", Regex.Match(attributes, "(?m)^\\s*\\d+(?:[,.]\\d+)*\\s*(?:平方公尺|平方英尺|平方米|sq\\.?\\s*ft\\.?|m²|m2)\\s*$", RegexOptions.IgnoreCase).Value.Trim());
         // Sale prices are stored in 萬, so 12,880,000 yuan gives 1288. Rents keep the raw monthly
-        // amount. Commercial words choose a shop template, and 透天 or 別墅 chooses House for sales.
+        // amount. Commercial words choose a shop template, and 透天 or 別墅 chooses Townhouse for sales.
         return new PublicProperty
         {
-            Kind = renting ? PropertyKind.RentalListing : PropertyKind.SaleListing,
-            Template = renting ? (commercial ? PropertyTemplate.RentalShop : PropertyTemplate.RentalRoom) : commercial ? PropertyTemplate.SaleShop
-                : Regex.IsMatch(title + " " + propertyType, "透天|別墅") ? PropertyTemplate.House : PropertyTemplate.Condominium,
+            Kind = renting ? PropertyKind.Rental : PropertyKind.Sale,
+            Template = renting ? (commercial ? PropertyTemplate.RentalShop : PropertyTemplate.RentalHome) : commercial ? PropertyTemplate.Shop
+                : Regex.IsMatch(title + " " + propertyType, "透天|別墅") ? PropertyTemplate.Townhouse : PropertyTemplate.SaleHome,
             SourceUrl = url,
             Title = Regex.Replace(title, "^[【\\[]\\s*[租售]\\s*[】\\]]\\s*", ""),
             SalePriceWan = selling ? yuan / 10000m : null,

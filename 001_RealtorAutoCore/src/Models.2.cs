@@ -98,6 +98,10 @@ public static class PropertyAddress {
         return city + address;
     }
 }
+/// <summary>
+/// The result of one arrangement: the counts, the names of groups no account could take, and every
+/// connected account id.
+/// </summary>
 public sealed record PropertyScheduleResult(
     int Listings,
     int Shares,

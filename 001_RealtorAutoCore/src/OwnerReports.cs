@@ -7,6 +7,7 @@
 using Microsoft.Data.Sqlite;
 
 namespace RealtorAuto.Core;
+public sealed record OwnerReport(string Text,string Html);
 public static class OwnerReports
 {
     /// <summary>
@@ -24,11 +25,11 @@ public static class OwnerReports
         // hold: its state is not already Deleted or SellerAbsent, and an open DeleteListing intent
         // exists for the same account and snapshot that is not in closedWithdrawals.
         using var cmd=LocalStore.Command(c,null,"SELECT account_id,url,state,last_checked_at,snapshot_id FROM MarketplaceListings WHERE property_id=$p ORDER BY last_checked_at DESC",("$p",propertyId.ToString()));using var rows=cmd.ExecuteReader();var any=false;
-        while(rows.Read()){any=true;var account=store.GetAccount(rows.GetString(0));var state=Enum.Parse<PostState>(rows.GetString(2));var snapshot=Guid.Parse(rows.GetString(4));bool deleteDecidedAbsent=state is PostState.Deleted or PostState.SellerAbsent;bool deleteAction=!deleteDecidedAbsent&&intents.Any(i=>!closedWithdrawals.Contains(i.Id)&&i.AccountId==account.Id&&i.SnapshotId==snapshot&&i.Kind==ActionKind.DeleteListing&&i.State is IntentState.Unknown or IntentState.VerificationRequired or IntentState.Queued);
+        while(rows.Read()){any=true;var account=store.GetAccount(rows.GetString(0));var state=Enum.Parse<PostState>(rows.GetString(2));var snapshot=Guid.Parse(rows.GetString(4));bool deleteDecidedAbsent=state is PostState.Deleted or PostState.SellerAbsent;bool deleteAction=!deleteDecidedAbsent&&intents.Any(i=>!closedWithdrawals.Contains(i.Id)&&i.AccountId==account.Id&&i.SnapshotId==snapshot&&i.Kind==ActionKind.DeleteListing&&i.State is IntentState.Unknown or IntentState.Submitted or IntentState.InFlight);
             var when=rows.IsDBNull(3)?"尚無查證時間":$"最近查證 {TimeZoneInfo.ConvertTime(LocalStore.At(rows.GetInt64(3)),TaiwanClock.Zone):MM/dd HH:mm}";lines.Add($"Marketplace（{account.DisplayName}）：{(deleteAction?"是否刪除仍待確認":ListingLabel(state))}（{when}）");lines.Add(rows.GetString(1));}
         // With no listing rows, an open Publish intent in Unknown, VerificationRequired or Queued
         // state chooses the "publish pending" wording over "no record".
-        if(!any)lines.Add(intents.Any(i=>i.Kind==ActionKind.Publish&&i.State is IntentState.Unknown or IntentState.VerificationRequired or IntentState.Queued)?"Marketplace：是否刊登仍待確認，尚無已確認的刊登網址。":"Marketplace：還沒有能確認的刊登紀錄。");
+        if(!any)lines.Add(intents.Any(i=>i.Kind==ActionKind.Publish&&i.State is IntentState.Unknown or IntentState.Submitted or IntentState.InFlight)?"Marketplace：是否刊登仍待確認，尚無已確認的刊登網址。":"Marketplace：還沒有能確認的刊登紀錄。");
         if(posts.Length==0)lines.Add("期間社團分享：尚無已查證紀錄。");
         else{lines.Add($"期間已查證社團分享：{posts.Length} 篇。");foreach(var post in posts)lines.Add($"・{store.GetGroup(post.GroupId).Name}｜{PostLabel(post.State)}｜{post.PostUrl}");}
         // This counts every Verified post for the property, regardless of the report period, and

@@ -1,7 +1,6 @@
 /*
  * Immutable record of one lookup's result, with value equality over all nine positional members.
  */
-using RealtorAuto.Contracts;
 
 namespace RealtorAuto.Core;
 

@@ -176,7 +176,7 @@ public sealed partial class PortalDrafts {
         if (lookup.Matches > 1) throw new InvalidOperationException($"有 {lookup.Matches} 筆新編號符合案名與價格，還不能確定是哪一筆。");
         // The Sale591 flow saves the new listing into the closed area and the other portal opens
         // it, so the same Area value cannot be checked for both.
-        var expectedArea = plan.Identity.Portal == PropertyPortal.Sale591 ? PortalCreationArea.Closed : PortalCreationArea.Opened;
+        var expectedArea = plan.Identity.Portal == PropertyPortal.Sale591 ? PortalCreationArea.Closed : PortalCreationArea.Public;
         if (lookup.CandidateArea != expectedArea) throw new InvalidOperationException($"看到可能的新編號 {lookup.CandidateId}，仍需確認是否已存入「{plan.CreationDestination}」。");
         // && binds tighter than ||. This reads as: differences, or moved points, or (more than one
         // addition and the others are not explained). Extra additions are tolerated only when
@@ -242,7 +242,7 @@ public sealed partial class PortalDrafts {
     /// LayoutIndex 0 gives [1,2,3,0].
     /// </summary>
     public static int[] CreationPhotoOrder(PortalDraftPlan plan) =>
-        plan.PhotoSections is { } s ? [.. s.HousingIndexes, .. s.LayoutIndex is { } l ? [l] : []] : [.. Enumerable.Range(0, plan.Photos.Length)];
+        plan.PhotoSections is { } s ? [.. s.HousingIndexes, .. s.LayoutIndex is { } l ? new[] { l } : []] : [.. Enumerable.Range(0, plan.Photos.Length)];
     /// <summary>
     /// Stamps CreationSaveStartedAt just before the portal save. It also stores the Sale591 choices
     /// that VerifyCreation later compares with the readback. It runs once per submission, because a
@@ -590,7 +590,7 @@ public sealed partial class PortalDrafts {
         // Preserved Rakuya photos reuse the review's original files. Otherwise MarketingMedia
         // renders into the workspace folder and each result is frozen as a PhotoFile.
         var renders = preserve ? [.. rakuyaReview!.OriginalHousing.Concat(rakuyaReview.OriginalLayouts).Select(photo => photo.File)]
-            : MarketingMedia.Generate(tempDraft, brand, Path.Combine(store.Workspace, "portal-rendered"), creationLayoutIndex: createNew ? sections?.LayoutIndex : null).Photos
+            : MarketingMedia.Generate(tempDraft, brand, Path.Combine(store.Workspace, "portal-rendered"), portalLayoutIndex: createNew ? sections?.LayoutIndex : null).Photos
                 .Select(new PublicationService(store).FreezePhoto).ToArray();
         if (preserve) rakuyaReview!.RequirePreservedPhotos(sections!, renders);
         else if (renders.Length != draft.OriginalPhotos.Length || renders.Sum(p => p.Size) > 50L * 1024 * 1024)
@@ -658,7 +658,7 @@ public sealed partial class PortalDrafts {
     public PortalDraftPlan Confirm(Guid id, DateTimeOffset now) {
         using var db = store.Open(); using var tx = db.BeginTransaction();
         var plan = Read(db, tx).Single(p => p.Id == id);
-        if (plan.State != PortalDraftState.Draft) throw new InvalidOperationException("這份預覽已確認或取消。");
+        if (plan.State != PortalDraftState.Prepared) throw new InvalidOperationException("這份預覽已確認或取消。");
         VerifyCurrent(plan, now);
         var updated = plan with { State = PortalDraftState.Confirmed, ConfirmedAt = now };
         Write(db, tx, updated); tx.Commit(); return updated;
@@ -908,6 +908,16 @@ public sealed partial class PortalDrafts {
             if (!ReadStepBytes(new(path, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), bytes.LongLength), path).AsSpan().SequenceEqual(bytes)) throw StepError();
         }
         return new(path, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), bytes.LongLength);
+    }
+    /// <summary>
+    /// Reads an evidence file only through its recorded path; the bytes must have the recorded
+    /// length and SHA-256 digest.
+    /// </summary>
+    static byte[] ReadStepBytes(PortalRakuyaStepEvidence evidence, string path) {
+        if (evidence.Path != path || !File.Exists(path)) throw StepError();
+        var bytes = File.ReadAllBytes(path);
+        if (bytes.LongLength != evidence.Size || Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)) != evidence.Sha256) throw StepError();
+        return bytes;
     }
     /// <summary>
     /// Reads a step's evidence through its recorded path, hash and length. The data must name the
@@ -1234,6 +1244,33 @@ public sealed partial class PortalDrafts {
     sealed record PersistenceInventory(string Email, int Points, string OperatorName, Dictionary<string, Dictionary<string, JsonElement>> Items) {
         public string Canonical => DataJson.Hash(new { Email, Points, OperatorName, Items = Items.OrderBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => new { Id = p.Key, Fields = p.Value.OrderBy(f => f.Key, StringComparer.Ordinal).ToDictionary() }).ToArray() });
+    }
+    /// <summary>
+    /// Parses inventory JSON into its account fields and listings keyed by id. Malformed JSON, a
+    /// missing field or a repeated listing id fails the persistence check.
+    /// </summary>
+    static PersistenceInventory ReadPersistenceInventory(string json) {
+        try {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement; var items = new Dictionary<string, Dictionary<string, JsonElement>>(StringComparer.Ordinal);
+            foreach (var item in root.GetProperty("items").EnumerateArray()) {
+                var fields = item.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone(), StringComparer.Ordinal);
+                if (!items.TryAdd(ItemText(fields, "id"), fields)) throw PersistenceError();
+            }
+            var operatorName = root.TryGetProperty("operatorName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString()! : "";
+            return new(root.GetProperty("email").GetString() ?? throw PersistenceError(), root.GetProperty("points").GetInt32(), operatorName, items);
+        } catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) {
+            throw PersistenceError();
+        }
+    }
+    /// <summary>
+    /// A persistence photo must come from the Rakuya image site and its downloaded file must still
+    /// match its recorded digest and size.
+    /// </summary>
+    static void VerifyPersistencePhoto(PortalRakuyaReviewPhoto photo) {
+        if (photo?.File == null) throw PersistenceError();
+        try { PortalRakuyaFrozenReview.PhotoUri(photo.SourceUrl); PublicationService.VerifyPhoto(photo.File); }
+        catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException) { throw PersistenceError(); }
     }
     /// <summary>
     /// The member, points, operator and set of listing ids must be unchanged. Every other listing

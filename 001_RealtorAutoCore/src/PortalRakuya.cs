@@ -77,6 +77,35 @@ public sealed partial record PortalRakuyaFrozenReview(
         }
     }
 
+    /// <summary>
+    /// Checks the frozen review against itself: the field rows must match the targets, and every
+    /// original photo must come from the Rakuya image site and still match its frozen file.
+    /// </summary>
+    public void Verify()
+    {
+        if (string.IsNullOrWhiteSpace(ExistingId) || Fields == null || OriginalHousing == null || OriginalLayouts == null)
+            throw new InvalidOperationException("樂屋完整核對內容不完整，請重新讀取及核對。");
+        RequireFieldTargets();
+        foreach (var photo in OriginalHousing.Concat(OriginalLayouts))
+        {
+            PhotoUri(photo.SourceUrl);
+            PublicationService.VerifyPhoto(photo.File);
+        }
+    }
+
+    /// <summary>
+    /// With originals preserved, the plan photos at the housing indexes must be the original
+    /// housing files in order, and the layout index must hold the single original layout file.
+    /// </summary>
+    public void RequirePreservedPhotos(PortalPhotoSections sections, PhotoFile[] photos)
+    {
+        var layouts = sections.LayoutIndex is { } layout ? new[] { photos[layout] } : [];
+        if (photos.Length != OriginalHousing.Length + OriginalLayouts.Length || sections.HousingIndexes.Length != OriginalHousing.Length ||
+            !sections.HousingIndexes.Select(i => photos[i]).SequenceEqual(OriginalHousing.Select(p => p.File)) ||
+            !layouts.SequenceEqual(OriginalLayouts.Select(p => p.File)))
+            throw new InvalidDataException("保留原照片時，照片必須與樂屋原照片及分區完全相同。");
+    }
+
     public static Uri PhotoUri(string? value)
     {
         // A null value fails TryCreate; a non-default port, user info or fragment is rejected even

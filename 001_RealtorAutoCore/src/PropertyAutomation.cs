@@ -377,7 +377,7 @@ GROUP BY p.snapshot_id,p.account_id HAVING COUNT(*) >= $stock
             {
                 var account = rows.GetString(0);
                 if (!accountIds.Contains(account)) continue;
-                if (rows.GetString(2) != ListingState.Verified.ToString()) { reserved.Add(account); continue; }
+                if (rows.GetString(2) != PostState.Verified.ToString()) { reserved.Add(account); continue; }
                 var existing = Guid.Parse(rows.GetString(1));
                 if (existing != publication.Id) approved.Add((account, rows.GetString(3), rows.GetString(1)));
                 snapshotAccounts[account] = publication.Id;
@@ -486,7 +486,7 @@ UPDATE PlanSchedules SET enabled=1 WHERE plan_id IN
             var account = accounts[a];
             // An account with an imported listing gets CreateListing as its base task; others get
             // Publish.
-            var baseTask = importSources[account.Id] is null ? ActionKind.Publish : ActionKind.CreateListing;
+            var baseTask = importSources[account.Id] is null ? ActionKind.Publish : ActionKind.Publish;
             // A base task is needed only if the account is not blocked, has no live Verified
             // listing and has no open task of the same kind.
             var createBase = !reserved.Contains(account.Id) && !snapshotAccounts.ContainsKey(account.Id) &&
@@ -520,7 +520,7 @@ UPDATE PlanSchedules SET enabled=1 WHERE plan_id IN
                 {
                     // The base task goes on the account's first plan only, staggered 10 ms per
                     // account index.
-                    SchedulerQueue.Add(db, tx, plan.Id, baseTask, null, null, now.AddMilliseconds(a * 10));
+                    SchedulerQueue.Add(db, tx, plan.Id, baseTask, null, null, now.AddMilliseconds(a * 10), false);
                     if (baseTask == ActionKind.Publish) plans++;
                     createBase = false;
                 }
@@ -535,7 +535,7 @@ UPDATE PlanSchedules SET enabled=1 WHERE plan_id IN
                 {
                     // Each round takes the next group from each account's list in turn. not_before
                     // starts 100 ms after now and grows 10 ms for every share queued so far.
-                    var item = batches[account.Id][round]; SchedulerQueue.Add(db, tx, item.Plan, ActionKind.Share, item.Group, null, now.AddMilliseconds(100 + tasksCreated * 10)); tasksCreated++;
+                    var item = batches[account.Id][round]; SchedulerQueue.Add(db, tx, item.Plan, ActionKind.Share, item.Group, null, now.AddMilliseconds(100 + tasksCreated * 10), false); tasksCreated++;
                 }
         // Saves the plain fingerprint, or fingerprint + ':more:' + a JSON list of capped accounts.
         // DueSnapshots and the early return above parse that tail back.
@@ -558,8 +558,3 @@ UPDATE PlanSchedules SET enabled=1 WHERE plan_id IN
         return new(plans, tasksCreated, unavailable.ToArray(), accounts.Select(a => a.Id).ToArray());
     }
 }
-/// <summary>
-/// The result of one arrangement: the counts, the names of groups no account could take, and every
-/// connected account id.
-/// </summary>
-public sealed record PropertyScheduleResult(int Plans, int Tasks, string[] UnavailableGroups, string[] AccountIds);

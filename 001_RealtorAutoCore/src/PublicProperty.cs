@@ -75,9 +75,9 @@ public sealed record PublicProperty
         // rentals.
         if (Kind == PropertyKind.Sale && (SalePriceWan is null || MonthlyRent is not null || new[] { Deposit, Utilities, Equipment, PetsAndCooking }.Any(x => !string.IsNullOrEmpty(x)))) throw new ArgumentException("出售物件必須填售價，不得包含租金與出租專用欄位。");
         if (Kind == PropertyKind.Rental && (MonthlyRent is null || SalePriceWan is not null)) throw new ArgumentException("出租物件必須填租金，不得包含售價。");
-        // Rental kind must pair with exactly the Rental or ExtremeRental template, and sale kind
+        // Rental kind must pair with exactly the RentalHome or RentalShop template, and sale kind
         // with any other template.
-        if ((Kind == PropertyKind.Rental) != (Template is PropertyTemplate.Rental or PropertyTemplate.ExtremeRental)) throw new ArgumentException("版型必須符合售租類別。");
+        if ((Kind == PropertyKind.Rental) != (Template is PropertyTemplate.RentalHome or PropertyTemplate.RentalShop)) throw new ArgumentException("版型必須符合售租類別。");
         // A null area compares as false, so a missing area passes.
         if (BuildingPing < 0m || LandPing < 0m) throw new ArgumentException("坪數不可為負數。");
         if (Features.Length > 5_000 || MarketingCopy.Length > 5_000) throw new ArgumentException("特色或文案超過 5000 字。");

@@ -28,7 +28,7 @@ public sealed class PublicationService
     {
         var p = Store.GetProperty(propertyId);
         p.Facts.RequireSupportedProperty();
-        p.Facts.Validate(requirePhotos: false);
+        p.Facts.Validate(allowMissingRegion: false);
         if (p.Archived) throw new InvalidOperationException("請到物件列表核對資料並勾選「啟用」，再安排刊登。");
         var b = Store.GetBrand(); b.Validate();
         if (p.OriginalPhotos.Length == 0) throw new InvalidOperationException("至少需要一張物件照片。");

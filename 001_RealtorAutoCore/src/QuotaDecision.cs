@@ -12,7 +12,7 @@ public sealed record DashboardSummary(int Completed,int Pending,int Unknown,int 
 /// The day starts at local midnight at the instant's Taipei offset and ends one day later; for
 /// example, 20:00 UTC is 04:00 the next day in Taipei (UTC+8), so that range begins at 16:00 UTC.
 /// </summary>
-public static class TaiwanClock{public static readonly TimeZoneInfo Zone=TimeZoneInfo.FindSystemTimeZoneById("Asia/Taipei");public static (DateTimeOffset StartUtc,DateTimeOffset EndUtc)DayRange(DateTimeOffset at){var local=TimeZoneInfo.ConvertTime(at,Zone);var start=new DateTimeOffset(local.Year,local.Month,local.Day,0,0,0,local.Offset);return(start.ToUniversalTime(),start.AddDays(1).ToUniversalTime());}}
+public static class TaiwanClock{public static readonly TimeZoneInfo Zone=TimeZoneInfo.FindSystemTimeZoneById("Asia/Taipei");public static (DateTimeOffset Start,DateTimeOffset End)DayRange(DateTimeOffset at){var local=TimeZoneInfo.ConvertTime(at,Zone);var start=new DateTimeOffset(local.Year,local.Month,local.Day,0,0,0,local.Offset);return(start.ToUniversalTime(),start.AddDays(1).ToUniversalTime());}}
 /// <summary>
 /// BodyScale defaults to 1.0, and Sample sets it to 1.5 for Working, Completed and Evolving.
 /// </summary>

@@ -9,5 +9,6 @@ namespace RealtorAuto.Core;
 
 public sealed class QuotaException : InvalidOperationException
 {
+    public QuotaException(QuotaDecision decision) : base(decision.Reason) => Decision = decision;
     public QuotaDecision Decision { get; }
 }

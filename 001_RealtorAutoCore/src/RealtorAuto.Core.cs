@@ -149,7 +149,7 @@ public static class SharePackageBuilder
                 .Where(p => !IsPrivateField(p.Key))
                 .ToDictionary(p => p.Key, p => p.Value)
         };
-        facts.Validate(strict: false);
+        facts.Validate(allowMissingRegion: false);
         var photos = new List<CleanPhoto>();
         long total = 0;
         foreach (var photo in pictures)
@@ -253,8 +253,8 @@ public sealed class SocialLocalJournal
     public bool Pending(SocialPlatform platform, Guid propertyId, string username, DateTimeOffset now) =>
         All().Any(d => d.Platform == platform && d.PropertyId == propertyId && d.Username == username &&
             !d.Cancelled && (d.Job?.State is SocialJobState.Submitted or SocialJobState.Unknown ||
-                (d.CreatedAt.AddMinutes(30) > now && d.Job?.State is not (SocialJobState.Verified or SocialJobState.Rejected
-                    or SocialJobState.ErrorPage))));
+                (d.CreatedAt.AddMinutes(30) > now && d.Job?.State is not (SocialJobState.Verified or SocialJobState.Failed
+                    or SocialJobState.Cancelled))));
 
     /// 獨立於發布紀錄。
     public SocialRotationEntry[] RotationEntries()

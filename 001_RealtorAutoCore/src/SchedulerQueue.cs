@@ -152,12 +152,28 @@ public sealed partial class SchedulerQueue(LocalStore store)
     }
 
     /// <summary>
-    /// Maps the flag to WorkQueue.Cleanup or WorkQueue.Any and hands the call to the WorkQueue
+    /// Maps the flag to WorkQueue.Cleanup or WorkQueue.All and hands the call to the WorkQueue
     /// overload.
     /// </summary>
     public IReadOnlyList<ScheduledTask> DueTasks(
         DateTimeOffset now, bool cleanupOnly = false) =>
-        DueTasks(now, cleanupOnly ? WorkQueue.Cleanup : WorkQueue.Any);
+        DueTasks(now, cleanupOnly ? WorkQueue.Cleanup : WorkQueue.All);
+
+    /// <summary>
+    /// Returns the tasks of the chosen queue that are due at now, in not_before order: ready
+    /// cleanup deletions, Queued tasks without cleanup targets, or both. Nothing is due while the
+    /// day is cancelled, and cleanup is left out while deletions are paused.
+    /// </summary>
+    public IReadOnlyList<ScheduledTask> DueTasks(DateTimeOffset now, WorkQueue queue)
+    {
+        if (CancelledUntil(now) is not null) return [];
+        var at = ("$now", (object?)LocalStore.Ms(now));
+        IReadOnlyList<ScheduledTask> cleanup = queue == WorkQueue.Scheduled
+            || new PropertyCleanup(localStore).DeletionsPaused ? [] : ReadTasks(ReadyCleanup, at);
+        IReadOnlyList<ScheduledTask> scheduled = queue == WorkQueue.Cleanup ? [] : ReadTasks(
+            "state='Queued' AND not_before<=$now AND NOT EXISTS(SELECT 1 FROM CleanupTargets WHERE task_id=TaskQueue.id)", at);
+        return [.. cleanup.Concat(scheduled).DistinctBy(t => t.Id).OrderBy(t => t.NotBefore).ThenBy(t => t.Id)];
+    }
 
     /// <summary>
     /// Starts the plan, then queues the first listing step and one Share for each group that still
@@ -420,7 +436,7 @@ public sealed partial class SchedulerQueue(LocalStore store)
                     SetState(task.Id, "NeedsUser", intent.Error
                         ?? "刪除要求已送出，結果待確認。");
             }
-            else if (intent?.AwaitingReceipt == true && task.State != "AwaitingReview")
+            else if (intent?.AwaitingMarketplaceReceipt == true && task.State != "AwaitingReview")
                 SetState(task.Id, "AwaitingReview", ReceiptMessage(intent.Kind));
             else if (intent?.State == IntentState.Pending) SetState(task.Id, "AwaitingReview", "平台審核中，查證後才執行後續動作。");
             else if (intent is not null) SetState(task.Id, "NeedsUser", intent.Error ?? "這筆工作尚未完成。其他工作將繼續。");
@@ -821,7 +837,7 @@ public sealed partial class SchedulerQueue(LocalStore store)
         tx.Commit();
         // Returns the intent only if it still awaits a receipt, and otherwise returns null even
         // though its check schedule was already moved forward.
-        return new ActionLedger(localStore).GetIntents().SingleOrDefault(i => i.Id.ToString() == id && i.AwaitingReceipt);
+        return new ActionLedger(localStore).GetIntents().SingleOrDefault(i => i.Id.ToString() == id && i.AwaitingMarketplaceReceipt);
     }
 
     /// <summary>

@@ -12,3 +12,9 @@ public sealed record SocialConnectRequest(SocialPlatform Platform, string Expect
 /// Decode compares Sha256 case-insensitively.
 /// </summary>
 public sealed record SocialUploadPhoto(string Sha256, string JpegBase64);
+/// <summary>
+/// What the cloud takes to prepare a post: the local draft with its upload ticket and photo payloads.
+/// </summary>
+public sealed record SocialPrepareRequest(string Ticket, Guid RequestId, SocialPlatform Platform, Guid PropertyId,
+    string Title, long PriceYuan, string Caption, string Disclosure, SocialUploadPhoto[] Photos,
+    DateTimeOffset? PreviewedAt, bool DailyRotation = false, bool StreetOnly = false);

@@ -95,7 +95,7 @@ public sealed class TimelinePosts(LocalStore store){private readonly LocalStore 
  /// over Remove. Only a verified publish with a submit time and a post URL can be removed.
  /// </summary>
  public TimelineAction PrepareRemoval(Guid parentId,DateTimeOffset now,bool permanent=false)
- {var parent=Get(parentId);if(parent.Kind!=TimelineActionKind.Publish||parent.State!=IntentState.Verified||parent.SubmittedAt is null||parent.PostUrl is null)throw new InvalidOperationException("只能撤回軟體這次實際發佈、並已確認成功的個人貼文。");var item=new TimelineAction(Guid.NewGuid(),parent.SnapshotId,parent.AccountId,parent.ProfileUrl,permanent?TimelineActionKind.Delete:TimelineActionKind.Remove,parentId,now,null,null,parent.PostUrl);SaveNew(item);return item;}
+ {var parent=Get(parentId);if(parent.Kind!=TimelineActionKind.Publish||parent.State!=IntentState.Verified||parent.SubmittedAt is null||parent.PostUrl is null)throw new InvalidOperationException("只能撤回軟體這次實際發佈、並已確認成功的個人貼文。");var item=new TimelineAction(Guid.NewGuid(),parent.SnapshotId,parent.AccountId,parent.ProfileUrl,permanent?TimelineActionKind.DeletePermanently:TimelineActionKind.MoveToTrash,parentId,now,null,null,parent.PostUrl);SaveNew(item);return item;}
  private void SaveNew(TimelineAction item){using var db=localStore.Open();SaveNew(db,null,item);}
  private static void SaveNew(SqliteConnection db,SqliteTransaction? tx,TimelineAction item)
  {
