@@ -27,7 +27,7 @@ public static class OwnerReports
         using var cmd=LocalStore.Command(c,null,"SELECT account_id,url,state,last_checked_at,snapshot_id FROM MarketplaceListings WHERE property_id=$p ORDER BY last_checked_at DESC",("$p",propertyId.ToString()));using var rows=cmd.ExecuteReader();var any=false;
         while(rows.Read()){any=true;var account=store.GetAccount(rows.GetString(0));var state=Enum.Parse<PostState>(rows.GetString(2));var snapshot=Guid.Parse(rows.GetString(4));bool deleteDecidedAbsent=state is PostState.Deleted or PostState.SellerAbsent;bool deleteAction=!deleteDecidedAbsent&&intents.Any(i=>!closedWithdrawals.Contains(i.Id)&&i.AccountId==account.Id&&i.SnapshotId==snapshot&&i.Kind==ActionKind.DeleteListing&&i.State is IntentState.Unknown or IntentState.Submitted or IntentState.InFlight);
             var when=rows.IsDBNull(3)?"尚無查證時間":$"最近查證 {TimeZoneInfo.ConvertTime(LocalStore.At(rows.GetInt64(3)),TaiwanClock.Zone):MM/dd HH:mm}";lines.Add($"Marketplace（{account.DisplayName}）：{(deleteAction?"是否刪除仍待確認":ListingLabel(state))}（{when}）");lines.Add(rows.GetString(1));}
-        // With no listing rows, an open Publish intent in Unknown, VerificationRequired or Queued
+        // With no listing rows, an open Publish intent in Unknown, Submitted or InFlight
         // state chooses the "publish pending" wording over "no record".
         if(!any)lines.Add(intents.Any(i=>i.Kind==ActionKind.Publish&&i.State is IntentState.Unknown or IntentState.Submitted or IntentState.InFlight)?"Marketplace：是否刊登仍待確認，尚無已確認的刊登網址。":"Marketplace：還沒有能確認的刊登紀錄。");
         if(posts.Length==0)lines.Add("期間社團分享：尚無已查證紀錄。");

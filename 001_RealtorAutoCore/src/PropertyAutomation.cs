@@ -484,9 +484,9 @@ UPDATE PlanSchedules SET enabled=1 WHERE plan_id IN
         for (int a = 0; a < accounts.Length; a++)
         {
             var account = accounts[a];
-            // An account with an imported listing gets CreateListing as its base task; others get
-            // Publish.
-            var baseTask = importSources[account.Id] is null ? ActionKind.Publish : ActionKind.Publish;
+            // An account with an imported listing gets VerifyImportedListing as its base task;
+            // others get Publish.
+            var baseTask = importSources[account.Id] is null ? ActionKind.Publish : ActionKind.VerifyImportedListing;
             // A base task is needed only if the account is not blocked, has no live Verified
             // listing and has no open task of the same kind.
             var createBase = !reserved.Contains(account.Id) && !snapshotAccounts.ContainsKey(account.Id) &&

@@ -167,12 +167,11 @@ public sealed partial class SchedulerQueue(LocalStore store)
     public IReadOnlyList<ScheduledTask> DueTasks(DateTimeOffset now, WorkQueue queue)
     {
         if (CancelledUntil(now) is not null) return [];
-        var at = ("$now", (object?)LocalStore.Ms(now));
-        IReadOnlyList<ScheduledTask> cleanup = queue == WorkQueue.Scheduled
-            || new PropertyCleanup(localStore).DeletionsPaused ? [] : ReadTasks(ReadyCleanup, at);
-        IReadOnlyList<ScheduledTask> scheduled = queue == WorkQueue.Cleanup ? [] : ReadTasks(
-            "state='Queued' AND not_before<=$now AND NOT EXISTS(SELECT 1 FROM CleanupTargets WHERE task_id=TaskQueue.id)", at);
-        return [.. cleanup.Concat(scheduled).DistinctBy(t => t.Id).OrderBy(t => t.NotBefore).ThenBy(t => t.Id)];
+        var predicates = new List<string>();
+        if (queue != WorkQueue.Scheduled && !new PropertyCleanup(localStore).DeletionsPaused) predicates.Add($"({ReadyCleanup})");
+        if (queue != WorkQueue.Cleanup) predicates.Add(
+            "(state='Queued' AND not_before<=$now AND NOT EXISTS(SELECT 1 FROM CleanupTargets WHERE task_id=TaskQueue.id))");
+        return predicates.Count == 0 ? [] : ReadTasks(string.Join(" OR ", predicates), ("$now", LocalStore.Ms(now)));
     }
 
     /// <summary>
