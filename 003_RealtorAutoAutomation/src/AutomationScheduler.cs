@@ -99,7 +99,7 @@ public sealed partial class AutomationScheduler
             // the launch is running.
             if (store.GetWorkerState().PostingPaused || store.IsFacebookAccountHeld(receipt.AccountId))
                 return false;
-            if (receipt.Kind == ActionKind.ShareListing)
+            if (receipt.Kind == ActionKind.Share)
             {
                 // Only a Verified share whose check has been started on the queue goes on to the
                 // page check.
@@ -127,7 +127,7 @@ public sealed partial class AutomationScheduler
             // A changed account records the message on a share check and then rethrows, so the
             // caller sees the account problem. The finally block still clears the checking
             // callback.
-            if (receipt.Kind == ActionKind.ShareListing)
+            if (receipt.Kind == ActionKind.Share)
                 queue.FinishSelectedShareCheck(receipt.Id, ex.Message);
             throw;
         }
@@ -140,7 +140,7 @@ public sealed partial class AutomationScheduler
             ct.ThrowIfCancellationRequested();
             // Share checks record the failure text. A failed listing receipt records nothing and
             // is not retried here.
-            if (receipt.Kind == ActionKind.ShareListing)
+            if (receipt.Kind == ActionKind.Share)
                 queue.FinishSelectedShareCheck(receipt.Id, ex.Message);
         }
         finally { checking?.Invoke(null); }

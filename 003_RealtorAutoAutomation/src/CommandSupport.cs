@@ -47,7 +47,7 @@ public sealed record Portal591SaleFields(
         var values = new Dictionary<string, string>();
         var missing = new List<string>();
         // Other templates return with empty values and one message, so Ready is false.
-        if (facts.Kind != PropertyKind.Sale || facts.Template != PropertyTemplate.TaoyuanSale)
+        if (facts.Kind != PropertyKind.Sale || facts.Template != PropertyTemplate.SaleHome)
             return new(values, ["尚未核對此類型的591表單"]);
         values["title"] = facts.Title;
         if (facts.Title.Length is < 6 or > 30) missing.Add("591廣告標題需6～30字");
@@ -171,7 +171,7 @@ internal sealed record Portal591SaleSelection(string LegalUse, string Category, 
     internal static Portal591SaleSelection? FromFacts(PublicProperty facts)
     {
         if (facts.Kind != PropertyKind.Sale) return null;
-        if (facts.Template == PropertyTemplate.Business) return null;
+        if (facts.Template == PropertyTemplate.Shop) return null;
         var uses = new[] { Value("房屋法定用途"), Value("法定用途"), Value("謄本用途") }
             .Where(value => value.Length > 0).Distinct(StringComparer.Ordinal).ToArray();
         // For example, 法定用途 and 謄本用途 both set to "住家用" collapse to one use.
@@ -179,7 +179,7 @@ internal sealed record Portal591SaleSelection(string LegalUse, string Category, 
         var category = Value("房屋現況");
         var form = Value("房屋型態").Normalize(System.Text.NormalizationForm.FormKC);
         // 591居家主頁明確以「謄本用途：住家用」建立住宅分類；不可由桃觀欄位合成。
-        if (category.Length == 0 && form.Length == 0 && facts.Template == PropertyTemplate.TaoyuanSale &&
+        if (category.Length == 0 && form.Length == 0 && facts.Template == PropertyTemplate.SaleHome &&
             Value("謄本用途") == "住家用")
         {
             category = "住宅";
@@ -196,7 +196,7 @@ internal sealed record Portal591SaleSelection(string LegalUse, string Category, 
 
     internal void RequireMatchingForm(string url)
     {
-        PortalCreationBrowser.RequireCreationPage(url, PropertyPortal.Portal591);
+        PortalCreationBrowser.RequireCreationPage(url, PropertyPortal.Sale591);
         var observed = System.Web.HttpUtility.ParseQueryString(new Uri(url).Query);
         var approved = System.Web.HttpUtility.ParseQueryString(ObservedForm.Query);
         // The comparison checks only these three query parameters. A parameter that is absent from

@@ -81,7 +81,7 @@ public sealed class FacebookWorker
     /// </summary>
     public async Task<(string Url, PostState State)> ReadSubmittedListingAsync(ActionIntent intent, CancellationToken ct)
     {
-        if (intent.AccountId != session.Account.Id || intent.Kind != ActionKind.Listing || intent.SubmittedAt is null)
+        if (intent.AccountId != session.Account.Id || intent.Kind != ActionKind.Publish || intent.SubmittedAt is null)
             throw new ArgumentException("請先選擇已送出的同帳號 Marketplace 刊登。");
         var snapshot = publications.GetSnapshot(intent.SnapshotId);
         var known = ledger.GetListing(snapshot.PropertyId, intent.AccountId);
@@ -287,9 +287,9 @@ public sealed class FacebookWorker
                 catch (ArgumentException) { }
             }
         }
-        if (urls.Count == 0 && missingTime) throw new NeedsUserException("社團貼文的時間無法核對到本次送出。", ShareReadbackIssue.TimestampMismatch);
+        if (urls.Count == 0 && missingTime) throw new NeedsUserException("社團貼文的時間無法核對到本次送出。", ShareReadbackIssue.TimeNotConfirmed);
         // Zero URLs, or two or more different posts, both end here with ShareNotFound.
-        return urls.Count == 1 ? urls.Single() : throw new NeedsUserException("尚未找到能確認的社團貼文網址。可能已送出，請先查看結果，不要直接重送。", ShareReadbackIssue.ShareNotFound);
+        return urls.Count == 1 ? urls.Single() : throw new NeedsUserException("尚未找到能確認的社團貼文網址。可能已送出，請先查看結果，不要直接重送。", ShareReadbackIssue.PermalinkUnavailable);
     }
 
     /// <summary>
@@ -353,14 +353,14 @@ public sealed class FacebookWorker
         // When item links are present, every one of them must reduce to this listing; one extra
         // item id is enough to mark the post as tampered.
         if (links.Count != 0 && !links.SetEquals(new[] { $"https://www.facebook.com/marketplace/item/{listingId}/" }))
-            throw new NeedsUserException("社團貼文中的商品編號與原刊登不一致，請先核對。", ShareReadbackIssue.Tampered);
+            throw new NeedsUserException("社團貼文中的商品編號與原刊登不一致，請先核對。", ShareReadbackIssue.SourceUnconfirmed);
         if (links.Count == 0)
         {
             // Deduplicates cards by origin plus path, so the same card linked with different query
             // strings counts once; exactly one card with a numeric /commerce/listing/ path is
             // required.
             var cards = await post.Locator("a[href*='/commerce/listing/']:visible").EvaluateAllAsync<string[]>("es => [...new Set(es.map(a=>new URL(a.href).origin+new URL(a.href).pathname))]");
-            if (cards.Length != 1 || !Regex.IsMatch(FacebookUrls.Parse(cards[0]).AbsolutePath, @"^/commerce/listing/\d+/$")) throw new NeedsUserException("找不到唯一的原刊登商品卡。", ShareReadbackIssue.Tampered);
+            if (cards.Length != 1 || !Regex.IsMatch(FacebookUrls.Parse(cards[0]).AbsolutePath, @"^/commerce/listing/\d+/$")) throw new NeedsUserException("找不到唯一的原刊登商品卡。", ShareReadbackIssue.SourceUnconfirmed);
             await page.GotoAsync(cards[0], new() { WaitUntil = WaitUntilState.DOMContentLoaded });
             await guard.VerifyAsync(ct);
             if (!await GroupPostIdentity.CardPointsToOwnedListingAsync(page, listingId, session.VerifiedFacebookUserId))
@@ -373,7 +373,7 @@ public sealed class FacebookWorker
                 await FacebookClick.ClickFacebookAsync(await FacebookUi.UniqueVisibleAsync(share, "商品卡的分享按鈕"));
                 await FacebookUi.ChooseTextAsync(page, "複製連結", "Copy link");
                 if (TryListing(await page.EvaluateAsync<string>("() => navigator.clipboard.readText()")) != $"https://www.facebook.com/marketplace/item/{listingId}/")
-                    throw new NeedsUserException("社團商品卡沒有指向原 Marketplace ID，禁止刪除。", ShareReadbackIssue.Tampered);
+                    throw new NeedsUserException("社團商品卡沒有指向原 Marketplace ID，禁止刪除。", ShareReadbackIssue.SourceUnconfirmed);
             }
             // The card check navigated away, so the post is reopened and found again, and the post
             // locator is replaced before its text is read.
@@ -418,8 +418,8 @@ public sealed class FacebookWorker
         // With a selected renewal, only a renewal call for that same post id may continue.
         if (selectedRenewal is not null && (!forRenewal || selectedRenewal.Id != post.Id)) throw new InvalidOperationException("單次驗收只可處理所選原文。");
         var intent = selectedRenewal is null
-            ? ledger.Begin(plan, snapshot, ActionKind.DeleteGroup, post.GroupId, DateTimeOffset.UtcNow, jitterSeconds, taskId)
-            : ledger.BeginSelectedRenewal(plan, snapshot, post, ActionKind.DeleteGroup, DateTimeOffset.UtcNow);
+            ? ledger.Begin(plan, snapshot, ActionKind.DeleteGroupPost, post.GroupId, DateTimeOffset.UtcNow, jitterSeconds, taskId)
+            : ledger.BeginSelectedRenewal(plan, snapshot, post, ActionKind.DeleteGroupPost, DateTimeOffset.UtcNow);
         try
         {
             // Finds the single matching post article, opens its action menu and picks the delete
@@ -536,12 +536,12 @@ public sealed class FacebookWorker
     /// </summary>
     public async Task ReconcileAsync(ActionIntent intent, CancellationToken ct, bool background = false)
     {
-        if (intent.AccountId != session.Account.Id || intent.State is not (IntentState.Unknown or IntentState.ResultUnknown)
-            && (intent.Kind != ActionKind.Share || intent.State != IntentState.PendingReview))
+        if (intent.AccountId != session.Account.Id || intent.State is not (IntentState.Unknown or IntentState.Unknown)
+            && (intent.Kind != ActionKind.Share || intent.State != IntentState.Pending))
             throw new ArgumentException("請選擇目前 Facebook 帳號、且結果不明或等待審核的工作，再查詢上次結果。");
         var snapshot = publications.GetSnapshot(intent.SnapshotId);
         string url;
-        if (intent.Kind == ActionKind.Listing)
+        if (intent.Kind == ActionKind.Publish)
         {
             var (value, state) = await ReadSubmittedListingAsync(intent, ct);
             url = value;
@@ -550,8 +550,8 @@ public sealed class FacebookWorker
         }
         else if (intent.Kind == ActionKind.Share)
         {
-            url = ledger.GetShareSourceUrl(intent) ?? throw new NeedsUserException("無法唯一確認當時分享的 Marketplace 刊登。", ShareReadbackIssue.Tampered);
-            var listingId = FacebookUrls.ListingId(url) ?? throw new NeedsUserException("原 Marketplace 刊登缺少編號。", ShareReadbackIssue.Tampered);
+            url = ledger.GetShareSourceUrl(intent) ?? throw new NeedsUserException("無法唯一確認當時分享的 Marketplace 刊登。", ShareReadbackIssue.SourceUnconfirmed);
+            var listingId = FacebookUrls.ListingId(url) ?? throw new NeedsUserException("原 Marketplace 刊登缺少編號。", ShareReadbackIssue.SourceUnconfirmed);
             var group = store.GetGroup(intent.GroupId!);
             // For intents in a native batch, the seller's group list is read first. When that
             // already records the focused intent, reconciliation stops there.
@@ -566,7 +566,7 @@ public sealed class FacebookWorker
                 nativeBatch || background ? intent.SubmittedAt : null);
             await VerifyAndRecordShareAsync(intent, listingId, url, postUrl, snapshot, ct, titleWaitMs);
         }
-        else if (intent.Kind is ActionKind.DeleteListing or ActionKind.DeleteGroup)
+        else if (intent.Kind is ActionKind.DeleteListing or ActionKind.DeleteGroupPost)
             throw new NeedsUserException("刪除結果保留在「成交／下架」，不會再次送出或巡查社團。");
         else throw new NeedsUserException("這筆工作的類型無法確認，沒有修改 Facebook 內容，請聯絡管理人員。");
     }

@@ -125,8 +125,8 @@ public sealed class GroupJoinService(LocalStore store, FacebookAccount account, 
         var observed = await browser.InspectAsync(group, ct).ConfigureAwait(false);
         // An unresolved earlier attempt is not recorded as merely blocked; it stays ambiguous
         // because its outcome still cannot be checked.
-        if (prior?.RequiresReconciliation == true && observed.State == MembershipState.AccessBlocked)
-            observed = new(MembershipState.AmbiguousResult, "先前入會結果仍無法查明；目前社團無法存取，不能重送。");
+        if (prior?.RequiresReconciliation == true && observed.State == MembershipState.Unavailable)
+            observed = new(MembershipState.Unknown, "先前入會結果仍無法查明；目前社團無法存取，不能重送。");
         var membership = journal.Observe(account.Id, group, observed.State, observed.Note, time.GetUtcNow());
         progress?.Report(new(group.Id, membership.Note, membership));
         // Inspection alone ends here; Member, Pending, Banned or any other state never triggers a
@@ -160,8 +160,8 @@ public sealed class GroupJoinService(LocalStore store, FacebookAccount account, 
                 // re-inspected. Only Pending or Member is accepted; for example, NotMember after a
                 // click becomes AmbiguousResult and is not resent.
                 var inspected = await browser.InspectAsync(group, ct).ConfigureAwait(false);
-                var settled = inspected.State is MembershipState.Pending or MembershipState.Member;
-                membership = journal.Observe(account.Id, group, settled ? inspected.State : MembershipState.AmbiguousResult, settled ? inspected.Note : "已點選入會但未取得明確結果，請查詢狀態；不會自動重送。", time.GetUtcNow());
+                var settled = inspected.State is MembershipState.Pending or MembershipState.Joined;
+                membership = journal.Observe(account.Id, group, settled ? inspected.State : MembershipState.Unknown, settled ? inspected.Note : "已點選入會但未取得明確結果，請查詢狀態；不會自動重送。", time.GetUtcNow());
             }
             progress?.Report(new(group.Id, membership.Note, membership));
             return membership;
@@ -171,7 +171,7 @@ public sealed class GroupJoinService(LocalStore store, FacebookAccount account, 
             // Any failure, cancellation included, closes the attempt and marks it ambiguous before
             // rethrowing, so nothing is retried blindly.
             journal.DispatchFinished(account.Id, attemptId, time.GetUtcNow());
-            membership = journal.Observe(account.Id, group, MembershipState.AmbiguousResult, "入會送出過程中斷，結果未明；請先查詢狀態，不會自動重送。", time.GetUtcNow());
+            membership = journal.Observe(account.Id, group, MembershipState.Unknown, "入會送出過程中斷，結果未明；請先查詢狀態，不會自動重送。", time.GetUtcNow());
             progress?.Report(new(group.Id, membership.Note, membership));
             throw;
         }
@@ -199,7 +199,7 @@ public sealed class GroupJoinService(LocalStore store, FacebookAccount account, 
                 var result = await service.ProcessAsync(groups[i], apply, progress, ct).ConfigureAwait(false);
                 // Only applying batches stop on Banned or AmbiguousResult, and the remaining
                 // groups are left unprocessed.
-                if (apply && result.State is MembershipState.Banned or MembershipState.AmbiguousResult)
+                if (apply && result.State is MembershipState.Unavailable or MembershipState.Unknown)
                     throw new GroupJoinAttentionException(result.Note);
             }
         }

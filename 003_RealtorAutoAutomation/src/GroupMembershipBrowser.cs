@@ -50,7 +50,7 @@ public sealed partial class GroupMembershipBrowser(IPage page, Func<Cancellation
         if(verifyIdentity is not null)await verifyIdentity(ct);
         // Inspection runs the identity callback again, and any state other than NonMember returns
         // without a click.
-        var before=await InspectAsync(group,ct);if(before.State!=MembershipState.NonMember)return before;
+        var before=await InspectAsync(group,ct);if(before.State!=MembershipState.NotMember)return before;
         var buttons=await EligibleButtons(JoinNames,group);
         // Zero matches and several matches both stop before anything is sent.
         if(buttons.Count!=1)throw new NeedsUserException("送出前的加入社團按鈕不唯一，已停止，請重新查證。");
@@ -60,7 +60,7 @@ public sealed partial class GroupMembershipBrowser(IPage page, Func<Cancellation
         await CheckAsync();
         var survivingSurvey=await HasQuestionsAsync();
         if(!survivingSurvey)survivingSurvey=(await VisibleDialogs()).Count>0;
-        if(survivingSurvey)return new(MembershipState.MembershipQuestionsFound,"Facebook 顯示額外表單或確認視窗，請手動完成；尚未確認申請是否送出。");
+        if(survivingSurvey)return new(MembershipState.NeedsManual,"Facebook 顯示額外表單或確認視窗，請手動完成；尚未確認申請是否送出。");
         // A null result means no form or dialog was seen; it does not confirm that the request was
         // sent.
         return null;

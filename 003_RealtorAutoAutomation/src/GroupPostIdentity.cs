@@ -80,7 +80,7 @@ public static class GroupPostIdentity
             && FacebookUrls.Parse(page.Url).AbsolutePath.TrimEnd('/')
                 != $"/groups/{groupId}/user/{userId}")
             throw new NeedsUserException("未開啟原帳號在指定社團的個人頁。",
-                ShareReadbackIssue.WrongNavigation);
+                ShareReadbackIssue.MemberPostNotVisible);
         // Visible dialogs that hold no nested dialog of their own.
         ILocator posts = page.GetByRole(AriaRole.Dialog)
             .Filter(new LocatorFilterOptions
@@ -138,7 +138,7 @@ public static class GroupPostIdentity
             await HardStopGuard.CheckPageAsync(page);
             if (memberProfile is not null)
                 throw new NeedsUserException(
-                    "社團個人頁尚未顯示物件。", ShareReadbackIssue.WrongNavigation);
+                    "社團個人頁尚未顯示物件。", ShareReadbackIssue.MemberPostNotVisible);
             throw new GroupPostTitleTimeoutException(ex);
         }
         ct.ThrowIfCancellationRequested();
@@ -148,7 +148,7 @@ public static class GroupPostIdentity
             && await gone.First.IsVisibleAsync())
             throw new NeedsUserException(
                 "Facebook 顯示「目前無法查看此內容」，暫時無法核對這篇社團貼文。",
-                ShareReadbackIssue.InaccessiblePost);
+                ShareReadbackIssue.ContentUnavailable);
 
         List<ILocator> matches = [];
         for (int i = 0; i < await text.CountAsync(); i++)
@@ -195,7 +195,7 @@ public static class GroupPostIdentity
         if (matches.Count != 1)
             throw new NeedsUserException(
                 "無法唯一核對本人、標題與元價相符的社團貼文，禁止重送或刪除。",
-                ShareReadbackIssue.IdentityUnverified);
+                ShareReadbackIssue.IdentityNotUnique);
         return matches[0];
     }
 

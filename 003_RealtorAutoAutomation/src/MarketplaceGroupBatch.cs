@@ -84,7 +84,7 @@ internal static partial class MarketplaceGroupBatch
         var share = await MarketplaceSellerLookup.ReadCardAsync(sellerCard, titleAliases);
         // A null result or any state other than ActiveOwned stops here, before the card is
         // clicked.
-        if (share is not { State: PostState.ActiveOwned })
+        if (share is not { State: PostState.Verified })
             throw new NeedsUserException("賣家頁的原刊登尚未核對到，稍後再試。");
         await FacebookChatOverlay.DismissAsync(page);
         await FacebookClick.ClickFacebookAsync(sellerCard);

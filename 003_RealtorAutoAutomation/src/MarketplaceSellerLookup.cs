@@ -118,7 +118,7 @@ internal static class MarketplaceSellerLookup
             if (await share.CountAsync() != 1 || !await share.IsVisibleAsync()) continue;
             var state = SellerState(await row.InnerTextAsync());
             result = (share, state);
-            if (state != PostState.NotListed) break;
+            if (state != PostState.Verified) break;
         }
         return result;
     }
@@ -127,10 +127,10 @@ internal static class MarketplaceSellerLookup
         // Blocked phrases are checked first, so text naming both a duplicate and a review gives
         // Blocked. Text with neither gives NotListed.
         if (Regex.IsMatch(text, "重複項目|並未發[佈布]|duplicate listing|didn.t publish",
-            RegexOptions.IgnoreCase)) return PostState.Blocked;
+            RegexOptions.IgnoreCase)) return PostState.Rejected;
         if (Regex.IsMatch(text, "檢閱中|正在檢閱|正在審核|審核中|審查中|under review|pending review|being reviewed",
-            RegexOptions.IgnoreCase)) return PostState.UnderReview;
-        return PostState.NotListed;
+            RegexOptions.IgnoreCase)) return PostState.Pending;
+        return PostState.Verified;
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ internal static class MarketplaceSellerLookup
             session.Account.Id, listingId, sellerTitle, sellerPrice, snapshot))
             return null;
         // Only a NotListed card goes on to import. Blocked or under-review cards stop here.
-        if (match.Value.State != PostState.NotListed)
+        if (match.Value.State != PostState.Verified)
             throw new NeedsUserException("賣家清單的相近刊登仍在審核或尚未發佈，暫緩重建。");
         // The item page supplies the details and photos read below.
         await page.GotoAsync(url, new() { WaitUntil = WaitUntilState.DOMContentLoaded });

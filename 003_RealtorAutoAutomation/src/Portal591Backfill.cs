@@ -77,7 +77,7 @@ public sealed class Portal591Backfill
     /// field values, then adds the description, an entrustment text (Signed or not) and a
     /// service-fee text.
     /// </summary>
-    internal static Dictionary<string,string> Expected(PortalDraftPlan plan, Portal591SaleFields fields) { if(!fields.Ready) throw new InvalidOperationException("來源資料還沒齊，這次沒有寫入網站。請先確認："+string.Join("、",fields.Missing)+"。"); if(DataJson.Hash(plan.Facts)!=DataJson.Hash(Portal591Defaults.Apply(plan.Facts,false))) throw new InvalidOperationException("這份舊預覽尚未包含 591 固定填寫規則，請取消尚未送出的預覽後重新核對。"); if(plan.Description.Length>2500) throw new InvalidOperationException("591 完整說明超過 2500 字，請先調整並重新核對預覽。"); bool pays=Portal591Defaults.BuyerPaysServiceFee(plan.Disclosure)??throw new InvalidOperationException("請先核對公開的服務費提示，確認是否向買方收費。"); var expected=fields.Values.ToDictionary(); expected["description"]=plan.Description; expected["entrustment"]=plan.Entrustment==PortalEntrustment.Signed?"有簽訂":"有簽訂專任約"; expected["serviceFee"]=pays?"收取服務費":"不收服務費"; return expected; }
+    internal static Dictionary<string,string> Expected(PortalDraftPlan plan, Portal591SaleFields fields) { if(!fields.Ready) throw new InvalidOperationException("來源資料還沒齊，這次沒有寫入網站。請先確認："+string.Join("、",fields.Missing)+"。"); if(DataJson.Hash(plan.Facts)!=DataJson.Hash(Portal591Defaults.Apply(plan.Facts,false))) throw new InvalidOperationException("這份舊預覽尚未包含 591 固定填寫規則，請取消尚未送出的預覽後重新核對。"); if(plan.Description.Length>2500) throw new InvalidOperationException("591 完整說明超過 2500 字，請先調整並重新核對預覽。"); bool pays=Portal591Defaults.BuyerPaysServiceFee(plan.Disclosure)??throw new InvalidOperationException("請先核對公開的服務費提示，確認是否向買方收費。"); var expected=fields.Values.ToDictionary(); expected["description"]=plan.Description; expected["entrustment"]=plan.Entrustment==PortalEntrustment.General?"有簽訂":"有簽訂專任約"; expected["serviceFee"]=pays?"收取服務費":"不收服務費"; return expected; }
     /// <summary>
     /// The account id must match, and ClosedIdForPreview must return exactly the plan's ExistingId.
     /// The inventory item is looked up as "S" plus that id with Single, so a missing or duplicated
@@ -110,7 +110,7 @@ public sealed class Portal591Backfill
     {
         var journal = new PortalDrafts(store);
         var plan = journal.Get(planId);
-        if (plan.Identity.Portal != PropertyPortal.Taipei591 || plan.State != PortalDraftState.CheckedNotWritten || plan.ExistingId is null || plan.SubmittedAt is not null) throw new InvalidOperationException("請先核對 591 原關閉編號的有效預覽。已開始的回填只能查證，不能再次送出。");
+        if (plan.Identity.Portal != PropertyPortal.Sale591 || plan.State != PortalDraftState.Confirmed || plan.ExistingId is null || plan.SubmittedAt is not null) throw new InvalidOperationException("請先核對 591 原關閉編號的有效預覽。已開始的回填只能查證，不能再次送出。");
         var fields = Portal591SaleFields.Build(plan.Facts); var expected = Expected(plan, fields);
         var account = new Portal591Accounts(store).Find(plan.Identity.AccountId) ?? throw new InvalidOperationException("請先連接這份預覽的 591 帳號。");
         foreach (var photo in plan.Photos) PublicationService.VerifyPhoto(photo);
@@ -137,7 +137,7 @@ public sealed class Portal591Backfill
             var receipt = new Receipt(plan.Id,plan.ContentHash,account.BrokerId,before,expected,[],false,0,false); SaveReceipt(receipt);
             return await WriteAndVerifyAsync(plan,receipt,browser,progress,ct);
         }
-        catch (Exception error) { if (started&&journal.Get(plan.Id).State is PortalDraftState.SaveAttempted or PortalDraftState.NeedsReview) { RecordFailure(plan,error); var message="回填尚未全部查證，請先查看原筆資料；不要重新送出。"+error.Message; journal.NeedsReview(plan.Id,message[..Math.Min(message.Length,1900)]); } throw; }
+        catch (Exception error) { if (started&&journal.Get(plan.Id).State is PortalDraftState.Submitted or PortalDraftState.NeedsReview) { RecordFailure(plan,error); var message="回填尚未全部查證，請先查看原筆資料；不要重新送出。"+error.Message; journal.NeedsReview(plan.Id,message[..Math.Min(message.Length,1900)]); } throw; }
     }
     /// <summary>
     /// Shared write path for RunAsync and both resumes. The order is write fields, read back,
@@ -183,7 +183,7 @@ public sealed class Portal591Backfill
     /// </summary>
     public async Task<PortalDraftPlan> ResumeBeforeSaveAsync(Guid id, IPortal591BackfillBrowser browser, Action<string?>? progress, DateTimeOffset reviewedAt, CancellationToken ct, bool rebuildUnsavedPhotos=false)
     {
-        var journal=new PortalDrafts(store); var plan=journal.Get(id); if(plan.State!=PortalDraftState.NeedsReview||plan.Identity.Portal!=PropertyPortal.Taipei591||plan.ExternalId!=plan.ExistingId||plan.ExistingId is null) throw new InvalidOperationException("請先選取原筆待查證回填，已完成的作業不能接續。");
+        var journal=new PortalDrafts(store); var plan=journal.Get(id); if(plan.State!=PortalDraftState.NeedsReview||plan.Identity.Portal!=PropertyPortal.Sale591||plan.ExternalId!=plan.ExistingId||plan.ExistingId is null) throw new InvalidOperationException("請先選取原筆待查證回填，已完成的作業不能接續。");
         // The raw bytes are kept for the legacy proof hash and for byte-exact archiving when
         // photos are rebuilt.
         var receiptBytes=await File.ReadAllBytesAsync(ReceiptPath(id),ct); var receipt=DataJson.Deserialize<Receipt>(System.Text.Encoding.UTF8.GetString(receiptBytes)); var account=new Portal591Accounts(store).Find(plan.Identity.AccountId)??throw new InvalidOperationException("請先連接原591帳號。"); var fields=Portal591SaleFields.Build(plan.Facts); var expected=Expected(plan,fields);
@@ -219,7 +219,7 @@ public sealed class Portal591Backfill
             receipt=receipt with {Continuations=checked(receipt.Continuations+1),PhotoUploadAttempted=false}; SaveReceipt(receipt);
             return await WriteAndVerifyAsync(plan,receipt,browser,progress,ct);
         }
-        catch (Exception error) { if(journal.Get(id).State is PortalDraftState.SaveAttempted or PortalDraftState.NeedsReview) { RecordFailure(plan,error); var message="接續尚未全部查證，請只查看原筆資料。"+error.Message; journal.NeedsReview(id,message[..Math.Min(1900,message.Length)]); } throw; }
+        catch (Exception error) { if(journal.Get(id).State is PortalDraftState.Submitted or PortalDraftState.NeedsReview) { RecordFailure(plan,error); var message="接續尚未全部查證，請只查看原筆資料。"+error.Message; journal.NeedsReview(id,message[..Math.Min(1900,message.Length)]); } throw; }
     }
     private sealed record LegacyFieldsOnlyProof(Guid PlanId,string OriginalReceiptSha256,string ContentHash,string ExistingId,string EvidenceSha256,DateTimeOffset ReviewedAt,string Scope);
     /// <summary>
@@ -248,7 +248,7 @@ public sealed class Portal591Backfill
     public async Task<PortalDraftPlan> VerifyAsync(Guid planId, IPortal591BackfillBrowser browser, Action<string?>? progress, CancellationToken ct)
     {
         var journal = new PortalDrafts(store); var plan = journal.Get(planId);
-        if (plan.Identity.Portal != PropertyPortal.Taipei591 || plan.State is not (PortalDraftState.SaveAttempted or PortalDraftState.NeedsReview) || plan.ExternalId is null) throw new InvalidOperationException("請選擇已開始、但結果尚未確認的 591 回填紀錄。");
+        if (plan.Identity.Portal != PropertyPortal.Sale591 || plan.State is not (PortalDraftState.Submitted or PortalDraftState.NeedsReview) || plan.ExternalId is null) throw new InvalidOperationException("請選擇已開始、但結果尚未確認的 591 回填紀錄。");
         try
         {
             // Picks the child receipt when a save operation exists, otherwise the original.
@@ -291,7 +291,7 @@ public sealed class Portal591Backfill
             progress?.Invoke($"已查證原編號 {actual.Id} 仍在關閉區，全部欄位及 {actual.PhotoUrls.Length} 張照片相符，點數未變；其他原刊登均保留。");
             return result;
         }
-        catch (Exception error) { var message="上次回填結果尚未全部查證，這次沒有補送。"+error.Message; var operation=journal.GetSaveOperation(plan.Id); if(operation is not null&&operation.State!=PortalSaveOperationState.Succeeded) journal.FinishSaveOperation(operation.Id,false,message,DateTimeOffset.UtcNow); else if(journal.Get(plan.Id).State!=PortalDraftState.Saved) journal.NeedsReview(plan.Id,message[..Math.Min(message.Length,1900)]); throw; }
+        catch (Exception error) { var message="上次回填結果尚未全部查證，這次沒有補送。"+error.Message; var operation=journal.GetSaveOperation(plan.Id); if(operation is not null&&operation.State!=PortalSaveOperationState.Verified) journal.FinishSaveOperation(operation.Id,false,message,DateTimeOffset.UtcNow); else if(journal.Get(plan.Id).State!=PortalDraftState.ClosedVerified) journal.NeedsReview(plan.Id,message[..Math.Min(message.Length,1900)]); throw; }
     }
     /// <summary>
     /// Per-operation child receipt beside the original, so the original stays byte-identical for
@@ -310,7 +310,7 @@ public sealed class Portal591Backfill
         var journal=new PortalDrafts(store); var plan=journal.Get(planId); plan.Facts.RequireSupportedProperty();
         // Valid only before any save operation exists, for a NeedsReview plan still bound to its
         // original closed id.
-        if(journal.GetSaveOperation(planId) is not null||plan.State!=PortalDraftState.NeedsReview||plan.Identity.Portal!=PropertyPortal.Taipei591||plan.ExistingId is null||plan.ExternalId!=plan.ExistingId) throw new InvalidOperationException("這筆接續已開始、已完成或不屬於原待查證作業；請只查看原筆結果。");
+        if(journal.GetSaveOperation(planId) is not null||plan.State!=PortalDraftState.NeedsReview||plan.Identity.Portal!=PropertyPortal.Sale591||plan.ExistingId is null||plan.ExternalId!=plan.ExistingId) throw new InvalidOperationException("這筆接續已開始、已完成或不屬於原待查證作業；請只查看原筆結果。");
         var bytes=File.ReadAllBytes(ReceiptPath(planId)); var receipt=DataJson.Deserialize<Receipt>(System.Text.Encoding.UTF8.GetString(bytes)); var account=new Portal591Accounts(store).Find(plan.Identity.AccountId)??throw new InvalidOperationException("請先連接原591帳號。");
         var expected=Expected(plan,Portal591SaleFields.Build(plan.Facts));
         // Only the original receipt qualifies: it must have no operation id, a recorded save
@@ -351,7 +351,7 @@ public sealed class Portal591Backfill
         // The child starts with a fresh inventory baseline and empty photos, and SaveReceipt sends
         // it to the operation path after the binding check.
         try { var child=new Receipt(planId,plan.ContentHash,account.BrokerId,inventory,expected,[],false,0,false,0,null,operation.Id,proof.Evidence.OriginalReceiptSha256,resolution.Id); SaveReceipt(child); return await WriteAndVerifyAsync(plan,child,browser,progress,ct); }
-        catch (Exception error) { RecordFailure(plan,error,operation.Id); if(journal.Get(planId).State!=PortalDraftState.Saved) journal.FinishSaveOperation(operation.Id,false,"這次接續尚未全部查證，請只查看原筆結果。"+error.Message,DateTimeOffset.UtcNow); throw; }
+        catch (Exception error) { RecordFailure(plan,error,operation.Id); if(journal.Get(planId).State!=PortalDraftState.ClosedVerified) journal.FinishSaveOperation(operation.Id,false,"這次接續尚未全部查證，請只查看原筆結果。"+error.Message,DateTimeOffset.UtcNow); throw; }
     }
     private void RequireChildReceiptBinding(Receipt receipt)
     {

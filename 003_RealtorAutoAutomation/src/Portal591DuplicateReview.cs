@@ -12,6 +12,17 @@ using RealtorAuto.Core;
 
 namespace RealtorAuto.Automation;
 
+/// <summary>A site listing that needs checking by hand, with the joined reasons it matched.</summary>
+public sealed record Portal591Candidate(
+    Portal591InventoryItem Item,
+    string Reason);
+
+/// <summary>Candidates, their summary, and whether a supplied id disagrees or is missing from the inventory.</summary>
+public sealed record Portal591Review(
+    Portal591Candidate[] Candidates,
+    string Summary,
+    bool ConflictingOrMissingId);
+
 /// <summary>Read-only site review for a missing existing 591 id; never deletes, closes, or overwrites.</summary>
 public static partial class Portal591DuplicateReview
 {
@@ -70,7 +81,7 @@ public static partial class Portal591DuplicateReview
             if (item.Id == source) why.Add("來源網址的編號");
             // Title and price reasons count only for items on the same sale or rent side, and
             // containment needs both normalized titles to be at least six characters.
-            if (item.Rental == (facts.Kind == PropertyKind.Rent))
+            if (item.Rental == (facts.Kind == PropertyKind.Rental))
             {
                 var other = Title(item.Title);
                 if (other == title) why.Add("標題相同");
@@ -109,7 +120,7 @@ public static partial class Portal591DuplicateReview
         if (selected is null) throw new InvalidOperationException("請先從這次比對結果選一筆網站物件。");
         if (selected.Item.State != Portal591InventoryState.Closed)
             throw new InvalidOperationException("這筆仍在刊登中或已成交，請保留原紀錄；這裡不會關閉它或建立副本。");
-        if (selected.Item.Rental != (facts.Kind == PropertyKind.Rent))
+        if (selected.Item.Rental != (facts.Kind == PropertyKind.Rental))
             throw new InvalidOperationException("所選網站物件的售租類別不同，請先核對。");
         return selected.Item.Id[1..];
     }

@@ -16,6 +16,12 @@ using RealtorAuto.Core;
 
 namespace RealtorAuto.Automation;
 
+/// <summary>
+/// One accepted upload: the thumbnail source read right after it (often a local-sha256: placeholder),
+/// the URL the site returned and its file id.
+/// </summary>
+public sealed record Portal591StagedPhoto(string Preview, string Url, long FileId);
+
 public static class Portal591EditorWriter
 {
     /// <summary>
@@ -127,7 +133,7 @@ public static class Portal591EditorWriter
     public static async Task<Portal591EditorSnapshot> CheckAsync(IPage page, PortalDraftPlan plan, Portal591SaleFields fields, CancellationToken ct)
     {
         // Only listings on this portal with an existing id can be written back.
-        if (plan.Identity.Portal != PropertyPortal.Taiwan591 || plan.ExistingId is null) throw new InvalidOperationException("請先核對 591 原關閉物件編號。");
+        if (plan.Identity.Portal != PropertyPortal.Sale591 || plan.ExistingId is null) throw new InvalidOperationException("請先核對 591 原關閉物件編號。");
         var id = plan.ExistingId;
         Guard(page, id, ct);
         var expected = Portal591Backfill.Expected(plan, fields);
@@ -168,7 +174,7 @@ public static class Portal591EditorWriter
     {
         // A started plan with a timestamp and matching ExistingId and ExternalId must exist before
         // the portal is touched. This method fills but never saves; SaveAsync is separate.
-        if (plan.State != PortalDraftState.Started || plan.SubmittedAt is null || plan.ExistingId is null || plan.ExistingId != plan.ExternalId)
+        if (plan.State != PortalDraftState.Submitted || plan.SubmittedAt is null || plan.ExistingId is null || plan.ExistingId != plan.ExternalId)
             throw new InvalidOperationException("尚未保存這次回填的開始紀錄，不能寫入 591。");
         // Rerunning the check means every write starts from a form that passed the same rules a
         // moment ago.

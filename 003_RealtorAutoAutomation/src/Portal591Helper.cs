@@ -5,7 +5,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Playwright;
-using RealtorAuto.Core.Models;
+using RealtorAuto.Core;
 using IOFile = System.IO.File;
 
 namespace RealtorAuto.Automation;

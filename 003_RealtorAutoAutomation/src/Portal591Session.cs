@@ -215,7 +215,7 @@ public sealed class Portal591Session : IAsyncDisposable, IPortal591BackfillBrows
     {
         Check();
         if (plan.Identity.AccountId != alias ||
-            plan.State != PortalDraftState.CanBackfill ||
+            plan.State != PortalDraftState.Submitted ||
             plan.ExistingId is null || writingId is not null)
             throw new InvalidOperationException("591 代稱、作業紀錄或原編號不符，已停止；不能重複回填。");
         // writingId is set before the write, so a write that throws still blocks a second backfill

@@ -853,7 +853,7 @@ public sealed partial class PortalCreationBrowser(LocalStore store)
     internal static async Task Check591SingleFloorHomeAsync(IPage page, PublicProperty facts,
         Func<ILocator, string, Task>? fill, Action guard)
     {
-        if (facts.Kind != PropertyKind.House || facts.Template != PropertyTemplate.SingleFamily) return;
+        if (facts.Kind != PropertyKind.Sale || facts.Template != PropertyTemplate.SaleHome) return;
         guard();
         var query = System.Web.HttpUtility.ParseQueryString(new Uri(page.Url).Query);
         var portalKind = query["kind"];

@@ -41,7 +41,7 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 		ct.ThrowIfCancellationRequested();
 		// Accepts only plans in state 已提交 or 無法確認 that have a submit time, an existing listing id
 		// and a review whose member email still matches the stored account.
-		if (plan.Identity.Portal != PropertyPortal.樂屋 || plan.State is not PortalDraftState.已提交 and not PortalDraftState.無法確認 || plan.SubmittedAt is null || plan.ExistingId is null || plan.RakuyaReview is null ||
+		if (plan.Identity.Portal != PropertyPortal.Rakuya || plan.State is not PortalDraftState.Submitted and not PortalDraftState.NeedsReview || plan.SubmittedAt is null || plan.ExistingId is null || plan.RakuyaReview is null ||
 			new PortalRakuyaAccounts(store).Find(plan.Identity.AccountId)?.Email != plan.RakuyaReview.MemberEmail)
 			throw Stop();
 		PortalRakuyaOriginalReadback result;
@@ -100,9 +100,9 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 		var journal = new PortalDrafts(store);
 		ct.ThrowIfCancellationRequested();
 		var plan = journal.Get(planId);
-		if (plan.State != PortalDraftState.已通過 || plan.Identity.Portal != PropertyPortal.樂屋 || plan.ExistingId is null || plan.RakuyaReview is null || plan.PhotoSections is null) throw Stop();
+		if (plan.State != PortalDraftState.Confirmed || plan.Identity.Portal != PropertyPortal.Rakuya || plan.ExistingId is null || plan.RakuyaReview is null || plan.PhotoSections is null) throw Stop();
 		plan.RakuyaReview.Verify();
-		plan.PhotoSections.Validate(plan.Photos.Length, PropertyPortal.樂屋);
+		plan.PhotoSections.Validate(plan.Photos.Length, PropertyPortal.Rakuya);
 		// Field support is checked before any session opens, so an unwritable field stops the run
 		// without touching the site.
 		var fields = Fields(plan.RakuyaReview);
@@ -139,7 +139,7 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 				var expected = await session.ApplyFieldAsync(plan.Id, field.Key, ct);
 				// A step counts only if it succeeded and its recorded request hashes identical to
 				// a field-fill request for this key.
-				if (expected.State != PortalRakuyaStepState.成功 || DataJson.Hash(expected.Request) != DataJson.Hash(new PortalRakuyaStepRequest(PortalRakuyaStepKind.欄位填寫, field.Key)))
+				if (expected.State != PortalRakuyaStepState.Observed || DataJson.Hash(expected.Request) != DataJson.Hash(new PortalRakuyaStepRequest(PortalRakuyaStepKind.Field, field.Key)))
 					throw Stop();
 				var step = journal.RakuyaStepView(plan.Id, expected.Id, DateTimeOffset.UtcNow);
 				// current is rebuilt from the journal's readback of the step rather than assumed
@@ -159,10 +159,10 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 					var previous = current.PhotoUrls.Concat(current.LayoutPhotoUrls).ToArray();
 					progress?.Invoke("正在更新已核對的房屋照片與格局圖，尚未按儲存…");
 					var step = await session.ApplyPhotoAsync(plan.Id, request, ct);
-					if (step.State != PortalRakuyaStepState.成功 || DataJson.Hash(step.Request) != DataJson.Hash(request)) throw Stop();
+					if (step.State != PortalRakuyaStepState.Observed || DataJson.Hash(step.Request) != DataJson.Hash(request)) throw Stop();
 					var readback = journal.RakuyaStepView(plan.Id, step.Id, DateTimeOffset.UtcNow);
 					current = new(readback.ExistingId, readback.Values, readback.HousingSourceUrls, readback.LayoutSourceUrls);
-					if (request.Kind is PortalRakuyaStepKind.新增房屋照 or PortalRakuyaStepKind.新增格局圖)
+					if (request.Kind is PortalRakuyaStepKind.UploadHousing or PortalRakuyaStepKind.UploadLayout)
 					{
 						var added = current.PhotoUrls.Concat(current.LayoutPhotoUrls).Except(previous, StringComparer.Ordinal).ToArray();
 						// An add must yield exactly one new URL, and an index already in uploads
@@ -180,16 +180,16 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 				// index, 更新房屋照 for the last original, the remaining indexes, then layouts. This
 				// needs at least one original housing photo and one housing index.
 				foreach (var photo in plan.RakuyaReview.OriginalHousing.SkipLast(1))
-					await KeepOriginal(new(PortalRakuyaStepKind.更新房屋照, SourceUrl: photo.SourceUrl));
+					await KeepOriginal(new(PortalRakuyaStepKind.RemoveHousing, OriginalSourceUrl: photo.SourceUrl));
 				var indexes = plan.PhotoSections.HousingIndexes;
-				await KeepOriginal(new(PortalRakuyaStepKind.新增房屋照, NewPhotoIndex: indexes[0]));
-				await KeepOriginal(new(PortalRakuyaStepKind.更新房屋照, SourceUrl: plan.RakuyaReview.OriginalHousing[^1].SourceUrl));
+				await KeepOriginal(new(PortalRakuyaStepKind.UploadHousing, NewPhotoIndex: indexes[0]));
+				await KeepOriginal(new(PortalRakuyaStepKind.RemoveHousing, OriginalSourceUrl: plan.RakuyaReview.OriginalHousing[^1].SourceUrl));
 				foreach (var index in indexes.Skip(1))
-					await KeepOriginal(new(PortalRakuyaStepKind.新增房屋照, NewPhotoIndex: index));
+					await KeepOriginal(new(PortalRakuyaStepKind.UploadHousing, NewPhotoIndex: index));
 				foreach (var photo in plan.RakuyaReview.OriginalLayouts)
-					await KeepOriginal(new(PortalRakuyaStepKind.更新格局圖, SourceUrl: photo.SourceUrl));
+					await KeepOriginal(new(PortalRakuyaStepKind.RemoveLayout, OriginalSourceUrl: photo.SourceUrl));
 				if (plan.PhotoSections.LayoutIndex is int layoutIndex)
-					await KeepOriginal(new(PortalRakuyaStepKind.新增格局圖, NewPhotoIndex: layoutIndex));
+					await KeepOriginal(new(PortalRakuyaStepKind.UploadLayout, NewPhotoIndex: layoutIndex));
 				// Every plan photo was uploaded once, values still match, housing URLs are exactly
 				// the uploads in HousingIndexes order, and layouts hold only the uploaded layout,
 				// or nothing without a layout index.
@@ -212,7 +212,7 @@ public sealed class PortalRakuyaDriver(LocalStore store, Func<PortalIdentity, Ca
 		{
 			// Flags review only if the journal record was started and the plan now reads 已提交 or
 			// 無法確認; the exception is always rethrown.
-			if (closedStepBegan && journal.Get(planId).State is PortalDraftState.已提交 or PortalDraftState.無法確認)
+			if (closedStepBegan && journal.Get(planId).State is PortalDraftState.Submitted or PortalDraftState.NeedsReview)
 				journal.NeedsReview(planId, "本次樂屋操作已留下紀錄，尚未完成網站核對；請先查看結果，不會自動重送。");
 			throw;
 		}

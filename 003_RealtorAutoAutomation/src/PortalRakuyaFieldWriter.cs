@@ -201,7 +201,7 @@ internal sealed class PortalRakuyaFieldWriter
             // The plan must be reviewed, belong to this portal, have an existing listing id and a
             // review, and its reviewed email must equal both the observed email and the stored
             // account's email. The key must be marked changed and must have an expected value.
-            if (plan.State != PortalDraftState.Reviewed ||
+            if (plan.State != PortalDraftState.Submitted ||
                 plan.Identity.Portal != PropertyPortal.Rakuya ||
                 plan.ExistingId is null || plan.RakuyaReview is null ||
                 plan.RakuyaReview.MemberEmail != observedMemberEmail ||

@@ -67,8 +67,8 @@ public sealed record PortalRakuyaFields(
 
         // Any other kind or template returns at once with one issue and Values equal to the
         // original copy, so Ready is false.
-        if (facts.Kind != PublicPropertyKind.Sale ||
-            facts.Template is not PropertyTemplate.Residential and not PropertyTemplate.HouseLand)
+        if (facts.Kind != PropertyKind.Sale ||
+            facts.Template is not PropertyTemplate.SaleHome and not PropertyTemplate.Townhouse)
         {
             issues.Add("此類型的樂屋回填表單尚未核對，目前只對照出售住宅與透天。");
             return Finish();
@@ -90,7 +90,7 @@ public sealed record PortalRakuyaFields(
         Set("listprice", "總價（萬元）", Number(facts.SalePriceWan!.Value), note: "使用本機已儲存資料");
         Fixed("usecode", "現況型式", "本機未提供，保留原網站資料");
         // Set throws if the portal's proposed display for R5 is not the given text.
-        if (facts.Template == PropertyTemplate.HouseLand)
+        if (facts.Template == PropertyTemplate.Townhouse)
             Set("typecode", "現況類型", "R5", "透天厝");
         else Fixed("typecode", "現況類型", "本機未提供，保留原網站資料");
 

@@ -225,7 +225,7 @@ public sealed class PortalRakuyaPersistenceRead
             var plan = drafts?.All().SingleOrDefault(p => p.Id == planId);
             // A plan is marked for review only when it is Running or ClosedPendingProof and has a
             // Save step. Otherwise the state is left as it is.
-            if (plan?.State is PortalDraftState.Running or PortalDraftState.ClosedPendingProof &&
+            if (plan?.State is PortalDraftState.Submitted or PortalDraftState.NeedsReview &&
                 plan.RakuyaSteps?.Any(s => s.Request.Kind == PortalRakuyaStepKind.Save) == true)
             {
                 drafts!.NeedsReview(planId, "樂屋儲存後的兩次完整唯讀查證尚未完成，請查看原紀錄；沒有重新上傳、刪除照片或再次儲存。");

@@ -135,15 +135,15 @@ internal sealed class PortalRakuyaPhotoWriter
             // and a review whose member email matches both the observed email and the stored
             // account.
             if (request is null || request.Kind is not (
-                    PortalRakuyaStepKind.CompleteHousingList or PortalRakuyaStepKind.CompleteLayoutList or
-                    PortalRakuyaStepKind.RemoveHousingPhoto or PortalRakuyaStepKind.RemoveLayoutPhoto) ||
-                plan.State != PortalDraftState.Saved || plan.Identity.Portal != PropertyPortal.樂屋網 ||
+                    PortalRakuyaStepKind.UploadHousing or PortalRakuyaStepKind.UploadLayout or
+                    PortalRakuyaStepKind.RemoveHousing or PortalRakuyaStepKind.RemoveLayout) ||
+                plan.State != PortalDraftState.ClosedVerified || plan.Identity.Portal != PropertyPortal.Rakuya ||
                 plan.ExistingId is null || plan.RakuyaReview is null || plan.RakuyaReview.MemberEmail != observedMemberEmail ||
                 new PortalRakuyaAccounts(store).Find(plan.Identity.AccountId)?.Email != observedMemberEmail) throw Stop();
             // For example, RemoveLayoutPhoto gives housing false and upload false, so the prefix
             // is layout_image_input.
-            var housing = request.Kind is PortalRakuyaStepKind.CompleteHousingList or PortalRakuyaStepKind.RemoveHousingPhoto;
-            var upload = request.Kind is PortalRakuyaStepKind.CompleteHousingList or PortalRakuyaStepKind.CompleteLayoutList;
+            var housing = request.Kind is PortalRakuyaStepKind.UploadHousing or PortalRakuyaStepKind.RemoveHousing;
+            var upload = request.Kind is PortalRakuyaStepKind.UploadHousing or PortalRakuyaStepKind.UploadLayout;
             var prefix = housing ? "surface_image_input" : "layout_image_input";
             void Current()
             {

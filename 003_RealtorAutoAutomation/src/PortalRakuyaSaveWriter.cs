@@ -249,7 +249,7 @@ internal sealed class PortalRakuyaSaveWriter
             // The plan must be at ProfileSelected, target this portal, name an existing listing
             // and carry a review whose member email equals the observed one; otherwise nothing is
             // read or clicked.
-            if (plan.State != PortalDraftState.ProfileSelected ||
+            if (plan.State != PortalDraftState.Submitted ||
                 plan.Identity.Portal != PropertyPortal.Rakuya || plan.ExistingId is null ||
                 plan.RakuyaReview is null || plan.RakuyaReview.MemberEmail != observedMemberEmail)
                 throw Stop();

@@ -38,7 +38,7 @@ public sealed class PortalRakuyaSession : IPortalRakuyaWriteSession, IPortalRaku
     /// </summary>
     private bool extraPage;
 
-    public PortalIdentity Identity => new(PropertyPortal.RakuyaLife, alias);
+    public PortalIdentity Identity => new(PropertyPortal.Rakuya, alias);
     public bool UsesInstalledChrome { get; }
 
     private PortalRakuyaSession(IPlaywright playwright, IBrowserContext context,
@@ -202,7 +202,7 @@ public sealed class PortalRakuyaSession : IPortalRakuyaWriteSession, IPortalRaku
         var plan = new PortalDrafts(store).Get(planId);
         // A write needs an email verified in this window and a plan whose identity is this
         // account; the photo and save methods use the same gate.
-        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.RakuyaLife, alias))
+        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.Rakuya, alias))
             throw new NeedsUserException("請先在這個樂屋專用視窗核對原帳號與完整清單，這次沒有填寫欄位。");
         return new PortalRakuyaFieldWriter(store).ApplyAsync(page, planId, key, verifiedEmail, ct, Check);
     }
@@ -211,7 +211,7 @@ public sealed class PortalRakuyaSession : IPortalRakuyaWriteSession, IPortalRaku
     {
         Check();
         var plan = new PortalDrafts(store).Get(planId);
-        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.RakuyaLife, alias))
+        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.Rakuya, alias))
             throw new NeedsUserException("請先在這個樂屋專用視窗核對原帳號與完整清單，這次沒有移除或上傳照片。");
         return new PortalRakuyaPhotoWriter(store).ApplyAsync(page, planId, request, verifiedEmail, ct, Check);
     }
@@ -220,7 +220,7 @@ public sealed class PortalRakuyaSession : IPortalRakuyaWriteSession, IPortalRaku
     {
         Check();
         var plan = new PortalDrafts(store).Get(planId);
-        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.RakuyaLife, alias))
+        if (verifiedEmail == null || plan.Identity != new PortalIdentity(PropertyPortal.Rakuya, alias))
             throw new NeedsUserException("請先在這個樂屋專用視窗核對原帳號與完整清單，這次沒有儲存網站。");
         return new PortalRakuyaSaveWriter(store).ApplyAsync(page, planId, verifiedEmail, ct, Check);
     }

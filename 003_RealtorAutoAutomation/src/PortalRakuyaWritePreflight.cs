@@ -12,7 +12,7 @@ public static class PortalRakuyaWritePreflight
     public static PortalRakuyaWriteCheck Capture(
         PortalDraftPlan plan, PortalRakuyaOriginalReadback? current, DateTimeOffset now)
     {
-        if (plan.State != PortalDraftState.Previewed || plan.RakuyaReview == null || current == null)
+        if (plan.State != PortalDraftState.Confirmed || plan.RakuyaReview == null || current == null)
             throw new InvalidOperationException("請先確認樂屋完整原物件預覽，再重新讀取原網站資料；這次沒有開始回填。");
         // The serialize-and-deserialize round trip yields a new object, so later changes to
         // current do not reach the check.

@@ -295,7 +295,7 @@ public static class Program
                 case "resume":
                     // Resume is refused while any intent is Unknown, Executing or Interrupted;
                     // pause has no such check.
-                    if (ledger.GetIntents().Any(x => x.State is IntentState.Unknown or IntentState.Executing or IntentState.Interrupted)) throw new NeedsUserException("存在未決動作，必須先對帳。");
+                    if (ledger.GetIntents().Any(x => x.State is IntentState.Unknown or IntentState.InFlight or IntentState.Submitted)) throw new NeedsUserException("存在未決動作，必須先對帳。");
                     store.SetPaused(false); Console.WriteLine("已繼續。"); break;
                 case "cancel-today":
                     // Day boundaries come from TaiwanClock.DayRange for the current UTC instant,
