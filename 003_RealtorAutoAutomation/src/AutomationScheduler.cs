@@ -79,7 +79,7 @@ public sealed partial class AutomationScheduler
         if (receipt is null) return false;
         await authorize(ct);
         // A paused worker or a held account stops the check before any browser is launched.
-        if (store.GetWorkerState().PostingPaused || store.IsFacebookAccountHeld(receipt.AccountId))
+        if (store.GetWorkerState().Paused || store.IsFacebookAccountHeld(receipt.AccountId))
             return false;
         ActionIntent current;
         try
@@ -97,7 +97,7 @@ public sealed partial class AutomationScheduler
                 .Single(i => i.Id == receipt.Id);
             // Repeated after the browser has opened, because the pause or hold can change while
             // the launch is running.
-            if (store.GetWorkerState().PostingPaused || store.IsFacebookAccountHeld(receipt.AccountId))
+            if (store.GetWorkerState().Paused || store.IsFacebookAccountHeld(receipt.AccountId))
                 return false;
             if (receipt.Kind == ActionKind.Share)
             {
@@ -116,7 +116,7 @@ public sealed partial class AutomationScheduler
             {
                 // A listing receipt is only reconciled while it is still waiting for its receipt.
                 // Otherwise nothing is opened for work.
-                if (!current.AwaitingReceipt) return false;
+                if (!current.AwaitingListingReceipt) return false;
                 await worker.ReconcileAsync(current, ct, true);
                 // Called only after ReconcileAsync returns normally.
                 queue.Recover();

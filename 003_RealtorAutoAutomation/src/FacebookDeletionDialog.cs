@@ -267,7 +267,7 @@ internal sealed class FacebookDeletionDialog
         // Waits up to 4 seconds for a visible dialog containing the sold question; a timeout means
         // no question appeared.
         try { await question.First.WaitForAsync(new() { Timeout = 4000 }); }
-        catch (Microsoft.Playwright.TimeoutException) { return; }
+        catch (TimeoutException) { return; }
         var titles = Names(new[] { sellerTitle, snapshotTitle });
         var amount = "NT$" + price.Value.ToString("N0", CultureInfo.InvariantCulture);
         var skip = question.GetByRole(AriaRole.Radio, new() { Name = "不便回答", Exact = true });
@@ -411,7 +411,7 @@ internal sealed class FacebookDeletionDialog
             // Waits until every selected place has a confirming notice; on timeout, the places
             // collected so far are still used.
             try { await page.WaitForFunctionAsync("([k,n])=>window.__pmDeletionObservers?.[k]?.result.size===n", new object[] { key, selected.Length }, new() { Timeout = timeoutMs }); }
-            catch (Microsoft.Playwright.TimeoutException) { } // Final verification decides every missing pair.
+            catch (TimeoutException) { } // Final verification decides every missing pair.
             await HardStopGuard.CheckPageAsync(page);
             // A matching server reply confirms the single selected place at once, without waiting
             // for on-screen notices.

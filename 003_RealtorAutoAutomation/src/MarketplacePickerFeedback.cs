@@ -156,7 +156,7 @@ internal sealed class MarketplacePickerFeedback : IDisposable
         catch (TimeoutException) { }
         if (Volatile.Read(ref restricted) != 0 || notices.Any(s => Restriction.IsMatch(s)))
             throw new AccountVerificationException("Facebook 顯示因過度使用而暫時功能受限。已停止操作，等待 Facebook 解除限制。",
-                BrowserSession.AccountIdOf(page), authenticationRejected: false);
+                BrowserSession.AccountIdOf(page), requiresPerson: false);
         // If no throttle was recorded after the response wait, Facebook may have reported the rejection in DOM text instead.
         if (Interlocked.Read(ref retryAt) == 0 && notices.Any(s => Throttle.IsMatch(s))) RecordThrottle(null);
         if (Interlocked.Read(ref retryAt) is { } throttled && throttled > 0)

@@ -56,7 +56,7 @@ public static class MarketplacePropertyImport
         // the old one under its id.
         if (facts != null)
             store.ImportMarketplaceProperty(account.Id, listingId,
-                new PropertyDraft { Facts = facts, OriginalPhotos = photos }, out _, replaceDraftId: draft.Id);
+                new PropertyDraft { Facts = facts, OriginalPhotos = photos }, out _, expectedProperty: draft.Id);
     }
 
     internal static async Task<ILocator> FindListingTitleAsync(IPage page, string listingId,

@@ -232,11 +232,11 @@ internal static class MarketplaceSellerLookup
             url, heading.Item2) ?? throw new NeedsUserException("相近刊登的房屋資料不足，暫緩建立。");
         var urls = await MarketplacePropertyImport.ReadPhotosAsync(page, session.Context,
             await ownRow.InnerTextAsync(), session.Store.Workspace, ct);
-        bool created = false;
-        // created is passed by ref, and its result is not used here.
+        bool created;
+        // created is passed as out, and its result is not used here.
         session.Store.ImportMarketplaceProperty(session.Account.Id, id,
             new PropertyDraft { Facts = facts, OriginalPhotos = urls },
-            ref created, sellerTitle, snapshot.PropertyId);
+            out created, sellerTitle, snapshot.PropertyId);
         // The import succeeds only if the store now maps this property and account to exactly this
         // URL.
         return session.Store.ImportedListingUrl(snapshot.PropertyId, session.Account.Id) == url

@@ -68,7 +68,7 @@ public static partial class Portal591DuplicateReview
     }
     public static Portal591Review Compare(PublicProperty facts, Portal591InventorySnapshot inventory, string? existingId)
     {
-        facts.Validate(completeAddress: false);
+        facts.Validate(allowMissingRegion: true);
         var requested = RequestedId(existingId, facts);
         var source = SourceId(facts.SourceUrl);
         var title = Title(facts.Title);

@@ -188,7 +188,7 @@ public static class Portal591EditorWriter
             var input = await One(TextInput(Group(page, "community_name")), "社區名稱");
             var trigger = await One(Group(page, "community_name").Locator(".community-select-trigger:visible"), "社區名稱選擇器");
             Guard(page, id, ct);
-            await FacebookClick.ClickSpacedAsync(trigger, cancellationToken: ct);
+            await FacebookClick.ClickSpacedAsync(trigger, ct: ct);
             await input.FillAsync(expected["community"]);
             var option = page.Locator(".ant-dropdown:visible .select-drop-item").Filter(new() { Has = page.GetByText(expected["community"], new() { Exact = true }) });
             var manual = page.Locator(".ant-dropdown:visible").GetByRole(AriaRole.Link, new() { Name = "找不到社區？手動填寫", Exact = true });
@@ -204,7 +204,7 @@ public static class Portal591EditorWriter
                 if (count > 1) throw new InvalidOperationException("相同社區名稱有多筆結果，請先核對；這次不會任選第一筆。");
                 if (count == 1 && await option.IsVisibleAsync())
                 {
-                    await FacebookClick.ClickSpacedAsync(option, cancellationToken: ct);
+                    await FacebookClick.ClickSpacedAsync(option, ct: ct);
                     selected = true;
                     break;
                 }
@@ -213,7 +213,7 @@ public static class Portal591EditorWriter
                 if (count == 0 && await manual.CountAsync() == 1 && await manual.IsVisibleAsync())
                 {
                     // 591 未必有原社區；只按一次看到的明確入口，不靠下拉長度或固定座標猜測。
-                    await FacebookClick.ClickSpacedAsync(manual, cancellationToken: ct);
+                    await FacebookClick.ClickSpacedAsync(manual, ct: ct);
                     selected = true;
                     break;
                 }
@@ -298,7 +298,7 @@ public static class Portal591EditorWriter
             Guard(page, id, ct);
             // The radio must be unique by exact name; a click on an already checked radio resends
             // the same choice.
-            await FacebookClick.CheckSpacedAsync(await One(row.GetByRole(AriaRole.Radio, new() { Name = value, Exact = true }), value), cancellationToken: ct);
+            await FacebookClick.CheckSpacedAsync(await One(row.GetByRole(AriaRole.Radio, new() { Name = value, Exact = true }), value), ct: ct);
         }
     }
 
@@ -511,10 +511,10 @@ public static class Portal591EditorWriter
             pending.TryAdd(request, 0);
             Interlocked.Exchange(ref observedRequests, 1);
         };
-        EventHandler<IRequest> requestFinished = (_, request) => pending.TryRemove(request, out _);
+        EventHandler<IRequest> requestFinished = (_, request) => pending.TryRemove(request, out byte _);
         EventHandler<IRequest> requestAborted = (_, request) =>
         {
-            if (pending.TryRemove(request, out _)) Interlocked.Exchange(ref requestFailed, 1);
+            if (pending.TryRemove(request, out byte _)) Interlocked.Exchange(ref requestFailed, 1);
         };
         page.Request += requestStarted; page.RequestFinished += requestFinished; page.RequestFailed += requestAborted;
         try

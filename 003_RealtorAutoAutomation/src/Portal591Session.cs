@@ -192,7 +192,7 @@ public sealed class Portal591Session : IAsyncDisposable, IPortal591BackfillBrows
     {
         Check();
         var snapshot = Portal591EditorWriter.ResolveStagedPhotos(
-            await Portal591EditorReader.ReadAsync(page, id, ct, allowStagedPhotos: true),
+            await Portal591EditorReader.ReadAsync(page, id, ct, allowLocalPreviews: true),
             stagedPhotos);
         Check();
         return snapshot;

@@ -766,7 +766,7 @@ public sealed partial class PortalCreationBrowser(LocalStore store)
         var decoration = await Portal591EditorWriter.FindRow(page, "裝潢程度");
         if (decoration is null)
         {
-            var category = page.GetByText(new(@"目前廣告類型\s*[：:]\s*廠房\s*[-－]")).Filter(new() { Visible = true });
+            var category = page.GetByText(new System.Text.RegularExpressions.Regex(@"目前廣告類型\s*[：:]\s*廠房\s*[-－]")).Filter(new() { Visible = true });
             if ((!string.IsNullOrWhiteSpace(expectedCategory) && expectedCategory.Trim() != "廠房") ||
                 await category.CountAsync() != 1)
                 throw new NeedsUserException("591 缺少「裝潢程度」，目前頁面無法確認為廠房。請核對出售分類。");
@@ -824,7 +824,7 @@ public sealed partial class PortalCreationBrowser(LocalStore store)
         var controls = await radios.CountAsync() + await selects.CountAsync();
         if (controls == 0)
         {
-            var label = page.GetByText(new(@"^(?:委託種類|委託類型|專任委託)[：:]?$")).Filter(new() { Visible = true });
+            var label = page.GetByText(new System.Text.RegularExpressions.Regex(@"^(?:委託種類|委託類型|專任委託)[：:]?$")).Filter(new() { Visible = true });
             if (await label.CountAsync() == 0) return;
             throw new NeedsUserException("樂屋網的委託種類無法核對，請確認一般委託。");
         }

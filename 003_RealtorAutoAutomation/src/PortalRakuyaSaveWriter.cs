@@ -285,11 +285,11 @@ internal sealed class PortalRakuyaSaveWriter
             var readback = new PortalRakuyaStepReadback(
                 ExistingId: plan.ExistingId,
                 MemberEmail: observedMemberEmail,
-                ObservationStartedAt: began,
-                ObservationCompletedAt: time.GetUtcNow(),
-                ValuesBySelector: original.Values,
-                PhotoUrls: original.PhotoUrls,
-                LayoutPhotoUrls: original.LayoutPhotoUrls
+                StartedAt: began,
+                CheckedAt: time.GetUtcNow(),
+                Values: original.Values,
+                HousingSourceUrls: original.PhotoUrls,
+                LayoutSourceUrls: original.LayoutPhotoUrls
             );
             // From here a journal step exists, so any later exception is routed to review marking
             // in the catch block.
