@@ -102,14 +102,14 @@ public static class FacebookRecoveryProbe
         var source = queue.PickerCheckSource(account.Id, pausedAt)
             ?? throw new NeedsUserException("目前沒有可供檢查的已啟用 Marketplace 刊登。");
         var guard = new HardStopGuard(session);
-        publication = new PublicationService(store).GetSnapshot(source.Id);
+        publication = new PublicationService(store).GetSnapshot(source.SnapshotId);
         var seller = await MarketplaceGroupBatch.OpenSellerAsync(
-            session, publication, source.GroupId, ct, true);
+            session, publication, source.ListingUrl, ct, true);
         // The guard runs after the seller page opens and before the picker is opened, so a changed
         // account stops the flow before the share dialog.
         await guard.VerifyAsync(ct);
         var dialog = await MarketplaceGroupBatch.OpenPickerAsync(
-            session, seller, FacebookUrls.ListingId(source.GroupId), true);
+            session, seller, FacebookUrls.ListingId(source.ListingUrl), true);
         await HardStopGuard.CheckPageAsync(session.WorkPage);
         // A null verified id is treated like a mismatch, so the picker is never trusted without a
         // known original account.
@@ -158,9 +158,9 @@ public static class FacebookRecoveryProbe
                 // differently.
                 if (held is null)
                     return queue.HasHeldShareWork(encoded) ? false : null;
-                var publication = new PublicationService(store).GetSnapshot(held.Value.Id);
+                var publication = new PublicationService(store).GetSnapshot(held.Value.SnapshotId);
                 var dialog = await MarketplaceGroupBatch.OpenAsync(
-                    session, publication, held.Value.GroupId, token);
+                    session, publication, held.Value.ListingUrl, token);
                 await HardStopGuard.CheckPageAsync(session.WorkPage);
                 // Only enabled, unchecked group boxes are counted as evidence that sharing is open
                 // again.

@@ -104,4 +104,19 @@ public sealed partial class GroupMembershipBrowser(IPage page, Func<Cancellation
     /// </summary>
     private async Task<bool> HasQuestionsAsync() { var inputs=page.Locator("textarea,input:not([type=hidden]):not([type=button]):not([type=submit]):not([type=search]),select,[role=textbox],[role=checkbox],[role=radio],[role=combobox],[contenteditable=true]");for(var i=0;i<await inputs.CountAsync();i++){var e=inputs.Nth(i);var v=await e.IsVisibleAsync();if(v) v=await e.EvaluateAsync<bool>("e => {\n  if(e.closest('[role=feed],[role=article],[role=banner],[role=navigation]')||/搜尋|Search/i.test(e.getAttribute('aria-label')||e.getAttribute('placeholder')||''))return false;\n  if(e.closest('[role=dialog],form,[role=form]'))return true;\n  for(let p=e.parentElement,i=0;p&&i<4;p=p.parentElement,i++)if(/入會問題|會員問題|membership questions|group rules|社團規則/i.test(p.innerText))return true;\n  return false;\n}");if(v)return true;}return false;}
     private Task CheckAsync()=>HardStopGuard.CheckPageAsync(page);
+    /// <summary>
+    /// Reads the open group page: after the header check, exactly one eligible member, pending or
+    /// join button gives Joined, Pending or NotMember. No eligible button reads as Unavailable, and
+    /// more than one kind as Unknown.
+    /// </summary>
+    private async Task<MembershipObservation> InspectPageAsync(MyGroup group, CancellationToken ct) {
+        ct.ThrowIfCancellationRequested();
+        await VerifyGroupHeaderAsync(group);
+        var found=new[]{(MembershipState.Joined,await EligibleButtons(MemberNames,group)),(MembershipState.Pending,await EligibleButtons(PendingNames,group)),(MembershipState.NotMember,await EligibleButtons(JoinNames,group))}.Where(x=>x.Item2.Count>0).ToArray();
+        return found switch {
+            [] => new(MembershipState.Unavailable,"社團頁沒有可核對的入會狀態按鈕，目前無法存取。"),
+            [var (state,buttons)] when buttons.Count==1 => new(state,GroupMemberships.Label(state)),
+            _ => new(MembershipState.Unknown,"社團頁的入會狀態按鈕不唯一，請手動查證。")
+        };
+    }
 }

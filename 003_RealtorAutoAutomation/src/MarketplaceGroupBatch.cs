@@ -103,7 +103,7 @@ internal static partial class MarketplaceGroupBatch
             // The drawer is closed first so the share control on the card can be used; the card is
             // then clicked again and the same drawer locator awaited.
             await page.Keyboard.PressAsync("Escape");
-            if (await MarketplaceSellerLookup.CopyListingUrlAsync(session, share.Value.Control, ct)
+            if (await MarketplaceSellerLookup.CopyListingUrlAsync(session, share.Value.Share, ct)
                 != sourceUrl)
                 throw new NeedsUserException("賣家頁的刊登網址與所選物件不同。");
             // 分享對話同時有取消鈕和關閉鈕；兩者也可能同名，Escape 只關這一層。
@@ -114,6 +114,65 @@ internal static partial class MarketplaceGroupBatch
         else if (seen != FacebookUrls.ListingId(sourceUrl))
             throw new NeedsUserException("賣家頁的刊登網址與所選物件不同。");
         return seller;
+    }
+
+    /// <summary>
+    /// Waits for exactly one visible seller control. When it never shows, the account's seller
+    /// lookup is deferred thirty minutes before the error is passed on.
+    /// </summary>
+    static async Task<ILocator> WaitForSellerControlAsync(BrowserSession session, string listingId,
+        ILocator control, string description)
+    {
+        try { return await UniqueVisibleAsync(control, description); }
+        catch (NeedsUserException)
+        {
+            new SchedulerQueue(session.Store).DeferSellerLookup(session.Account.Id, DateTimeOffset.UtcNow);
+            throw new NeedsUserException($"{description}（刊登 {listingId}）尚未出現，工作台會在等候時間後再查。");
+        }
+    }
+
+    /// <summary>
+    /// Clicks "list in more places" in the seller drawer and returns the one visible dialog that
+    /// holds group checkboxes. Picker replies and notices are read while it opens: a throttle is
+    /// stored and rethrown, and a missing or failed picker throws SharePickerUnavailableException.
+    /// Outside a check the failure pauses the account's picker and a good open clears that pause;
+    /// while checking, the pause is left to the caller.
+    /// </summary>
+    internal static async Task<ILocator> OpenPickerAsync(BrowserSession session, ILocator seller,
+        string listingId, bool checkingPicker)
+    {
+        var page = session.WorkPage;
+        var queue = new SchedulerQueue(session.Store);
+        CheckPickerThrottle(queue, session.Account.Id);
+        using var feedback = new MarketplacePickerFeedback(page);
+        feedback.Start();
+        var observation = await MarketplacePickerFeedback.ObserveAsync(seller);
+        try
+        {
+            await FacebookClick.ClickFacebookAsync(await UniqueVisibleAsync(
+                seller.GetByRole(AriaRole.Button, new() { NameRegex = MorePlaces }), "在更多地方上架"));
+            ILocator? picker = null;
+            try
+            {
+                picker = await UniqueVisibleAsync(page.GetByRole(AriaRole.Dialog)
+                    .Filter(new() { Has = page.GetByRole(AriaRole.Checkbox) }), "社團選單");
+            }
+            catch (NeedsUserException) { }
+            var problem = await feedback.CheckAsync(seller, observation, picker is null);
+            if (problem is null && picker is not null)
+            {
+                if (!checkingPicker) queue.NotePickerOpened(session.Account.Id);
+                return picker;
+            }
+            if (!checkingPicker) queue.NotePickerUnavailable(session.Account.Id, listingId, DateTimeOffset.UtcNow, problem);
+            throw new SharePickerUnavailableException(problem ?? "Facebook 沒有顯示可選社團。");
+        }
+        catch (SharePickerThrottleException throttle)
+        {
+            queue.DeferThrottledPicker(session.Account.Id, throttle.Until);
+            throw;
+        }
+        finally { await observation.EvaluateAsync("o=>o.stop()"); }
     }
 
     static void CheckPickerThrottle(SchedulerQueue queue, string account)
