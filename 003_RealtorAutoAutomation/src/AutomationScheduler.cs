@@ -39,8 +39,8 @@ public sealed partial class AutomationScheduler
 
     /// <summary>Runs one dispatch pass of background Facebook work.</summary>
     public async Task<bool> RunOneAsync(CancellationToken ct) =>
-        await DispatchNextAsync(ct) is DispatchOutcome.Worked or DispatchOutcome.QueueCleaned
-            or DispatchOutcome.NeedsUser;
+        await DispatchNextAsync(ct) is DispatchOutcome.Handled or DispatchOutcome.ShareSubmitted
+            or DispatchOutcome.ShareSkipped;
 
     /// <summary>
     /// The dispatch path; <paramref name="cleanupOnly"/> limits it to the cleanup queue.
