@@ -18,4 +18,22 @@ public sealed class CoreTests : IDisposable
         Assert.False(store.IsFacebookRestrictionConfirmed("login"));
         Assert.True(store.IsFacebookAccountHeld("login"));
     }
+
+    [Fact]
+    public async Task SourceImportReadsListingDataAndSavesDraft()
+    {
+        const string url = "https://sale.591.com.tw/home/house/detail/2/12345678.html";
+        const string html = """
+            <html><head><script type="application/ld+json">{"@type":"Product","name":"信義區景觀三房",
+            "offers":{"price":"12880000"},"address":{"addressRegion":"台北市","addressLocality":"信義區","streetAddress":"松仁路1號"},
+            "floorSize":{"value":35.5},"numberOfRooms":3}</script></head></html>
+            """;
+        Assert.Throws<InvalidDataException>(() => PropertySourceAdapter.Parse(url, "<html></html>"));
+        Assert.Throws<ArgumentException>(() => PropertySourceAdapter.SourceUri("https://example.com/12345678"));
+        var store = new LocalStore(workspace);
+        var draft = await new PropertySourceAdapter(store).ImportAsync(url, (_, _) => Task.FromResult(html), default);
+        Assert.Equal((PropertyKind.Sale, 1288m, "台北市信義區", "3房", url),
+            (draft.Facts.Kind, draft.Facts.SalePriceWan, draft.Facts.Region, draft.Facts.Layout, draft.Facts.SourceUrl));
+        Assert.Equal(draft.Id, store.GetProperties().Single().Id);
+    }
 }
