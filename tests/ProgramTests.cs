@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using RealtorAuto.Core;
+using SkiaSharp;
+using Xunit;
+
+namespace RealtorAuto.Tests;
+
+/// <summary>Runs the built command-line program as a user does, in a temporary workspace.</summary>
+public sealed class ProgramTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "realtorauto-cli-" + Guid.NewGuid().ToString("N"));
+    public ProgramTests() => Directory.CreateDirectory(root);
+    public void Dispose() => Directory.Delete(root, true);
+
+    async Task<(int Code, string Out)> Run(string? input, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RealtorAuto.Automation.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment["REALTORAUTO_WORKSPACE"] = Path.Combine(root, "ws");
+        using var process = Process.Start(start)!;
+        await process.StandardInput.WriteAsync(input ?? "");
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        return (process.ExitCode, await output + await error);
+    }
+
+    async Task<string> Ok(string? input, params string[] args)
+    {
+        var (code, output) = await Run(input, args);
+        Assert.True(code == 0, output);
+        return output;
+    }
+
+    /// <summary>Saves a brand, an account, a group and a sale listing with one photo; returns the listing id.</summary>
+    async Task<string> SetupAsync()
+    {
+        var photo = Path.Combine(root, "photo.jpg");
+        using (var bitmap = new SKBitmap(1200, 900)) using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.SteelBlue);
+            using var image = SKImage.FromBitmap(bitmap); using var data = image.Encode(SKEncodedImageFormat.Jpeg, 90);
+            File.WriteAllBytes(photo, data.ToArray());
+        }
+        File.WriteAllText(Path.Combine(root, "brand.json"), """{"agentName":"王小明","contact":"0912-345-678","brokerage":"好房仲介","licenseNumber":"(113)北市經字第001號","serviceFeeNotice":"買方服務費 2%"}""");
+        File.WriteAllText(Path.Combine(root, "property.json"), DataJson.Serialize(new PropertyDraft { Facts = new() { Kind = PropertyKind.Sale, Template = PropertyTemplate.SaleHome,
+            Title = "信義區景觀三房", SalePriceWan = 1288, Region = "台北市信義區", Address = "台北市信義區松仁路1號", Layout = "3房2廳2衛" }, OriginalPhotos = [photo] }));
+        Assert.Equal(0, (await Run(null, "brand-save", "brand.json")).Code);
+        Assert.Contains("\"id\": \"primary\"", (await Run(null, "account-add", "primary", "https://www.facebook.com/profile.php?id=100000000000001", "王小明")).Out);
+        Assert.Equal(0, (await Run(null, "group-add", "https://www.facebook.com/groups/123456789/", "台北買屋", "台北", "住宅")).Code);
+        var saved = await Run(null, "property-save", "property.json");
+        Assert.Equal(0, saved.Code);
+        return saved.Out.Trim();
+    }
+
+    [Fact]
+    public async Task HelpUnknownVerbAndMissingArgument()
+    {
+        Assert.Contains("browser-check", (await Run(null)).Out);
+        Assert.Equal(0, (await Run(null, "-h")).Code);
+        var unknown = await Run(null, "bogus");
+        Assert.Equal((1, true), (unknown.Code, unknown.Out.Contains("account-add")));
+        Assert.Equal(1, (await Run(null, "account-add", "primary")).Code);
+    }
+
+    [Fact]
+    public async Task LocalDataAndMediaVerbs()
+    {
+        Assert.Equal(Path.Combine(root, "ws"), (await Run(null, "init")).Out.Trim());
+        var id = await SetupAsync();
+        Assert.Contains(id, (await Run(null, "properties")).Out);
+        Assert.Equal(1, (await Run(null, "group-add", "https://www.facebook.com/groups/somename/", "別名社團")).Code);
+        var dm = await Run(null, "dm", id, Path.Combine(root, "flyer"));
+        Assert.Equal(0, dm.Code);
+        Assert.All(dm.Out.Trim().Split('\n'), path => Assert.True(File.Exists(path.Trim())));
+        var report = await Run(null, "report", id, "2026-01-01T00:00:00Z", "2027-01-01T00:00:00Z", Path.Combine(root, "report.html"));
+        Assert.Equal(0, report.Code);
+        Assert.True(File.Exists(Path.Combine(root, "report.html")));
+        File.WriteAllText(Path.Combine(root, "source.html"), "<html></html>");
+        Assert.Equal(1, (await Run(null, "source-parse", "https://rent.591.com.tw/12345678", "source.html")).Code);
+    }
+
+    [Fact]
+    public async Task PauseResumeStatusAndCancelToday()
+    {
+        await Ok(null, "pause");
+        Assert.Contains("\"Paused\"", await Ok(null, "status"));
+        await Ok(null, "resume");
+        Assert.Contains("\"Ready\"", await Ok(null, "status", "primary"));
+        await Ok(null, "cancel-today");
+    }
+}
