@@ -91,4 +91,8 @@ public sealed class ProgramTests : IDisposable
         Assert.Contains("\"Ready\"", await Ok(null, "status", "primary"));
         await Ok(null, "cancel-today");
     }
+
+    [Fact]
+    public async Task BrowserCheckLaunchesChromium() =>
+        Assert.Contains("Chromium", await Ok(null, "browser-check"));
 }

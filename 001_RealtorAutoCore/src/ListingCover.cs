@@ -277,7 +277,7 @@ static class ListingCover
             try
             {
                 return await driver.Chromium.LaunchAsync(
-                    new BrowserTypeLaunchOptions { Channel = channel, Headless = true });
+                    new BrowserTypeLaunchOptions { Channel = channel, Headless = true, ExecutablePath = channel == "chromium" ? Environment.GetEnvironmentVariable("REALTORAUTO_CHROMIUM") : null });
             }
             catch (PlaywrightException) when (channel != "chrome") { }
         }

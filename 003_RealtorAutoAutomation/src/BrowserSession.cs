@@ -192,7 +192,7 @@ public sealed class BrowserSession : IAsyncDisposable
         {
             // Program.Main returns the installer's exit code. Any non-zero code asks the user to
             // reconnect. The token only cancels the task before it starts.
-            if (!File.Exists(playwright.Chromium.ExecutablePath)
+            if (!File.Exists(Environment.GetEnvironmentVariable("REALTORAUTO_CHROMIUM") ?? playwright.Chromium.ExecutablePath)
                 && await Task.Run(() => Microsoft.Playwright.Program.Main(
                     ["install", "chromium"]), ct) != 0)
                 throw new NeedsUserException("首次瀏覽器下載未完成，請檢查網路後重新連接。");
@@ -241,6 +241,8 @@ public sealed class BrowserSession : IAsyncDisposable
     {
         Headless = false,
         Channel = "chromium",
+        // REALTORAUTO_CHROMIUM, when set, names an installed Chromium to use instead of Playwright's download.
+        ExecutablePath = Environment.GetEnvironmentVariable("REALTORAUTO_CHROMIUM"),
         Locale = "zh-TW",
         TimezoneId = "Asia/Taipei",
         ViewportSize = new() { Width = 1360, Height = 900 },

@@ -116,7 +116,7 @@ public sealed class PortalRakuyaSession : IPortalRakuyaWriteSession, IPortalRaku
             playwright = await Playwright.CreateAsync();
             var options = BrowserSession.LaunchOptions();
             // 沿用上一輪已接受的本機 Chrome；每個樂屋帳號各自保留，不共用也不互相覆蓋。
-            if (usesInstalledChrome) options.Channel = "chrome";
+            if (usesInstalledChrome) { options.Channel = "chrome"; options.ExecutablePath = null; }
             context = await playwright.Chromium.LaunchPersistentContextAsync(directory, options);
             context.SetDefaultTimeout(15_000);
             context.SetDefaultNavigationTimeout(45_000);

@@ -354,7 +354,7 @@ public static class Program
     static async Task<int> BrowserCheckAsync()
     {
         using var playwright = await Microsoft.Playwright.Playwright.CreateAsync();
-        await using var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions { Headless = true, Channel = "chromium" });
+        await using var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions { Headless = true, Channel = "chromium", ExecutablePath = Environment.GetEnvironmentVariable("REALTORAUTO_CHROMIUM") });
         var page = await browser.NewPageAsync();
         await page.GotoAsync("about:blank");
         if (await page.TitleAsync() != "" || !browser.IsConnected) throw new InvalidOperationException("Chromium 啟動檢查失敗。");
@@ -370,7 +370,7 @@ public static class Program
     static async Task<int> FacebookCheckAsync()
     {
         using var playwright = await Microsoft.Playwright.Playwright.CreateAsync();
-        await using var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions { Headless = true, Channel = "chromium" });
+        await using var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions { Headless = true, Channel = "chromium", ExecutablePath = Environment.GetEnvironmentVariable("REALTORAUTO_CHROMIUM") });
         // The page uses the zh-TW locale.
         var page = await browser.NewPageAsync(new BrowserNewPageOptions { Locale = "zh-TW" });
         await page.GotoAsync("https://www.facebook.com/", new PageGotoOptions { WaitUntil = WaitUntilState.DOMContentLoaded });
