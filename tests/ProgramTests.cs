@@ -72,6 +72,8 @@ public sealed class ProgramTests : IDisposable
         var id = await SetupAsync();
         Assert.Contains(id, (await Run(null, "properties")).Out);
         Assert.Equal(1, (await Run(null, "group-add", "https://www.facebook.com/groups/somename/", "別名社團")).Code);
+        await Ok(null, "media", id, "1:1");
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(root, "ws", "exports"), "cover.png", SearchOption.AllDirectories));
         var dm = await Run(null, "dm", id, Path.Combine(root, "flyer"));
         Assert.Equal(0, dm.Code);
         Assert.All(dm.Out.Trim().Split('\n'), path => Assert.True(File.Exists(path.Trim())));
@@ -95,4 +97,17 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public async Task BrowserCheckLaunchesChromium() =>
         Assert.Contains("Chromium", await Ok(null, "browser-check"));
+
+    [Fact]
+    public async Task PlanNeedsTypedConfirmationBeforeRun()
+    {
+        var id = await SetupAsync();
+        var plan = await Ok(null, "plan", id, "primary", "123456789");
+        var planId = DataJson.Deserialize<PublicationPlan>(plan[..plan.IndexOf("預覽：")]).Id;
+        Assert.True(File.Exists(Path.Combine(root, "ws", "previews", planId + ".html")));
+        Assert.Equal(1, (await Run("PUBLISH", "confirm", planId.ToString())).Code);
+        Assert.Equal(1, (await Run(null, "run", planId.ToString())).Code);
+        await Ok($"PUBLISH {planId}\n", "confirm", planId.ToString());
+        await Ok(null, "run", planId.ToString());
+    }
 }
