@@ -107,7 +107,16 @@ public sealed class ProgramTests : IDisposable
         Assert.True(File.Exists(Path.Combine(root, "ws", "previews", planId + ".html")));
         Assert.Equal(1, (await Run("PUBLISH", "confirm", planId.ToString())).Code);
         Assert.Equal(1, (await Run(null, "run", planId.ToString())).Code);
+        var created = new PublicationService(new LocalStore(Path.Combine(root, "ws"))).GetPlan(planId).CreatedAt;
+        Assert.Throws<InvalidOperationException>(() => new PublicationService(new LocalStore(Path.Combine(root, "ws"))).ConfirmPlan(planId, created.AddMinutes(31)));
         await Ok($"PUBLISH {planId}\n", "confirm", planId.ToString());
         await Ok(null, "run", planId.ToString());
+        // An action still in flight must be reconciled before the worker may resume.
+        var store = new LocalStore(Path.Combine(root, "ws"));
+        var publications = new PublicationService(store);
+        var confirmed = publications.GetPlan(planId);
+        new ActionLedger(store).Begin(confirmed, publications.GetSnapshot(confirmed.SnapshotId), ActionKind.Publish, null, DateTimeOffset.UtcNow);
+        var resume = await Run(null, "resume");
+        Assert.Equal((1, true), (resume.Code, resume.Out.Contains("對帳")));
     }
 }
