@@ -119,4 +119,16 @@ public sealed class ProgramTests : IDisposable
         var resume = await Run(null, "resume");
         Assert.Equal((1, true), (resume.Code, resume.Out.Contains("對帳")));
     }
+
+    [Fact]
+    public async Task WebsiteVerbsStopAtTheFirstNavigation()
+    {
+        await Ok(null, "account-add", "primary", "https://www.facebook.com/profile.php?id=100000000000001", "王小明");
+        foreach (var verb in new[] { new[] { "facebook-check" }, ["login", "primary"], ["groups-scan", "primary"],
+            ["inspect", "primary", "https://www.facebook.com/marketplace/you/selling"], ["import", "https://rent.591.com.tw/12345678"] })
+        {
+            var (code, output) = await Run(null, verb);
+            Assert.True(code == 1 && output.Contains("net::ERR_"), string.Join(' ', verb) + ": " + output);
+        }
+    }
 }
