@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RealtorAuto.Core;
-using RealtorAuto.Desktop.ViewModels;
 using RealtorAuto.Desktop.Views;
 namespace RealtorAuto.Desktop;
 public partial class MainWindow : Window

@@ -189,10 +189,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     private string? portalRakuyaStatus;
     private string? comparisonRakuyaStatus;
     private PortalRakuyaCandidateRow? selectedRakuyaCandidate;
-    private string? rakuyaBackfillStatus;
     private string? lastRakuyaFieldHash;
-    private string? rakuyaFieldStatus;
-    private PortalRakuyaFields? rakuyaFieldResult;
     private PortalRakuyaItemRow? selectedRakuyaItem;
     private (string, PortalRakuyaInventoryItem, PortalRakuyaOriginalReadback)? lastRakuyaOriginalRead;
     private string? originalRakuyaStatus;

@@ -27,3 +27,6 @@ public sealed record Portal591InventorySnapshot(
     string BrokerId,
     int Points,
     Portal591InventoryItem[] Items);
+
+/// <summary>Name the desktop imports by alias (AppViewModel.12.cs); no caller reads a member of it yet.</summary>
+public sealed record Portal591RawFieldReadback;
