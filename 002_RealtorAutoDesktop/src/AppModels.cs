@@ -232,3 +232,14 @@ public sealed record FacebookAccountSlot(int Number, FacebookAccount? Account, A
     public ActionCommand? StatusCommand { get; init; }
     public string Label => ProfileName ?? Account?.DisplayName ?? $"帳號 {Number}";
 }
+
+/// <summary>
+/// What the desktop reports to the cloud on each device heartbeat: the device binding, the dashboard
+/// summary, the pause and needs-user state, the current activity, the mascot and the day's counts.
+/// </summary>
+public sealed record Heartbeat(string DeviceId, string Secret, DashboardSummary Summary, bool Paused, string? NeedsUser,
+    DateTimeOffset? NeedsUserAt, string Activity, HeartbeatMonster? Monster, HeartbeatStats Stats);
+
+public sealed record HeartbeatMonster(string State, int Level, int Xp, int Badges, bool ReducedMotion, string Color, int TotalPosts);
+
+public sealed record HeartbeatStats(string CurrentActivity, int TodayGroupShares, int JoinedGroups, int SavedProperties, int EnabledProperties);
