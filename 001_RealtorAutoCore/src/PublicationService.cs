@@ -97,7 +97,12 @@ public sealed class PublicationService
         var info = new FileInfo(source);
         // Empty files and files over 20,971,520 bytes are rejected before any bytes are read.
         if (!info.Exists || info.Length > 20 * 1024 * 1024 || info.Length == 0) throw new InvalidDataException("照片不存在或超過 20 MB。");
-        var bytes = File.ReadAllBytes(source);
+        return FreezePhoto(File.ReadAllBytes(source));
+    }
+    /// <summary>Freezes photo bytes already in memory, under the same size and header checks.</summary>
+    public PhotoFile FreezePhoto(byte[] bytes)
+    {
+        if (bytes.Length > 20 * 1024 * 1024 || bytes.Length == 0) throw new InvalidDataException("照片不存在或超過 20 MB。");
         var png = bytes.AsSpan().StartsWith(new byte[] { 0x89, 0x50, 0x4e, 0x47, 13, 10, 26, 10 });
         var jpg = bytes.Length > 3 && bytes[0] == 0xff && bytes[1] == 0xd8 && bytes[2] == 0xff;
         // Files are accepted only when their leading bytes pass one of the two header checks.

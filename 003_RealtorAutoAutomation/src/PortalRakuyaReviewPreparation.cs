@@ -13,16 +13,7 @@ public sealed class PortalRakuyaReviewPreparation(LocalStore store)
     { Timeout = TimeSpan.FromSeconds(25) };
 
     /// <summary>Stores the bytes through PublicationService.FreezePhoto, which accepts only JPEG or PNG.</summary>
-    public PhotoFile Freeze(byte[] bytes)
-    {
-        var temp = Path.Combine(store.Workspace, Guid.NewGuid() + ".review.tmp");
-        try
-        {
-            File.WriteAllBytes(temp, bytes);
-            return new PublicationService(store).FreezePhoto(temp);
-        }
-        finally { File.Delete(temp); }
-    }
+    public PhotoFile Freeze(byte[] bytes) => new PublicationService(store).FreezePhoto(bytes);
 
     /// <summary>Returns null for a non-2xx answer or a body over 20 MiB.</summary>
     public static async Task<byte[]?> ReadPhotoAsync(Uri uri, CancellationToken ct)
