@@ -29,11 +29,11 @@ public sealed partial class PortalCreationBrowser(LocalStore store)
     internal const string RakuyaCreate = "https://member.rakuya.com.tw/sell/post/add";
 
     /// <summary>
-    /// Shared, static client used only by ReadPhotos. Redirects are off, so a 3xx answer cannot
-    /// move the fetch to a host the checks in ReadPhotos never saw. Cookies are off, so no cookie
+    /// Shared, static client used by ReadPhotos and PortalRakuyaReviewPreparation.ReadPhotoAsync.
+    /// Redirects are off, so a 3xx answer cannot move the fetch to a host the caller never checked. Cookies are off, so no cookie
     /// state carries between downloads. The 25-second timeout applies to each request.
     /// </summary>
-    private static readonly HttpClient Photos = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+    internal static readonly HttpClient Photos = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
     { Timeout = TimeSpan.FromSeconds(25) };
 
     /// <summary>
