@@ -27,12 +27,18 @@ public sealed partial class GroupMembershipBrowser(IPage page, Func<Cancellation
     /// </summary>
     private static string Compact(string value)=>Regex.Replace(value.Normalize(NormalizationForm.FormKC),@"[\s\p{Cf}]","");
     public async Task VerifyGroupHeaderAsync(MyGroup group) {
+        if(await ReadGroupIdAsync(group.Name)!=group.Id)throw new NeedsUserException("無法核對指定社團的數字 ID 與名稱，未讀取其他社團內容。");
+    }
+    /// <summary>
+    /// The one group number the open page names, when exactly one visible heading equals the name;
+    /// otherwise null.
+    /// </summary>
+    internal async Task<string?> ReadGroupIdAsync(string name) {
         await CheckAsync();
         var details=await ReadHeaderAsync();
-        var ids=HeaderIds(details);
         // The [var id] pattern needs exactly one distinct number, so a visible link to a second
         // group fails the check.
-        if(ids is not [var id] || id!=group.Id || details.Headings.Count(h=>Compact(h)==Compact(group.Name))!=1)throw new NeedsUserException("無法核對指定社團的數字 ID 與名稱，未讀取其他社團內容。");
+        return HeaderIds(details) is [var id] && details.Headings.Count(h=>Compact(h)==Compact(name))==1 ? id : null;
     }
     private async Task<HeaderDetail> ReadHeaderAsync() => Deserialize<HeaderDetail>(await page.EvaluateAsync<string>(@"() => JSON.stringify({url:location.href,
   headings:[...document.querySelectorAll('h1')].filter(e=>e.getClientRects().length).map(e=>e.innerText.trim()),

@@ -3,7 +3,7 @@
  * page until no new group link appears, keeps numeric group ids, resolves alias links on the
  * identity page, and stores the result beside the account's first scan. ResolveSavedAsync retries
  * only the unresolved aliases of the saved result. ReadAliasIdAsync opens one group page and
- * returns its numeric id only when the page names exactly one id and shows the expected heading.
+ * returns its numeric id through GroupMembershipBrowser's header check.
  */
 using System.Text.RegularExpressions;
 using Microsoft.Playwright;
@@ -101,13 +101,7 @@ public static partial class JoinedGroupScanner
     {
         ct.ThrowIfCancellationRequested();
         await page.GotoAsync(group.Url, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
-        await HardStopGuard.CheckPageAsync(page);
-        var found = await page.EvaluateAsync<string[][]>("""
-            () => [[...document.querySelectorAll('h1')].filter(e => e.getClientRects().length).map(e => e.innerText.trim()),
-                [location.href, ...[...document.querySelectorAll('meta[property="og:url"],meta[property^="al:"],link[rel=canonical]')].map(e => e.content || e.href || '')]]
-            """);
-        var ids = found[1].Select(s => NumericRef().Match(s)).Where(m => m.Success).Select(m => m.Groups[1].Value).Distinct().ToArray();
-        return ids.Length == 1 && found[0].Count(h => h == group.Name.Trim()) == 1 ? ids[0] : null;
+        return await new GroupMembershipBrowser(page).ReadGroupIdAsync(group.Name);
     }
 
     static void Save(LocalStore store, GroupScanResult result)
@@ -121,5 +115,4 @@ public static partial class JoinedGroupScanner
     }
 
     [GeneratedRegex(@"\A/groups/([A-Za-z0-9._-]+)/?\z")] private static partial Regex GroupRef();
-    [GeneratedRegex(@"(?:/groups/|fb://group/(?:\?id=)?)(\d+)(?:[/?#&]|$)")] private static partial Regex NumericRef();
 }
