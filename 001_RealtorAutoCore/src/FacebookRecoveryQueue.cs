@@ -33,11 +33,12 @@ public sealed partial class FacebookRecoveryQueue(LocalStore store, string accou
     public (Guid SnapshotId, string ListingUrl)? HeldShareSource(string encodedReason)
     {
         using var db = store.Open();
-        using var command = LocalStore.Command(db, null, """
+        using var command = LocalStore.Command(db, null, $"""
             SELECT l.snapshot_id,l.url FROM MarketplaceListings l
             WHERE l.account_id=$a AND l.state='Verified' AND l.property_id IN (
-                SELECT s.property_id FROM PublicationSnapshots s WHERE s.id IN (SELECT p.snapshot_id
-            """ + " " + HeldShares + "))\nORDER BY l.verified_at DESC LIMIT 1", ("$a", accountId), ("$r", encodedReason));
+                SELECT s.property_id FROM PublicationSnapshots s WHERE s.id IN (SELECT p.snapshot_id {HeldShares}))
+            ORDER BY l.verified_at DESC LIMIT 1
+            """, ("$a", accountId), ("$r", encodedReason));
         using var reader = command.ExecuteReader();
         return reader.Read() ? (Guid.Parse(reader.GetString(0)), reader.GetString(1)) : null;
     }
