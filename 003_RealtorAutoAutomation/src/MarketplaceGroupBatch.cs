@@ -117,17 +117,17 @@ internal static partial class MarketplaceGroupBatch
     }
 
     /// <summary>
-    /// Waits for exactly one visible seller control. When it never shows, the account's seller
-    /// lookup is deferred thirty minutes before the error is passed on.
+    /// Waits for exactly one visible seller control. When none or several show, the account's seller
+    /// lookup is deferred thirty minutes and the wait's own message is passed on.
     /// </summary>
     static async Task<ILocator> WaitForSellerControlAsync(BrowserSession session, string listingId,
         ILocator control, string description)
     {
         try { return await UniqueVisibleAsync(control, description); }
-        catch (NeedsUserException)
+        catch (NeedsUserException missing)
         {
             new SchedulerQueue(session.Store).DeferSellerLookup(session.Account.Id, DateTimeOffset.UtcNow);
-            throw new NeedsUserException($"{description}（刊登 {listingId}）尚未出現，工作台會在等候時間後再查。");
+            throw new NeedsUserException($"{missing.Message}（刊登 {listingId}）工作台會在等候時間後再查。");
         }
     }
 
