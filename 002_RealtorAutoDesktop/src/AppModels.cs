@@ -215,8 +215,8 @@ public sealed record Portal591ItemRow(Portal591InventoryItem Item)
     /// </summary>
     public string State => Item.State switch
     {
-        Portal591InventoryState.Listed => "刊登中",
-        Portal591InventoryState.Closing => "關閉中",
+        Portal591InventoryState.Open => "刊登中",
+        Portal591InventoryState.Closed => "關閉中",
         _ => "已成交"
     };
     public override string ToString() => $"{Id} · {Title} · {Price} · {State}";

@@ -89,7 +89,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // was being read are detected.
                 var sourceHash = DataJson.Hash(new { property, brand, entrustment });
                 var currentHash = DataJson.Hash(new { property = Store.GetProperty(property.Id), brand = Store.GetBrand(), entrustment = SelectedPortalEntrustment });
-                if (SelectedProperty?.Id != property.Id || PortalTarget != PropertyPortal.Portal591
+                if (SelectedProperty?.Id != property.Id || PortalTarget != PropertyPortal.Sale591
                     || PortalAccount.Trim().ToLowerInvariant() != alias || PortalExistingId.Trim() != requested
                     || sourceHash != currentHash || DataJson.Hash(Editor.Build()) != DataJson.Hash(property))
                 {
@@ -115,7 +115,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 {
                     // Standard maps to one label and every other value maps to the
                     // exclusive-contract label.
-                    rows.Add(new Portal591FieldRow("entrustment", entrustment == PortalEntrustment.Standard ? "有簽訂" : "有簽訂專任約", actual.Values["entrustment"], false));
+                    rows.Add(new Portal591FieldRow("entrustment", entrustment == PortalEntrustment.General ? "有簽訂" : "有簽訂專任約", actual.Values["entrustment"], false));
                 }
                 // An unchosen entrustment is reported as a missing item instead of a row.
                 var missing = expected.Missing.Concat(entrustment.HasValue ? [] : new[] { "一般或專任委託" }).ToArray();
@@ -349,13 +349,13 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // Any state other than Completed is shown as needing verification.
         var rows = plans.Where(p => p.CreateNew && p.CreationSaveStartedAt is not null).OrderByDescending(p => p.CreationSaveStartedAt).ThenBy(p => p.Id)
             .Select(p => new PortalUploadRow(p.Id, p.CreationSaveStartedAt!.Value, p.Facts.Title, p.PortalLabel,
-                p.State == PortalDraftState.Completed ? "已完成" : "待查證")).ToArray();
+                p.State == PortalDraftState.CreationVerified ? "已完成" : "待查證")).ToArray();
         // The collection is left untouched when the rebuilt rows equal the current ones.
         if (!PortalUploadHistory.SequenceEqual(rows)) Replace(PortalUploadHistory, rows);
     }
     void InitializeCreationCommands()
     {
-        UploadNew591Command = Command(UploadNew591Async);
+        UploadNew591Command = Command(CreatePortalListingAsync);
     }
     /// <summary>
     /// One alias is returned directly. With none, it switches to 591, sets a default alias, starts
@@ -368,7 +368,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         if (aliases.Length == 1) return aliases[0];
         if (aliases.Length == 0)
         {
-            PortalTarget = PropertyPortal.Portal591;
+            PortalTarget = PropertyPortal.Sale591;
             PortalAccount = "主要帳號";
             if (Connect591Command.CanExecute(null)) Connect591Command.Execute(null);
             return null;

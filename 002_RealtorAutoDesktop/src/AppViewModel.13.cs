@@ -118,7 +118,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                         Store.SetPaused(true, ex.PauseReason);
                         summaries.Add(ex.Message);
                         // Stop visiting further accounts once the worker is paused by a verification.
-                        if (Store.GetWorkerState().paused) break;
+                        if (Store.GetWorkerState().Paused) break;
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException) { summaries.Add(account.DisplayName + "：" + PlainMessage.ForUser(ex.Message)); }
                 }
@@ -255,7 +255,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             // Brand data is read on the UI thread, and only the PDF and PNG export runs in the
             // background.
             var exported = await Task.Run(() => MarketingMedia.ExportDm(draft, brand, stem), stop.Token);
-            ShowImage(exported.Png, "A4 直式 DM 預覽"); Message = "已輸出 PDF 與 PNG：" + exported.Pdf;
+            ShowImage(exported.PngPath, "A4 直式 DM 預覽"); Message = "已輸出 PDF 與 PNG：" + exported.PdfPath;
         });
         SaveLogCommand = Command(() =>
         {
@@ -389,7 +389,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         return facts.Template switch
         {
             PropertyTemplate.Townhouse => "透天",
-            PropertyTemplate.Shop or PropertyTemplate.Commercial => "店面",
+            PropertyTemplate.Shop or PropertyTemplate.RentalShop => "店面",
             _ => "住宅",
         };
     }

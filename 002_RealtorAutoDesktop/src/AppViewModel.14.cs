@@ -448,7 +448,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // Each item checks again that the session, member, device binding, ticket lifetime
                 // and membership still hold and that nothing else is using the browser. If any
                 // check fails, it returns and leaves the queue as it is.
-                if (StopDispatch || manualBrowserBusy || Store.GetWorkerState().busy ||
+                if (StopDispatch || manualBrowserBusy || Store.GetWorkerState().Paused ||
                     cloud != session || cloud.Member?.Id != memberId ||
                     cloud.Binding?.Id != ticket.Member.DeviceBindingId ||
                     ticket.ExpiresAt <= now || MembershipHold(now) is not null) return;

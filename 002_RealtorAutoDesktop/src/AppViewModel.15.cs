@@ -101,7 +101,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         active.UnionWith(Store.ActivationNotes(cloud.Member?.Id ?? "", true).Keys);
         var rows = VisiblePropertyRows.Cast<PropertyScheduleRow>()
             .Where(row => active.Contains(row.Draft.Id) != enable &&
-                          (!enable || row.Draft.Facts.Template != PropertyTemplate.Sale))
+                          (!enable || row.Draft.Facts.Template != PropertyTemplate.Land))
             .ToArray();
         if (rows.Length == 0) { PropertyScheduleStatus = Message = enable ? "目前沒有需要啟用的物件。" : "目前沒有已啟用的物件。"; return; }
         // While the bulk run lasts, individual toggles report as unavailable. The finally block
@@ -270,7 +270,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     /// A link is offered only for a published job that has a post URL.
     /// </summary>
     public bool ShowSocialPostLink =>
-        SelectedSocialJob?.Job is { State: SocialJobState.Published, PostUrl: not null };
+        SelectedSocialJob?.Job is { State: SocialJobState.Verified, PostUrl: not null };
     public bool ShowSocialRecovery => SelectedSocialJob?.Job?.State is
         SocialJobState.Unknown or SocialJobState.Failed;
     public ActionCommand ReconcileSocialPostCommand { get; private set; }
@@ -341,7 +341,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             var job = SelectedSocialJob?.Job ?? throw new InvalidOperationException("請先選一筆已確認成功的紀錄。");
             if (job is not
                 {
-                    State: SocialJobState.Published,
+                    State: SocialJobState.Verified,
                     PostUrl: { } raw
                 } ||
                 !Uri.TryCreate(raw, UriKind.Absolute, out var postUri) ||

@@ -192,9 +192,9 @@ public sealed partial class AppViewModel : Notify, IDisposable
 			var state = Store.GetWorkerState();
 			// A pause carrying a Facebook account pause reason is not resumed directly. It asks
 			// the recovery queue to recheck instead.
-			if (state.Paused && FacebookAccountPause.Read(state.Message) is not null)
+			if (state.Paused && FacebookAccountPause.Read(state.Reason) is not null)
 			{
-				new FacebookRecoveryQueue(Store).RecheckAfterManualVisit(state.Message);
+				new FacebookRecoveryQueue(Store).RecheckAfterManualVisit(state.Reason);
 				Message = "已要求重新查證。確認帳號與執行權限後會自動繼續排程。";
 				return;
 			}

@@ -82,11 +82,11 @@ public sealed partial class AppViewModel : Notify, IDisposable
                         var job = await cloud.RequestAsync<SocialJobInfo>($"{path}/{id}", new SocialExecutionRequest(ticket.Token), stop.Token);
                         // A job still deleting is not an error on its own, but it marks the
                         // cleanup for retry.
-                        if (job.State == SocialJobState.Deleting) retry = true;
+                        if (job.DeletedAt is null && job.DeletionStartedAt is not null) retry = true;
                         // A job counts as done when it has a deletion time or the platform reports
                         // the post missing. Since errors is a set, identical platform messages
                         // appear only once.
-                        if (job.DeletedAt is null && job.State != SocialJobState.Missing)
+                        if (job.DeletedAt is null && job.State != SocialJobState.Cancelled)
                             errors.Add($"{job.Platform} 的刪除結果待確認。");
                     }
                     catch (HttpRequestException)
@@ -161,7 +161,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // The dependent visibility flags are re-raised only when the selection actually changed.
         set { if (Set(ref selectedTimeline, value)) { Changed(nameof(ShowTimelinePostLink)); Changed(nameof(ShowTimelineRecovery)); } }
     }
-    public bool ShowTimelinePostLink => SelectedTimeline is { State: IntentState.Confirmed, PostUrl: not null };
+    public bool ShowTimelinePostLink => SelectedTimeline is { State: IntentState.Verified, PostUrl: not null };
     public bool ShowTimelineRecovery => SelectedTimeline?.State == IntentState.Failed;
     public ActionCommand ReconcileTimelineCommand { get; private set; }
     public ActionCommand OpenTimelineCommand { get; private set; }
@@ -322,9 +322,9 @@ public sealed partial class AppViewModel : Notify, IDisposable
     /// </summary>
     private void BeginSocialExecution(ActionIntent receipt) => SetBackgroundWork(receipt?.Kind switch
     {
-        ActionKind.MarketplacePublish => "正在向 Facebook 核對 Marketplace 刊登。",
-        ActionKind.SocialPublishProbe => "正在確認指定實測的社團貼文。",
-        ActionKind.MarketplaceDelete or ActionKind.SocialDelete => "正在向 Facebook 核對刪除結果。",
+        ActionKind.Publish => "正在向 Facebook 核對 Marketplace 刊登。",
+        ActionKind.Share => "正在確認指定實測的社團貼文。",
+        ActionKind.DeleteListing or ActionKind.DeleteGroupPost => "正在向 Facebook 核對刪除結果。",
         _ => null
     });
 

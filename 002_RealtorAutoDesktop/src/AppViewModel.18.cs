@@ -15,10 +15,10 @@ namespace RealtorAuto.Desktop;
 
 public sealed partial class AppViewModel : Notify, IDisposable
 {
-    public async Task<PortalDraftPlan> PrepareRakuyaDraftFrozenAsync((PropertyDraft Item, Uri? Source, RealtorAuto.Automation.PortalRakuyaAlias Alias, PortalRakuyaLayout Layout) input,
-        PortalRakuyaEntrustment entrustment, Guid? existingId)
+    public async Task<PortalDraftPlan> PrepareRakuyaDraftFrozenAsync((PropertyDraft Item, Uri? Source, PortalRakuyaAccount Alias, int? Layout) input,
+        PortalEntrustment entrustment, string? existingId, bool preserveOriginal = false)
     {
-        var journal = new PortalRakuyaJournalService(database);
+        var journal = new PortalDrafts(Store);
         // The review is captured at the current time, with log messages sanitized, before the
         // journal call, so the prepared plan is built from this captured review.
         var review = await new RealtorAuto.Automation.PortalRakuyaReviewPreparation(Store).CaptureAsync(
@@ -75,7 +75,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
 
         // Only undeleted advertising photos are kept, with the cover first and the rest in order:
         // a cover at order 2 with others at 1 and 3 gives 2, 1, 3.
-        var originals = cloudDocument.Photos.Where(p => !p.Deleted && p.Purpose == FieldPhotoPurpose.Advertising)
+        var originals = cloudDocument.Photos.Where(p => !p.Deleted && p.Purpose == FieldPhotoPurpose.Advertisement)
             .OrderByDescending(p => p.Cover).ThenBy(p => p.Order).Select(p => p.Path).ToArray();
         // Each photo path must already exist locally before anything is saved.
         if (originals.Any(p => p == null || !File.Exists(p)))

@@ -25,14 +25,14 @@ public sealed partial class AppViewModel : Notify, IDisposable
         if (property.Facts.Kind != PropertyKind.Sale) throw new InvalidOperationException("新建上拋目前支援出售物件。");
         var account = Choose591CreationAccount();
         if (account == null) return;
-        var identity = new PortalIdentity(PropertyPortal.Taoyuan591, account);
+        var identity = new PortalIdentity(PropertyPortal.Sale591, account);
         // A plan counts as the same listing only when its type, source signature and portal slug
         // all match.
         var existing = PortalHistory.FirstOrDefault(plan =>
             plan.Origin.Type == PlanType.Creation &&
             plan.Origin.SourceSignature == PortalSourcePack.SourceSignature(property) &&
             plan.PortalSlug == identity.Slug);
-        if (existing?.State == PortalDraftState.Completed)
+        if (existing?.State == PortalDraftState.CreationVerified)
         {
             Message = $"已上拋至{existing.PortalLabel}，新編號 {existing.ExternalId}。";
             return;
@@ -69,7 +69,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     existing = null;
                 }
                 existing ??= await Task.Run(() => planner.Prepare(property, identity, 1, BuildCreationPhotos()), stop.Token);
-                if (existing.State == PortalDraftState.Planned) existing = PortalJournal.Confirm(existing.Id, DateTimeOffset.UtcNow);
+                if (existing.State == PortalDraftState.Prepared) existing = PortalJournal.Confirm(existing.Id, DateTimeOffset.UtcNow);
                 existing = await planner.RunAsync(
                     existing.Id,
                     AskPortalUserAsync,

@@ -62,7 +62,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 queue.RecoverLegacyReceiptPause();
                 // Only AutoPost tasks that can still retry as not submitted and whose stored error
                 // IsTransient are rescheduled, each at the current time.
-                foreach (ScheduledTask task in queue.ActiveTasks().Where(t => t.Kind == ActionKind.AutoPost && t.CanRetryNotSubmitted && AutomationScheduler.IsTransient(t.Error)))
+                foreach (ScheduledTask task in queue.ActiveTasks().Where(t => t.Kind == ActionKind.Publish && t.CanRetryNotSubmitted && AutomationScheduler.IsTransient(t.Error)))
                 {
                     queue.RetryInterruptedPublish(task, DateTimeOffset.UtcNow);
                 }
@@ -209,7 +209,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                                 // or while something needs the user and the Facebook recovery
                                 // panel is not shown. Otherwise the device re-authorizes with the
                                 // cloud before the queue resumes.
-                                if (FacebookAccountPause.Read(Store.GetWorkerState().ReasonJson) is not null)
+                                if (FacebookAccountPause.Read(Store.GetWorkerState().Reason) is not null)
                                     throw new InvalidOperationException("電腦會在 Facebook 查證通過後自動恢復。");
                                 if (!ShowFacebookRecovery && !string.IsNullOrWhiteSpace(NeedsUser))
                                     throw new InvalidOperationException("請先回到電腦，完成畫面提示需要你處理的事情。");

@@ -127,7 +127,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             GroupMembership? result = new GroupMemberships(Store).Get(work.Account.Id, group.Id);
             // Only pending approval or joined counts as settled; a missing record also needs
             // attention.
-            attention = result?.State is not (MembershipState.PendingApproval or MembershipState.Joined);
+            attention = result?.State is not (MembershipState.Pending or MembershipState.Joined);
             CatalogStatus = $"{work.Account.DisplayName} · {group.Name} · {GroupMemberships.Label(result?.State)}";
         }
         catch (BrowserWorkerBusyException)
@@ -306,7 +306,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // In manual mode, accounts whose state is neither ActionRequired nor Pending are
                 // skipped.
                 if (manual && memberships.Get(account.Id, groups[0].Id)?.State is not
-                    (MembershipState.ActionRequired or MembershipState.Pending)) continue;
+                    (MembershipState.NeedsManual or MembershipState.Pending)) continue;
                 var reporter = new Progress<GroupJoinProgress>(p =>
                     CatalogStatus = account.DisplayName + " · " + p.Message);
                 if (manual)

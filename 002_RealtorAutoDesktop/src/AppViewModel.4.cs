@@ -116,7 +116,7 @@ public sealed partial class AppViewModel : Notify, IDisposable {
         SavedProperties = Properties.Count;
         // Counts properties that are not archived, do not use the LandBuilding template, and whose
         // id is in the enabled set.
-        EnabledPropertyCount = Properties.Count(p => !p.Archived && p.Facts.Template != PropertyTemplate.LandBuilding && enabled.Contains(p.Id));
+        EnabledPropertyCount = Properties.Count(p => !p.Archived && p.Facts.Template != PropertyTemplate.Land && enabled.Contains(p.Id));
         CleanupActivity = cloud.Member is { } member
             ? new PropertyCleanup(Store).PendingListingStatus(member.Id, null, CleanupAccountName, true)
             : "";
@@ -129,7 +129,7 @@ public sealed partial class AppViewModel : Notify, IDisposable {
         var throttles = slots.PickerThrottles(now);
         // Accounts under a Facebook hold are left out of picker pauses because they are already
         // reported through AccountHoldSummary.
-        var restricted = Store.GetFacebookHolds().Select(h => h.HumanAccountId).ToHashSet();
+        var restricted = Store.GetFacebookHolds().Select(h => h.AccountId).ToHashSet();
         var pauses = Accounts
             .Where(a => (pausedPickers.ContainsKey(a.Id) || throttles.ContainsKey(a.Id)) && !restricted.Contains(a.Id))
             .Select(a => new PausedSharePicker(
@@ -147,9 +147,9 @@ public sealed partial class AppViewModel : Notify, IDisposable {
         // become nextPosting.
         var queuedTasks = Tasks.Where(task => !heldPlans.Contains(task.PlanId)
             && task.State == "Queued"
-            && task.Kind is ActionKind.Share or ActionKind.Post or ActionKind.ImportedListingVerify).ToArray();
+            && task.Kind is ActionKind.Share or ActionKind.Publish or ActionKind.VerifyImportedListing).ToArray();
         queuedShares = queuedTasks.Count(task => task.Kind == ActionKind.Share);
-        queuedListings = queuedTasks.Count(task => task.Kind == ActionKind.Post);
+        queuedListings = queuedTasks.Count(task => task.Kind == ActionKind.Publish);
         var pickerWaits = slots.ActiveSharePickerWaits(now);
         pickerWaitingReason = queuedShares == 0 ? null : NativePickerHistory.WaitingDescription(Store, now);
         // A share whose picker reopens at or after its NotBefore is shown at the reopen time with
@@ -209,12 +209,12 @@ public sealed partial class AppViewModel : Notify, IDisposable {
         // cancelled day, share cooldown, future schedule, busy browser, picker wait, due job,
         // account holds, idle.
         CurrentActivity = foregroundActivity ?? activeBackgroundWork ?? activePosting?.Kind switch {
-            ActionKind.Post => "正在建立 Marketplace 刊登",
-            ActionKind.ImportedListingVerify => "正在核對匯入物件的原 Marketplace 刊登",
+            ActionKind.Publish => "正在建立 Marketplace 刊登",
+            ActionKind.VerifyImportedListing => "正在核對匯入物件的原 Marketplace 刊登",
             ActionKind.Share when shareBatchCount is { } count => $"正在透過「在更多地方上架」送出這批 {count} 個社團",
             ActionKind.Share => "正在「在更多地方上架」挑選這批社團",
-            ActionKind.UnshareListing => "正在刪除 Marketplace 刊登",
-            ActionKind.Unshare => "正在刪除社團貼文",
+            ActionKind.DeleteListing => "正在刪除 Marketplace 刊登",
+            ActionKind.DeleteGroupPost => "正在刪除社團貼文",
             _ => hold is not null ? $"{hold}，自動刊登與分享尚未執行"
                 : postingPaused ? recoveryProgress ?? "工作已暫停"
                 : cancelledUntil is { } cancelled && cancelled > now ? "今天尚未開始的排程已取消"
@@ -276,7 +276,7 @@ public sealed partial class AppViewModel : Notify, IDisposable {
             return;
         }
         var kind = nextPosting.Kind == ActionKind.Share ? "社團轉發"
-            : nextPosting.Kind == ActionKind.ImportedListingVerify ? "原刊登核對"
+            : nextPosting.Kind == ActionKind.VerifyImportedListing ? "原刊登核對"
             : "Marketplace 刊登";
         // Rounded up, so 0.4 s left still counts down as one second, and only zero or less is
         // treated as due.

@@ -31,7 +31,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // A user-opened status window, a foreground command holding the semaphore, or a stopped
         // dispatcher all skip this pass, so the browser has one user at a time.
         if (manualBrowserBusy || commands.CurrentCount == 0 || StopDispatch) return;
-        var local = worker.Manual && FacebookAccountPause.Read(worker.Reason) is not null
+        var local = worker.Paused && FacebookAccountPause.Read(worker.Reason) is not null
             && new FacebookRecoveryQueue(Store).State().NextAt <= now
             ? worker.Reason : null;
         var reason = local ?? Store.GetFacebookHolds().FirstOrDefault(h =>
@@ -97,7 +97,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 catch (Exception ex) when (ex is NeedsUserException or Microsoft.Playwright.PlaywrightException
                     or TimeoutException or IOException or HttpRequestException)
                 {
-                    check = new(FacebookCheckResult.Temporary, "暫時無法連線核對 Facebook，工作台稍後會自動再查。");
+                    check = new(FacebookCheckResult.Inconclusive, "暫時無法連線核對 Facebook，工作台稍後會自動再查。");
                 }
                 if (check.Result != FacebookCheckResult.Healthy)
                 {
@@ -105,7 +105,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     // A Held result needs the user, so it ends the loop and stores the account in
                     // human. An unconfirmed issue is rechecked after 30 minutes unless the detail
                     // is the one text that keeps the default delay.
-                    if (check.Result == FacebookCheckResult.Held)
+                    if (check.Result == FacebookCheckResult.NeedsPerson)
                     {
                         note = check.Detail; human = account.Id;
                         if (!issue.IsConfirmedRestriction && check.Detail != "Facebook 已限制這個帳號，並提供本人申訴或複查的入口。")
@@ -187,7 +187,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     {
         if (parameter is not FacebookRecoveryAccount choice) return;
         var worker = Store.GetWorkerState();
-        var reason = Store.GetFacebookHolds().FirstOrDefault(h => h.Account == choice.Id).Reason ?? worker.Reason;
+        var reason = Store.GetFacebookHolds().FirstOrDefault(h => h.AccountId == choice.Id).Reason ?? worker.Reason;
         var issue = FacebookAccountPause.Read(reason);
         if (issue is null || issue.AccountId is not null && issue.AccountId != choice.Id)
         {
@@ -222,7 +222,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             FacebookCheck? detail = null;
             // The hold reason and queue revision are read before the browser opens.
             // NoteMarketplaceFullAccess then applies to the state seen at the start.
-            var heldReason = Store.GetFacebookHolds().FirstOrDefault(h => h.Account == account.Id).Reason;
+            var heldReason = Store.GetFacebookHolds().FirstOrDefault(h => h.AccountId == account.Id).Reason;
             var recovery = new FacebookRecoveryQueue(Store, account.Id);
             var revision = recovery.State().Revision;
             if (await RealtorAuto.Automation.AccountConnection.OpenStatusAsync(
@@ -241,7 +241,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                         var encoded = FacebookAccountPause.Encode(account.Id, reason);
                         Store.SetPaused(true, encoded);
                         if (reason == "Facebook 帳號狀態顯示社團功能受限，正在等待官方解除。" &&
-                            Store.GetFacebookHolds().Any(h => h.Account == account.Id && h.Reason == encoded))
+                            Store.GetFacebookHolds().Any(h => h.AccountId == account.Id && h.Reason == encoded))
                         {
                             var state = recovery.State();
                             recovery.Wait(state.Revision, state.NextAt, result.Detail, state.HumanAccount);
@@ -283,7 +283,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     public ActionCommand DeleteFieldDraftCommand { get; private set; } = null!;
     public ActionCommand ResolveFieldConflictCommand { get; private set; } = null!;
     public ActionCommand OpenFieldPhoneCommand { get; private set; } = null!;
-    public bool CanSaveTraditionalDraft => SelectedProperty is null || SelectedProperty.Facts.Template != PropertyTemplate.EmptyLand;
+    public bool CanSaveTraditionalDraft => SelectedProperty is null || SelectedProperty.Facts.Template != PropertyTemplate.Land;
 
     /// <summary>
     /// Facts stay editable in the main editor only for a property that is not in the field cache.
@@ -339,7 +339,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 (FieldCache.Get(member, row!.Document.Id) ?? throw new InvalidOperationException("這筆草稿已不在目前會員的清單，請重新同步。")).Json);
             if (document.Deleted) throw new InvalidOperationException("這筆草稿已移除，請重新同步清單。");
             foregroundWorking = true;
-            RefreshMonster(Store.GetWorkerState().Manual);
+            RefreshMonster(Store.GetWorkerState().Paused);
             SelectedFieldDraft = row;
             // An accepted dialog adopts the draft and returns, so the sync at the end is skipped.
             // A cancelled or closed dialog sets opened.
@@ -371,7 +371,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             if (cloud!.Token is not null && cloud.Member is null) await cloud.RefreshMemberAsync(stop.Token);
             await SyncFieldDraftsAsync();
         });
-        NewFieldDraftCommand = Command(() => CreateFieldDraftAsync(PropertyKind.Residential));
+        NewFieldDraftCommand = Command(() => CreateFieldDraftAsync(PropertyKind.Sale));
         EditFieldDraftCommand = Command(async () =>
         {
             var doc = (SelectedFieldDraft?.Document) ?? throw new InvalidOperationException("請先選擇一筆現場草稿。");
@@ -405,7 +405,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // and the first photo becomes the cover with Order equal to its index.
                 var id = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(draft.Id.ToString("D") + ":" + Path.GetFullPath(source).ToUpperInvariant())).AsSpan(0, 16));
                 FieldCache.Media(member, document.Id, id, source);
-                photos.Add(new() { Id = id, Purpose = FieldPhotoPurpose.Detail, Order = photos.Count, Cover = photos.Count == 0 });
+                photos.Add(new() { Id = id, Purpose = FieldPhotoPurpose.Advertisement, Order = photos.Count, Cover = photos.Count == 0 });
             }
             document = document with { Photos = [.. photos] };
             FieldCache.Edit(member, document.Id, DataJson.Serialize(document));
@@ -462,7 +462,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     {
         var member = FieldMember();
         var document = new FieldPropertyDocument { Facts = new PublicProperty {
-            Kind = kind, Template = kind == PropertyKind.Residential ? PropertyTemplate.Residential : PropertyTemplate.Commercial } };
+            Kind = kind, Template = kind == PropertyKind.Sale ? PropertyTemplate.SaleHome : PropertyTemplate.RentalHome } };
         FieldCache.Edit(member, document.Id, DataJson.Serialize(document));
         return EditAndSyncFieldDraftAsync(document);
     }

@@ -290,7 +290,7 @@ public sealed partial class AppViewModel:Notify,IDisposable
      // paused.
      Store.SetPaused(true,verification.PauseReason);
      results.Add(name+"："+verification.Message);
-     if(Store.GetWorkerState().paused)break;
+     if(Store.GetWorkerState().Paused)break;
     }
     catch(Exception ex) when(!stop.IsCancellationRequested)
     {
@@ -361,8 +361,8 @@ public sealed partial class AppViewModel:Notify,IDisposable
    var updated=Store.SetAccountGroupsEnabled(accountId,ids,enabled,cloud.Member?.MaxGroups??100);
    var action=enabled?"啟用":"取消啟用";
    Message=GroupChangeStatus=ids.Length==0?"目前篩選下沒有社團。":
-    updated.skipped>0?$"這次啟用 {updated.updated} 個。方案上限為 {cloud.Member?.MaxGroups??100} 個不同社團，還有 {updated.skipped} 個未啟用。":
-    updated.updated==0?$"清單中的社團都已{action}。":$"這次已{action} {updated.updated} 個社團。";
+    updated.Skipped>0?$"這次啟用 {updated.Changed} 個。方案上限為 {cloud.Member?.MaxGroups??100} 個不同社團，還有 {updated.Skipped} 個未啟用。":
+    updated.Changed==0?$"清單中的社團都已{action}。":$"這次已{action} {updated.Changed} 個社團。";
   }
   catch(Exception exception) {Message=GroupChangeStatus=PlainMessage.ForUser(exception.Message);}
   return Task.CompletedTask;

@@ -30,8 +30,8 @@ public sealed partial class AppViewModel:Notify,IDisposable
             // need no reconciliation and be enabled. Indexing accountRemaining assumes
             // ShareBudgetUsage returned an entry for every account id passed in.
             var available=accounts.Where(account=>accountRemaining[account.Id]>0 && !Store.IsFacebookAccountHeld(account.Id)).ToDictionary(a=>a.Id,a=>{var activeGroups=Store.EnabledGroupIds(a.Id);return new GroupMemberships(Store).All(a.Id).Where(g=>g.State==MembershipState.Joined&& !g.RequiresReconciliation&& activeGroups.Contains(g.GroupId)).Select(g=>g.GroupId).ToArray();});
-            var posts=ledger.GetGroupPosts().Where(p=>p.State!=PostState.Cancelled).ToLookup(p=>p.PropertyId);var enabled=new PropertyAutomation(Store).EnabledIds();
-            var properties=Store.GetProperties().Where(p=>enabled.Contains(p.Id)&& p.Facts.Template!=PropertyTemplate.UnpublishedMarketing);
+            var posts=ledger.GetGroupPosts().Where(p=>p.State!=PostState.Deleted).ToLookup(p=>p.PropertyId);var enabled=new PropertyAutomation(Store).EnabledIds();
+            var properties=Store.GetProperties().Where(p=>enabled.Contains(p.Id)&& p.Facts.Template!=PropertyTemplate.Land);
             using var connection=Store.Open();var rows=new List<MarketplaceShareCandidate>(); var coverage=new MarketplaceGroupCounts(Store).ReadCoverage().Item1;
             foreach(var draft in properties){using var command=connection.CreateCommand();command.CommandText="SELECT account_id, verified_at, state FROM MarketplaceListings WHERE property_id=$id";command.Parameters.AddWithValue("$id",draft.Id.ToString());using var reader=command.ExecuteReader();
                 // verifiedAt is the earliest verified_at over all of this draft's rows, whatever
@@ -180,7 +180,7 @@ public sealed partial class AppViewModel:Notify,IDisposable
     public bool Show591Inventory(Portal591Account account,Portal591InventorySnapshot snapshot,DateTimeOffset at)
     {
         if(account.BrokerId!=snapshot.BrokerId)throw new InvalidOperationException("網站清單的 591 身分不符，請重新讀取。");
-        if(PortalTarget!=PropertyPortal.Portal591||PortalAccount.Trim().ToLowerInvariant()!=account.Alias)return false;
+        if(PortalTarget!=PropertyPortal.Sale591||PortalAccount.Trim().ToLowerInvariant()!=account.Alias)return false;
         // The previous comparison is cleared before the new snapshot is stored, because its
         // candidates came from the old item list.
         Clear591Comparison();
@@ -208,7 +208,7 @@ public sealed partial class AppViewModel:Notify,IDisposable
     private string Comparison591Hash(PropertyDraft property)=>DataJson.Hash(new{property.Id,property.Facts,PortalExistingId});
     private string Require591Alias()
     {
-        if(PortalTarget!=PropertyPortal.Portal591)throw new InvalidOperationException("這個入口用來連接 591。樂屋帳號連接功能仍在準備中。");
+        if(PortalTarget!=PropertyPortal.Sale591)throw new InvalidOperationException("這個入口用來連接 591。樂屋帳號連接功能仍在準備中。");
         return Portal591Accounts.Alias(PortalAccount);
     }
 }

@@ -73,7 +73,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     // The user may switch platform or nickname while the dialogs are open; the
                     // current nickname is trimmed and lowercased before comparison, so a changed
                     // target aborts without saving.
-                    if (PortalTarget != PropertyPortal.Portal591 || PortalAccount.Trim().ToLowerInvariant() != alias)
+                    if (PortalTarget != PropertyPortal.Sale591 || PortalAccount.Trim().ToLowerInvariant() != alias)
                         throw new InvalidOperationException("你已切換平台或帳號代稱，本次未儲存連接。請使用要連接的代稱重新核對。");
                     Portal591Accounts.Bind(alias, read.BrokerId, DateTimeOffset.UtcNow);
                     Portal591Status = Message = "已連接「" + alias + "」的 591 身分。可以按「讀取網站上已有的物件」查看清單。";
@@ -178,7 +178,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         var alias = Require591Alias();
         // The plan's account id must equal the current alias exactly, while the on-screen existing
         // id is trimmed before being compared with the plan's.
-        if (SelectedProperty?.Id != plan.PropertyId || plan.Identity.Portal != PropertyPortal.Portal591
+        if (SelectedProperty?.Id != plan.PropertyId || plan.Identity.Portal != PropertyPortal.Sale591
             || plan.Identity.AccountId != alias || plan.ExistingId == null || PortalExistingId.Trim() != plan.ExistingId)
             throw new InvalidOperationException("目前物件、平台代稱或原編號與選取紀錄不同，請選回原物件及原帳號後再處理。");
         if (Portal591Accounts.Find(alias) == null)
@@ -187,7 +187,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         {
             // A verify needs an ExternalId, because there is nothing to check without the id
             // recorded when submission started.
-            if (plan.State is not (PortalDraftState.Submitting or PortalDraftState.AwaitingPhotos) || plan.ExternalId == null)
+            if (plan.State is not (PortalDraftState.Submitted or PortalDraftState.NeedsReview) || plan.ExternalId == null)
                 throw new InvalidOperationException("這個入口只查看已開始、但結果尚未確認的回填；不會重新送出。");
             return plan;
         }
@@ -262,7 +262,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // Builds on the verify path, then narrows to AwaitingPhotos and adds the unsaved-edit and
         // entrustment checks that the verify path skips.
         var plan = Capture591BackfillSelection(true);
-        if (plan.State != PortalDraftState.AwaitingPhotos
+        if (plan.State != PortalDraftState.NeedsReview
             || DataJson.Hash(Editor.Build()) != DataJson.Hash(Store.GetProperty(plan.PropertyId))
             || SelectedPortalEntrustment != plan.Entrustment)
             throw new InvalidOperationException("請選回原帳號、原物件與委託種類，儲存草稿後重新核對待查證的固定圖文。");
@@ -338,7 +338,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         {
             // Do not compare an unsaved draft with the published package,
             // and never check a different portal/account from the package.
-            if (SelectedProperty == null || PortalTarget != PropertyPortal.Portal591
+            if (SelectedProperty == null || PortalTarget != PropertyPortal.Sale591
                 || string.IsNullOrWhiteSpace(PortalExistingId)) return null;
             var property = Store.GetProperty(SelectedProperty.Id);
             if (DataJson.Hash(Editor.Build()) != DataJson.Hash(property)) return null;

@@ -97,7 +97,7 @@ public sealed partial class AppViewModel
                     stop.Token);
             }
             else if (plan.RakuyaSteps?.Any(
-                    step => step.Request.Kind == PortalRakuyaStepKind.UpdateCommit) == true)
+                    step => step.Request.Kind == PortalRakuyaStepKind.Save) == true)
             {
                 var session = await PortalRakuyaSession.OpenAsync(
                     Store,
@@ -124,7 +124,7 @@ public sealed partial class AppViewModel
                 return;
             }
             // A plan that is not Saved shows its Error, or a generic message when Error is null.
-            RakuyaBackfillStatus = Message = done.State == PortalDraftState.Saved
+            RakuyaBackfillStatus = Message = done.State == PortalDraftState.ClosedVerified
                 ? $"已查證存回樂屋原編號{done.ExternalId}，仍為停售關閉；兩次重新開啟均核對全部{done.Photos.Length}張照片、欄位與順序，點數未變。"
                 : done.Error ?? "網站尚未確認儲存結果，請查看原紀錄。";
         }
@@ -183,14 +183,14 @@ public sealed partial class AppViewModel
         {
             // Accepts a plan only in Publishing or CheckFailed that has been submitted and whose
             // ExternalId equals ExistingId, meaning it was started against the original listing.
-            if (plan.State is not (PortalDraftState.Publishing or PortalDraftState.CheckFailed) ||
+            if (plan.State is not (PortalDraftState.Submitted or PortalDraftState.NeedsReview) ||
                 plan.SubmittedAt is null || plan.ExternalId != plan.ExistingId)
             {
                 throw new InvalidOperationException(
                     "這個入口只查看已開始但尚未確認的原紀錄，不重新填寫或儲存。");
             }
             if (plan.RakuyaSteps?.Any(
-                    step => step.Request.Kind == PortalRakuyaStepKind.UpdateCommit) == true)
+                    step => step.Request.Kind == PortalRakuyaStepKind.Save) == true)
             {
                 // Called only for plans whose steps include an update commit, with the current
                 // time.
@@ -202,7 +202,7 @@ public sealed partial class AppViewModel
         }
         // A plan that has been submitted, or has left Planned, can never be sent a second time
         // from here.
-        if (plan.State != PortalDraftState.Planned || plan.SubmittedAt is not null)
+        if (plan.State != PortalDraftState.Prepared || plan.SubmittedAt is not null)
         {
             throw new InvalidOperationException(
                 "請先核對完整預覽；已開始的紀錄只能查看上次結果，不能再次送出。");

@@ -46,12 +46,12 @@ public sealed partial class AppViewModel
     /// The readback must come from the same alias, and its item must hash the same as the current
     /// selection, which ties the original to the listing now chosen.
     /// </summary>
-    private (PropertyDraft Property, BrandProfile Brand, PortalRakuyaAccount Account,
+    private (PropertyDraft Draft, BrandProfile Brand, PortalRakuyaAccount Account,
         PortalRakuyaOriginalReadback Original) RakuyaFieldInput()
     {
         var selection = CaptureRakuyaOriginalSelection();
         var account = selection.Account;
-        var item = selection.Original;
+        var item = selection.Item;
         if (lastRakuyaOriginalRead is not { } read ||
             read.Alias != account.Alias ||
             DataJson.Hash(read.Item) != DataJson.Hash(item))

@@ -12,12 +12,12 @@ public sealed record FieldDraftRow(
     bool HasFormalProperty = false)
 {
     public string Title => string.IsNullOrWhiteSpace(Document.Facts.Title) ? "未命名現場草稿" : Document.Facts.Title;
-    public string Category => $"{(Document.Facts.Kind == PropertyKind.Rent ? "出租" : "出售")} · {Document.Classification.Category}";
+    public string Category => $"{(Document.Facts.Kind == PropertyKind.Rental ? "出租" : "出售")} · {Document.Classification.Category}";
     /// <summary>
     /// Only Rent shows the monthly rent; every other kind shows the sale price in 萬, both with
     /// thousands separators.
     /// </summary>
-    public string Price => Document.Facts.Kind == PropertyKind.Rent
+    public string Price => Document.Facts.Kind == PropertyKind.Rental
         ? $"{Document.Facts.MonthlyRent:N0} 元／月"
         : $"{Document.Facts.SalePriceWan:N0} 萬元";
     /// <summary>
@@ -32,8 +32,8 @@ public sealed record FieldDraftRow(
     /// </summary>
     public string AdPermission => Document.Details.GetValueOrDefault("onlineAdPermission")?.State switch
     {
-        FieldAnswerState.AllowOnlineAds => "允許網路廣告",
-        FieldAnswerState.BlockOnlineAds => "不允許網路廣告",
+        FieldAnswerState.Yes => "允許網路廣告",
+        FieldAnswerState.No => "不允許網路廣告",
         FieldAnswerState.NotApplicable => "不適用",
         _ => "廣告權限待確認"
     };

@@ -120,7 +120,7 @@ public sealed record PortalRakuyaItemRow(PortalRakuyaInventoryItem Item)
     /// </summary>
     public string State => Item.State switch
     {
-        PortalRakuyaInventoryState.Public => "公開上架", PortalRakuyaInventoryState.OpenOnly => "可售庫存（可分享網址）", _ => "停售關閉"
+        PortalRakuyaInventoryState.Public => "公開上架", PortalRakuyaInventoryState.Stock => "可售庫存（可分享網址）", _ => "停售關閉"
     };
 }
 

@@ -152,7 +152,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     private string? scanStatus;
     private string? groupChangeStatus;
     private string? viewedGroupAccountId;
-    private readonly Dictionary<string, (DateTimeOffset, HashSet<string>)> firstGroupScans;
+    private readonly Dictionary<string, (DateTimeOffset StartedAt, HashSet<string> Groups)> firstGroupScans;
     private readonly Func<LocalStore, FacebookAccount, IProgress<string>, CancellationToken, Task<GroupScanResult>> scanAccountGroups;
     private string? originalLogoPath;
     private string? cutoutLogoPath;
@@ -169,7 +169,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     private bool evolutionChecked;
     private Portal591Accounts? portal591Accounts;
     private string? portal591Status;
-    private (string, DateTimeOffset, Portal591InventorySnapshot)? last591Read;
+    private (string Account, DateTimeOffset At, Portal591InventorySnapshot Snapshot)? last591Read;
     private string? comparison591Status;
     private string? comparison591Hash;
     private Portal591CandidateRow? selected591Candidate;
@@ -183,15 +183,15 @@ public sealed partial class AppViewModel : Notify, IDisposable
     private string? portalExistingId;
     private PortalDraftPlan? selectedPortalPlan;
     private PortalRakuyaAccounts? portalRakuyaAccounts;
-    private (string, DateTimeOffset, PortalRakuyaInventorySnapshot)? lastRakuyaRead;
+    private (string Alias, DateTimeOffset At, PortalRakuyaInventorySnapshot Snapshot)? lastRakuyaRead;
     private string? lastRakuyaComparisonHash;
-    private (string, string, string, string)? copiedRakuyaId;
+    private (string Alias, string PropertyHash, string SnapshotHash, string ClosedId)? copiedRakuyaId;
     private string? portalRakuyaStatus;
     private string? comparisonRakuyaStatus;
     private PortalRakuyaCandidateRow? selectedRakuyaCandidate;
     private string? lastRakuyaFieldHash;
     private PortalRakuyaItemRow? selectedRakuyaItem;
-    private (string, PortalRakuyaInventoryItem, PortalRakuyaOriginalReadback)? lastRakuyaOriginalRead;
+    private (string Alias, PortalRakuyaInventoryItem Item, PortalRakuyaOriginalReadback Original)? lastRakuyaOriginalRead;
     private string? originalRakuyaStatus;
     private string? rakuyaPhotoContext;
     private bool loadingPropertyPhotos;

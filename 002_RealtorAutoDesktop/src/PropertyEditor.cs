@@ -31,7 +31,7 @@ public sealed class PropertyEditor : Notify
         get => portalLayoutPhoto;
         set { if (Set(ref portalLayoutPhoto, value)) InputsChanged?.Invoke(); }
     }
-    public Choice<PropertyKind>[] Kinds { get; } = [new(PropertyKind.Sale, "出售"), new(PropertyKind.Rent, "出租")];
+    public Choice<PropertyKind>[] Kinds { get; } = [new(PropertyKind.Sale, "出售"), new(PropertyKind.Rental, "出租")];
     private PropertyKind kind;
     private PropertyTemplate template;
     public PropertyKind Kind
@@ -43,7 +43,7 @@ public sealed class PropertyEditor : Notify
             // in wan and a monthly rent in yuan are different units. `ResetFields` then drops
             // rent-only rows for Sale, so their values are lost on a round trip.
             if (!Set(ref kind, value)) return;
-            Template = kind == PropertyKind.Rent ? PropertyTemplate.Rent : PropertyTemplate.SaleCover;
+            Template = kind == PropertyKind.Rental ? PropertyTemplate.RentalHome : PropertyTemplate.SaleHome;
             var ResetValues = Fields.ToDictionary(f => f.Key, f => f.Value);
             ResetValues["price"] = "";
             ResetFields(ResetValues);
@@ -57,7 +57,7 @@ public sealed class PropertyEditor : Notify
     /// Labels are looked up by the enum's integer value, so `TemplateNames` must line up with
     /// `PropertyTemplate`; `PortalLayout` is never offered.
     /// </summary>
-    public Choice<PropertyTemplate>[] Templates { get; } = Enum.GetValues<PropertyTemplate>().Where(value => value != PropertyTemplate.PortalLayout).Select(value => new Choice<PropertyTemplate>(value, MarketingMedia.TemplateNames[(int)value])).ToArray();
+    public Choice<PropertyTemplate>[] Templates { get; } = Enum.GetValues<PropertyTemplate>().Where(value => value != PropertyTemplate.Land).Select(value => new Choice<PropertyTemplate>(value, MarketingMedia.TemplateNames[(int)value])).ToArray();
     public string MarketingCopy { get => marketingCopy; set { if (Set(ref marketingCopy, value)) InputsChanged?.Invoke(); } }
     public PropertyEditor()
     {
@@ -102,7 +102,7 @@ public sealed class PropertyEditor : Notify
         void add(string key, string label, bool multi = false) { var field = new EditField(key, label, values.GetValueOrDefault(key, ""), multi); field.PropertyChanged += InputChanged; Fields.Add(field); }
         add("title", "物件名稱"); add("price", kind == PropertyKind.Sale ? "售價（萬元）" : "月租（元）"); add("region", "縣市（例如：台南市；Facebook 地點只選縣市）"); add("address", "公開地址（可只填路段，也可刊登；完整門牌、樓／室才會查重）");
         add("building", "建物坪數"); add("land", "土地坪數"); add("layout", "格局"); add("floor", "樓層"); add("age", "屋齡"); add("parking", "車位"); add("orientation", "朝向"); add("management", "管理費");
-        if (kind == PropertyKind.Rent) { add("deposit", "押金"); add("utilities", "水電計價"); add("equipment", "配備"); add("pets", "寵物／開伙條件"); }
+        if (kind == PropertyKind.Rental) { add("deposit", "押金"); add("utilities", "水電計價"); add("equipment", "配備"); add("pets", "寵物／開伙條件"); }
         // These rows depend on `original`, so a rebuild from the `Kind` setter uses the last
         // loaded draft.
         foreach (var (key, label) in MarketplaceDetails()) add(key, label);
@@ -177,10 +177,10 @@ public sealed class PropertyEditor : Notify
             Kind = Kind, Template = Template,
             Title = Value("title"), Region = Value("region"), Address = Value("address"),
             SalePriceWan = Kind == PropertyKind.Sale ? Amount("price") : null,
-            MonthlyRent = Kind == PropertyKind.Rent ? Amount("price") : null,
+            MonthlyRent = Kind == PropertyKind.Rental ? Amount("price") : null,
             BuildingPing = Amount("building"), LandPing = Amount("land"), Layout = Value("layout"), Floor = Value("floor"),
             Age = Value("age"), Parking = Value("parking"), Orientation = Value("orientation"), ManagementFee = Value("management"),
-            Deposit = Kind == PropertyKind.Rent ? Value("deposit") : "", Utilities = Kind == PropertyKind.Rent ? Value("utilities") : "", Equipment = Kind == PropertyKind.Rent ? Value("equipment") : "", PetsAndCooking = Kind == PropertyKind.Rent ? Value("pets") : "", Features = Value("features"), MarketingCopy = MarketingCopy,
+            Deposit = Kind == PropertyKind.Rental ? Value("deposit") : "", Utilities = Kind == PropertyKind.Rental ? Value("utilities") : "", Equipment = Kind == PropertyKind.Rental ? Value("equipment") : "", PetsAndCooking = Kind == PropertyKind.Rental ? Value("pets") : "", Features = Value("features"), MarketingCopy = MarketingCopy,
             AdditionalFacts = extra, SourceUrl = string.IsNullOrWhiteSpace(Value("source")) ? null : Value("source")
         };
         // The listing flag comes from the edited source URL, while `MarketplaceDetails` used the

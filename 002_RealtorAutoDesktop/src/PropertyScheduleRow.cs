@@ -29,7 +29,7 @@ public sealed class PropertyScheduleRow(RealtorAuto.Core.PropertyDraft draft,
     /// Land-only listings can never be toggled, and a row can't be toggled while a change is in
     /// progress.
     /// </summary>
-    public bool CanToggle => !Busy && Draft.Facts.Template != RealtorAuto.Core.PropertyTemplate.LandOnly;
+    public bool CanToggle => !Busy && Draft.Facts.Template != RealtorAuto.Core.PropertyTemplate.Land;
     public bool Enabled => enabled;
     // 核取方塊表示「啟用」欄位本身；驗證、暫停、重啟與清理狀態放進「狀態」。
     public bool? CheckState => Busy || AwaitingCleanRestart ? null : enabled;
@@ -47,7 +47,7 @@ public sealed class PropertyScheduleRow(RealtorAuto.Core.PropertyDraft draft,
     /// underway.
     /// </summary>
     public string Status => lastError ?? (Busy ? (progress ?? (enabled ? "正在停止…" : "正在啟用…")) :
-        Draft.Facts.Template == RealtorAuto.Core.PropertyTemplate.LandOnly ? "土地已停止支援" :
+        Draft.Facts.Template == RealtorAuto.Core.PropertyTemplate.Land ? "土地已停止支援" :
         savedNote ?? (enabled ? "已啟用" : "未啟用"));
     public bool HasError => lastError is not null;
     /// <summary>
