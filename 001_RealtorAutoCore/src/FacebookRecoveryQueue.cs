@@ -7,8 +7,85 @@ using Microsoft.Data.Sqlite;
 
 namespace RealtorAuto.Core;
 
-public sealed partial class FacebookRecoveryQueue(LocalStore store, string accountId)
+public sealed record FacebookRecoveryState(long Revision, DateTimeOffset NextAt, string? Note, string? HumanAccount);
+
+/// <summary>
+/// With no account id the queue is the global check of a worker pause (FacebookPauseCheck);
+/// otherwise it is that account's hold row. Every check claims the row's revision first, so a
+/// later pause or hold change makes the stale pass's Wait and ResumeVerified do nothing.
+/// </summary>
+public sealed partial class FacebookRecoveryQueue(LocalStore store, string? accountId = null)
 {
+    private string ReasonMatches => accountId is null
+        ? "EXISTS(SELECT 1 FROM WorkerState WHERE paused=1 AND reason=$r)" : "reason=$r";
+    private string Table => accountId is null ? "FacebookPauseCheck" : "FacebookAccountHolds";
+    private string Key => accountId is null ? "id=1" : "id=$a";
+
+    private int Update(string set, string where, params (string, object?)[] args)
+    {
+        using var db = store.Open();
+        return LocalStore.Execute(db, null, $"UPDATE {Table} SET {set} WHERE {Key} AND {where}", [("$a", accountId), .. args]);
+    }
+
+    /// <summary>An account with no hold row reads as revision 0, due at once.</summary>
+    public FacebookRecoveryState State()
+    {
+        using var db = store.Open();
+        using var command = LocalStore.Command(db, null, $"SELECT revision,next_at,note,human_account FROM {Table} WHERE {Key}", ("$a", accountId));
+        using var reader = command.ExecuteReader();
+        return reader.Read()
+            ? new(reader.GetInt64(0), DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(1)),
+                reader.IsDBNull(2) ? null : reader.GetString(2), reader.IsDBNull(3) ? null : reader.GetString(3))
+            : new(0, DateTimeOffset.FromUnixTimeMilliseconds(0), null, null);
+    }
+
+    /// <summary>
+    /// Takes a due check for the pause that still carries this reason: the revision is bumped and
+    /// returned, and the next check moves one unconfirmed interval ahead until Wait books the real
+    /// one. Null when the check is not due or the reason has changed.
+    /// </summary>
+    public long? Claim(string reason, DateTimeOffset now)
+    {
+        using var db = store.Open();
+        using var command = LocalStore.Command(db, null,
+            $"UPDATE {Table} SET revision=revision+1,next_at=$next WHERE {Key} AND next_at<=$now AND {ReasonMatches} RETURNING revision",
+            ("$a", accountId), ("$r", reason), ("$now", LocalStore.Ms(now)), ("$next", LocalStore.Ms(now + UnconfirmedCheckInterval)));
+        return command.ExecuteScalar() is long revision ? revision : null;
+    }
+
+    /// <summary>Books the next check, its note and the account needing a person, for the claimed revision only.</summary>
+    public void Wait(long revision, DateTimeOffset nextAt, string? note, string? humanAccount) =>
+        Update("next_at=$at,note=$note,human_account=$h", "revision=$rev",
+            ("$at", LocalStore.Ms(nextAt)), ("$note", note), ("$h", humanAccount), ("$rev", revision));
+
+    /// <summary>
+    /// Lifts the pause once every account was checked healthy, when the claimed revision and the
+    /// reason are still current; an account hold is lifted only while the account is still listed.
+    /// Work parked as AccountHeld is claimed again by the queue once no hold names its account.
+    /// </summary>
+    public bool ResumeVerified(long revision, string reason, string issueReason, IEnumerable<FacebookAccount> accounts, DateTimeOffset now)
+    {
+        if (accountId is not null && !accounts.Any(a => a.Id == accountId)) return false;
+        using var db = store.Open();
+        using var tx = db.BeginTransaction();
+        var resumed = LocalStore.Execute(db, tx, accountId is null
+                ? $"UPDATE {Table} SET last_resume=$now WHERE {Key} AND revision=$rev AND {ReasonMatches}"
+                : $"UPDATE {Table} SET reason=NULL,revision=revision+1,last_resume=$now,note=NULL,human_account=NULL,task_id=NULL WHERE {Key} AND revision=$rev AND {ReasonMatches}",
+            ("$a", accountId), ("$r", reason), ("$rev", revision), ("$now", LocalStore.Ms(now))) == 1;
+        if (resumed && accountId is null) LocalStore.SetWorkerPause(db, tx, false, null);
+        tx.Commit();
+        return resumed;
+    }
+
+    /// <summary>After the person visited the status page, the pause that still has this reason is checked again at once.</summary>
+    public void RecheckAfterManualVisit(string reason) =>
+        Update("revision=revision+1,next_at=0,human_account=NULL", ReasonMatches, ("$r", reason));
+
+    /// <summary>The status page showed full Marketplace access: noted for the revision read before it opened; the booked check decides the resume.</summary>
+    public void NoteMarketplaceFullAccess(string reason, long revision) =>
+        Update("note=$note", $"revision=$rev AND {ReasonMatches}", ("$r", reason), ("$rev", revision),
+            ("$note", "Marketplace 內頁顯示完整權限，等候排定的查證確認後恢復原排程。"));
+
     /// <summary>
     /// Share work held while this account's hold still carries the given reason: the Share tasks
     /// parked as AccountHeld on its plans.

@@ -226,8 +226,8 @@ public sealed record Portal591ItemRow(Portal591InventoryItem Item)
 /// One of the account screen's Facebook places: empty with the shared connect command, or a
 /// connected account with its removal command, profile name, picture and status command.
 /// </summary>
-public sealed record FacebookAccountSlot(int Number, FacebookAccount? Account, ActionCommand Command, string? ProfileName,
-    System.Windows.Media.Imaging.BitmapImage? Picture)
+public sealed record FacebookAccountSlot(int Number, FacebookAccount? Account, ActionCommand Command, string? ProfileName = null,
+    System.Windows.Media.Imaging.BitmapImage? Picture = null)
 {
     public ActionCommand? StatusCommand { get; init; }
     public string Label => ProfileName ?? Account?.DisplayName ?? $"帳號 {Number}";

@@ -47,16 +47,16 @@ public sealed partial class AppViewModel : Notify, IDisposable
         long? claim = prior.NextAt <= now ? recovery.Claim(reason, now) : null;
         if (claim is not { } revision) return;
         var accounts = Store.GetAccounts();
-        // An issue with no account id targets every account whose BrowserKey, parsed as an int,
-        // equals a slot binding. A null BrowserKey becomes -1.
+        // An issue with no account id targets every account placed in a Facebook slot.
         var targets = accounts.Where(a => a.Id == issue.AccountId || (issue.AccountId is null && FacebookAccountSlots.Any(
-            s => s.Binding == int.Parse(a.BrowserKey ?? "-1"))))
+            s => s.Account?.Id == a.Id)))
             .ToArray();
         // Member id and device binding are captured before any awaits. The returned ticket is
         // later compared against them, so a login or binding change during the probe blocks the
         // resume.
         var memberId = cloud!.Member?.Id;
         var binding = cloud.Binding?.Id;
+        bool AccountMatches() => cloud.Member?.Id == memberId && cloud.Binding?.Id == binding;
         string? human = null;
         var note = "帳號狀態尚未確認，工作台稍後會自動再查。";
         // Default next-check interval. The branches below may shorten it: 1 minute when the
