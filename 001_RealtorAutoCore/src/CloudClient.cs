@@ -185,13 +185,15 @@ public sealed class CloudClient : IDisposable
     /// groups. It sends these with the binding's Id and Secret, and adopts the ticket's Member as
     /// the new status.
     /// </summary>
+    private static ResourceUsage Usage(LocalStore store) => new(
+        store.GetAccounts(includeRemoved: false).Count,
+        new PropertyAutomation(store).EnabledIds().Count,
+        store.GetGroups().Count(g => g.Enabled));
+
     public async Task<ExecutionTicket> AuthorizeAsync(LocalStore store, CancellationToken ct)
     {
         var binding = Binding ?? throw new InvalidOperationException("請先在「我的」綁定這台電腦。");
-        var usage = new ResourceUsage(
-            store.GetAccounts(includeRemoved: false).Count,
-            new PropertyAutomation(store).EnabledIds().Count,
-            store.GetGroups().Count(g => g.Enabled));
+        var usage = Usage(store);
         var ticket = await RequestAsync<ExecutionTicket>(
             "api/tickets",
             new TicketRequest(binding.Id, binding.Secret, usage),
@@ -199,6 +201,13 @@ public sealed class CloudClient : IDisposable
         Member = ticket.Member;
         return ticket;
     }
+
+    /// <summary>
+    /// Reports each relist write before it is made, so the cloud counts it against the member's
+    /// plan; a refused report stops the write. The device's usage goes with it, as on a ticket.
+    /// </summary>
+    public Task ReportMarketplaceRelistResultAsync(MarketplaceRelistExecution execution, LocalStore store, CancellationToken ct) =>
+        RequestAsync<object>("api/marketplace/relists", new { execution, usage = Usage(store) }, ct);
 
     public void Dispose() => http.Dispose();
 }
@@ -212,3 +221,5 @@ public sealed record MemberStatus(string Id, string Email, string Plan, bool Act
 public sealed record LoginResult(string Token, DateTimeOffset ExpiresAt, MemberStatus Member);
 public sealed record OtpRequest(string Email);
 public sealed record OtpLogin(string Email, string Code);
+/// <summary>One Marketplace relist write of an account under the run's execution ticket.</summary>
+public sealed record MarketplaceRelistExecution(string Ticket, string AccountId, DateTimeOffset At);

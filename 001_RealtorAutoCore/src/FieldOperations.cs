@@ -16,7 +16,10 @@ namespace RealtorAuto.Core;
 /// still awaits acknowledgement.
 /// </summary>
 public sealed record DesktopFieldRecord(string MemberId, Guid Id, string Json, long Version,
-    Guid? MutationId, string? ConflictJson, string? Error);
+    Guid? MutationId, string? ConflictJson, string? Error)
+{
+    public bool Pending => MutationId is not null;
+}
 
 public sealed class DesktopFieldSyncStore
 {

@@ -76,7 +76,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // Only undeleted advertising photos are kept, with the cover first and the rest in order:
         // a cover at order 2 with others at 1 and 3 gives 2, 1, 3.
         var originals = cloudDocument.Photos.Where(p => !p.Deleted && p.Purpose == FieldPhotoPurpose.Advertisement)
-            .OrderByDescending(p => p.Cover).ThenBy(p => p.Order).Select(p => p.Path).ToArray();
+            .OrderByDescending(p => p.Cover).ThenBy(p => p.Order).Select(p => FieldCache.Media(member, cloudDocument.Id, p.Id)).ToArray();
         // Each photo path must already exist locally before anything is saved.
         if (originals.Any(p => p == null || !File.Exists(p)))
             throw new InvalidOperationException("廣告照片還沒完整下載到這台電腦，請等同步完成。");

@@ -33,10 +33,10 @@ public sealed partial class AppViewModel : Notify, IDisposable
         var memberships = new GroupMemberships(Store);
         // Only memberships that are confirmed or pending count as joined.
         var joined = accountId is null ? [] : memberships.All(accountId)
-            .Where(x => x.Confirmed || x.Pending).Select(x => x.GroupId).ToHashSet();
+            .Where(x => x.State is MembershipState.Joined or MembershipState.Pending).Select(x => x.GroupId).ToHashSet();
         var forAccount = groups.Where(x => joined.Contains(x.Id)).ToArray();
-        var regions = Options(forAccount.Select(x => x.Region), "全部地區");
-        var types = Options(forAccount.Select(x => x.Type), "全部類型");
+        var regions = Options(forAccount.Select(x => x.RegionTag), "全部地區");
+        var types = Options(forAccount.Select(x => x.PropertyTypeTag), "全部類型");
         // Falls back to index 0, which is the "all" label that Options receives, when the current
         // filter value disappears after a reload.
         if (!regions.Contains(filterRegion)) filterRegion = regions[0];
@@ -46,10 +46,10 @@ public sealed partial class AppViewModel : Notify, IDisposable
         Changed(nameof(FilterRegion)); Changed(nameof(FilterType));
         var enabled = accountId is null ? [] : Store.EnabledGroupIds(accountId);
         var ledger = new ActionLedger(Store);
-        // Groups the join_group intents by group id so each row can count how many of its attempts
-        // succeeded.
-        var intents = ledger.GetIntents(accountId).Where(x => x.Action == "join_group")
-            .ToLookup(x => x.ObjectId);
+        // Groups the share intents by group id so each row can count how many of its attempts
+        // were verified.
+        var intents = ledger.GetIntents(accountId).Where(x => x.Kind == ActionKind.Share && x.GroupId != null)
+            .ToLookup(x => x.GroupId!);
         var posts = ledger.GetGroupPosts().ToLookup(x => x.GroupId);
         var firstAttempts = accountId is null
             ? new Dictionary<string, DateTimeOffset>()
@@ -58,8 +58,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // as joined at the first scan.
         firstGroupScans.TryGetValue(accountId ?? "", out var firstScan);
         var rows = forAccount
-            .Where(group => (filterRegion == "全部地區" || group.Region == filterRegion) &&
-                (filterType == "全部類型" || group.Type == filterType))
+            .Where(group => (filterRegion == "全部地區" || group.RegionTag == filterRegion) &&
+                (filterType == "全部類型" || group.PropertyTypeTag == filterType))
             .Select(group =>
             {
                 var matching = intents[group.Id].ToArray();
@@ -77,8 +77,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // succeeded shows "2/3", and no intents shows "—". Posts count confirmed
                 // deliveries in the same way.
                 return new GroupRow(group with { Enabled = enabled.Contains(group.Id) },
-                    matching.Length == 0 ? "—" : $"{matching.Count(x => x.Status == "succeeded")}/{matching.Length}",
-                    sent.Length == 0 ? "—" : $"{sent.Count(x => x.DeliveryState == "confirmed")}/{sent.Length}",
+                    matching.Length == 0 ? "—" : $"{matching.Count(x => x.State == IntentState.Verified)}/{matching.Length}",
+                    sent.Length == 0 ? "—" : $"{sent.Count(x => x.State == PostState.Verified)}/{sent.Length}",
                     state);
             }).ToList();
         Replace(Groups, rows);
@@ -98,6 +98,17 @@ public sealed partial class AppViewModel : Notify, IDisposable
             foreach (var group in publishable)
                 PublishGroups.Add(new GroupSelection(group) { Selected = selected.Contains(group.Id) });
         }
+    }
+    /// <summary>
+    /// The "all" label first, then each tag once in order, split on 、 as TagMatches reads them, and
+    /// 未分類 last when a group has no tag.
+    /// </summary>
+    static string[] Options(IEnumerable<string> tags, string allLabel)
+    {
+        var list = tags.ToArray();
+        var named = list.SelectMany(tag => tag.Split('、', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            .Distinct().Order(StringComparer.Ordinal);
+        return [allLabel, .. named, .. list.Any(string.IsNullOrWhiteSpace) ? new[] { "未分類" } : []];
     }
     static void UpdateFilterOptions(ObservableCollection<string> current, string[] options)
     {
@@ -230,15 +241,15 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 var remaining = dayEnd - DateTimeOffset.UtcNow;
                 var text = remaining <= TimeSpan.Zero
                     ? "正在收尾；這是今天最後一個帳號，完成後會回到 1:00 PM–9:00 PM。"
-                    : $"目前巡查 {account.Name}；今天集合剩餘 {remaining.Days} 日 {remaining.Hours} 小時 {remaining.Minutes} 分，可讓電腦與瀏覽器保持開啟。";
-                Dispatcher.Invoke(() => Message = text);
+                    : $"目前巡查 {account.DisplayName}；今天集合剩餘 {remaining.Days} 日 {remaining.Hours} 小時 {remaining.Minutes} 分，可讓電腦與瀏覽器保持開啟。";
+                System.Windows.Application.Current.Dispatcher.Invoke(() => Message = text);
             };
             status();
             try
             {
                 await new Automation.MarketplaceRelistWorker(browser).ExecuteAsync(async token =>
                     await cloud.ReportMarketplaceRelistResultAsync(new MarketplaceRelistExecution(ticket.Token,
-                        ticket.Id, account.Id, DateTimeOffset.UtcNow, token), Store, token),
+                        account.Id, DateTimeOffset.UtcNow), Store, token),
                     deadline.Token, status);
                 // Finish is reached only when the worker completes without throwing.
                 inspection.Finish(account.Id, startedAt, DateTimeOffset.UtcNow);
