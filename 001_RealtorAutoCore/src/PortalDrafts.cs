@@ -664,6 +664,17 @@ public sealed partial class PortalDrafts {
         Write(db, tx, updated); tx.Commit(); return updated;
     }
     /// <summary>
+    /// Cancels a preview that was never sent: only a Prepared or Confirmed plan with no submit
+    /// time. A started plan keeps its record and can only be verified.
+    /// </summary>
+    public void Cancel(Guid id) {
+        using var db = store.Open(); using var tx = db.BeginTransaction();
+        var plan = Read(db, tx).Single(p => p.Id == id);
+        if (plan.State is not (PortalDraftState.Prepared or PortalDraftState.Confirmed) || plan.SubmittedAt != null)
+            throw new InvalidOperationException("這份紀錄已開始送出，不能取消；請改用查證。");
+        Write(db, tx, plan with { State = PortalDraftState.Cancelled }); tx.Commit();
+    }
+    /// <summary>
     /// Moves a confirmed plan that is not a creation to Submitted. It needs a complete inventory
     /// for the same identity, at most 60 seconds old, and no other pending plan on the account.
     /// Matches must agree with the plan: none when there is no existing id, otherwise exactly one

@@ -63,6 +63,11 @@ public sealed record SocialJobInfo(
         };
 }
 
+/// <summary>Body of a job request made under a fresh execution ticket.</summary>
+public sealed record SocialExecutionRequest(string Ticket);
+/// <summary>Asks the service to match a job against the post the person found on the platform.</summary>
+public sealed record SocialReconcileRequest(string PostUrl);
+
 public static class SocialContent
 {
     public static string DefaultBody(PublicProperty facts, SocialPlatform platform)

@@ -196,6 +196,12 @@ public sealed partial class AppViewModel : Notify, IDisposable {
             Changed(nameof(RakuyaPhotoSummary));
         }
     }
+    /// <summary>
+    /// With a layout photo chosen, that photo goes up as the layout and the rest as housing photos.
+    /// </summary>
+    public string RakuyaPhotoSummary => SelectedProperty is not { } draft ? "" : SelectedRakuyaLayoutPhoto?.Value is { } index
+        ? $"房屋照片 {draft.OriginalPhotos.Length - 1} 張，格局圖：照片 {index + 1}"
+        : $"房屋照片 {draft.OriginalPhotos.Length} 張，不另外上傳格局圖";
     public BitmapSource? RakuyaLayoutPreview { get => rakuyaLayoutPreview; private set => Set(ref rakuyaLayoutPreview, value); }
     /// <summary>
     /// Identifies the saved photo set: a new ID, or a change in path or order, gives a new context.
@@ -262,14 +268,10 @@ public sealed partial class AppViewModel : Notify, IDisposable {
             // and lowercasing; an empty box is accepted.
             if (!string.IsNullOrWhiteSpace(PortalExistingId) && PortalExistingId.Trim().ToLowerInvariant() != existingId)
                 throw new InvalidOperationException("原編號欄與剛讀取的原關閉物件不同，請先核對，不會改寫其他物件。");
-            // Progress<T> posts back to the context it was created on, so the status text can be
-            // updated from the background task.
-            var progress = new Progress<string>(text => LoginHint = Message = text);
-            var journal = PortalJournal;
             RakuyaFieldStatus = Message = "正在固定原網站欄位、完整清單與原照片，完成後會開啟完整核對預覽；尚未送出網站…";
-            var plan = await Task.Run(() => preserveOriginal
-                ? cloud.CreateRakuyaOriginalFieldPreserveDraftAsync(Store, input.Draft.Id, input.Brand, input.Account, entrustment, existingId, journal, progress, stop.Token)
-                : cloud.CreateRakuyaFullReviewDraftAsync(Store, input.Draft.Id, input.Brand, input.Account, entrustment, input.Draft.OriginalPhotos, layout, existingId, journal, progress, stop.Token), stop.Token);
+            // The review is captured again from the read listing's editor page.
+            var source = new Uri(input.Original.Before.Items.Single(item => item.Id == existingId).EditUrl);
+            var plan = await PrepareRakuyaDraftFrozenAsync((input.Draft, source, input.Account, layout), entrustment, existingId, preserveOriginal);
             RefreshPortalHistory();
             // If the agent switched property, portal or account while the draft was built, the
             // plan stays saved but is not opened, so the open view never shows another listing's

@@ -400,6 +400,20 @@ public sealed partial class AppViewModel : Notify, IDisposable
     private string IllustrationPath(PropertyDraft draft) =>
         Path.Combine(Store.Workspace, "rendered", "illustrations", draft.Id.ToString("N") + "-" + IllustrationCategory(draft.Facts) + ".png");
 
+    /// <summary>
+    /// Covers render as PNG; the JPEG choice (the dialog's second filter) re-encodes the render
+    /// beside it.
+    /// </summary>
+    private static string ExportFormat(string png, Microsoft.Win32.SaveFileDialog dialog)
+    {
+        if (dialog.FilterIndex != 2) return png;
+        var jpeg = Path.ChangeExtension(png, ".jpg");
+        using var bitmap = SkiaSharp.SKBitmap.Decode(png);
+        using var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 92);
+        File.WriteAllBytes(jpeg, data.ToArray());
+        return jpeg;
+    }
+
     private Task<MarketingAssets> MakeCoverAsync(PropertyDraft draft)
     {
         var brand = Store.GetBrand();

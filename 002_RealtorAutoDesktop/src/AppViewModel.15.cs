@@ -247,8 +247,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
     void InitializeSocialCommands()
     {
         InitializeSocialPublishCommands();
-        ConnectInstagramCommand = Command(() => ConnectSocialAccountAsync(SocialPlatform.Instagram));
-        ConnectThreadsCommand = Command(() => ConnectSocialAccountAsync(SocialPlatform.Threads));
+        ConnectInstagramCommand = Command(() => ConnectSocialPlatformAsync(SocialPlatform.Instagram));
+        ConnectThreadsCommand = Command(() => ConnectSocialPlatformAsync(SocialPlatform.Threads));
         // Needs a login token, and replaces the account list as a whole with the server's answer.
         RefreshSocialAccountsCommand = Command(async () =>
         {

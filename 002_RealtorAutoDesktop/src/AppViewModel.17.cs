@@ -331,7 +331,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     /// <summary>
     /// Requires a selected field draft and passes only its document id.
     /// </summary>
-    private Task AdoptSelectedFieldDraftAsync() => AdoptFieldDraftAsync((SelectedFieldDraft ?? throw new InvalidOperationException("請先從清單選一筆現場草稿。")).Document.Id);
+    private Task AdoptSelectedFieldDraftAsync() => ConvertFieldDraftAsync((SelectedFieldDraft ?? throw new InvalidOperationException("請先從清單選一筆現場草稿。")).Document.Id);
 
     private Task ConnectSocialPlatformAsync(SocialPlatform platform)
     {

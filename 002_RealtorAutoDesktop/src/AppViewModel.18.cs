@@ -19,7 +19,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         PortalEntrustment entrustment, string? existingId, bool preserveOriginal = false)
     {
         var journal = new PortalDrafts(Store);
-        // The review is captured at the current time, with log messages sanitized, before the
+        // The review is captured at the current time, its progress shown as status messages, before the
         // journal call, so the prepared plan is built from this captured review.
         var review = await new RealtorAuto.Automation.PortalRakuyaReviewPreparation(Store).CaptureAsync(
             input.Item.Facts,
@@ -27,7 +27,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             input.Alias,
             input.Layout,
             DateTimeOffset.UtcNow,
-            message => Log(PortalAdapterData.SanitizeDiagnostic(message)),
+            message => Message = message,
             stop.Token,
             preserveOriginal);
         return journal.Prepare(
@@ -170,7 +170,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
 
         // Assets are built off the UI thread, and cancellation is checked again before the
         // snapshot is prepared.
-        var assets = await Task.Run(() => CreateMarketingAssets(draft), stop.Token);
+        var assets = await Task.Run(() => MarketingMedia.Generate(draft, Store.GetBrand(), Path.Combine(Store.Workspace, "rendered")), stop.Token);
         stop.Token.ThrowIfCancellationRequested();
         var snapshot = new PublicationService(Store).Prepare(draft.Id, DateTimeOffset.UtcNow, assets.Photos);
         if (SelectedProperty?.Id == draft.Id) VersionDetails = Versions(draft.Id);

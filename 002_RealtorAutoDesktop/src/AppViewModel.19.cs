@@ -61,7 +61,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 // than 30 minutes are dropped. For example, a plan prepared 31 minutes ago is
                 // cancelled and rebuilt.
                 if (existing != null &&
-                    (existing.Entrustment != PortalEntrustment.Method ||
+                    (existing.Entrustment != PortalEntrustment.General ||
                      !Equals(existing.PhotoSections?.LayoutIndex, PortalPhotoSections.LayoutForCreation(property)) ||
                      DateTimeOffset.UtcNow - existing.PreparedAt > TimeSpan.FromMinutes(30)))
                 {

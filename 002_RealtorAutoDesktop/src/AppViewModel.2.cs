@@ -115,8 +115,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 {
                     string? available = null;
                     UpdateService probe = new();
-                    string result = await probe.CheckAsync(status: null,
-                        readyToInstall: version => available = version, waitForReady: false);
+                    string result = await probe.CheckAsync(progress: null,
+                        found: version => available = version, download: false);
                     if (token.IsCancellationRequested) break;
                     if (revision == dailyUpdates.Revision)
                     {
@@ -182,7 +182,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                 }
             }
             if (!PreparingUpdate && cloud.Token is not null && cloud.Member is not null && DateTimeOffset.UtcNow >= nextFieldSync)
-                await SyncFieldDraftsAsync(applyRemote: false);
+                await SyncFieldDraftsAsync(waitForCurrent: false);
             // nextHeartbeat holds Unix milliseconds and is read with Interlocked because
             // RefreshLocal resets it to 0 to force an immediate heartbeat.
             if (!PreparingUpdate && cloud.Token is not null && cloud.Binding is { } binding && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() >= Interlocked.Read(ref nextHeartbeat))
@@ -261,9 +261,9 @@ public sealed partial class AppViewModel : Notify, IDisposable
         DateTimeOffset now = DateTimeOffset.UtcNow;
         SchedulerQueue local = new(Store);
         DashboardSummary nextSummary = local.Summary(now);
-        // Social history entries whose Status is "未知" are added to the queue's Unknown count, e.g.
+        // Social history entries whose job state is Unknown are added to the queue's Unknown count, e.g.
         // 2 from the queue plus 3 from history gives 5.
-        nextSummary = nextSummary with { Unknown = nextSummary.Unknown + SocialHistory.Count(h => h.Status == "未知") };
+        nextSummary = nextSummary with { Unknown = nextSummary.Unknown + SocialHistory.Count(h => h.Job?.State == SocialJobState.Unknown) };
         // Summary is compared by value; only a change resets nextHeartbeat so the monitor loop
         // sends one on its next tick.
         if (Summary != nextSummary)

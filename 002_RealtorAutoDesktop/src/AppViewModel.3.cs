@@ -123,7 +123,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             }
             CatalogStatus = $"{work.Account.DisplayName} · 正在查詢「{group.Name}」的入會狀態。";
             await GroupJoinService.RunAsync(Store, work.Account, new[] { group }, true,
-                cancellationToken: operation.Token, foreground: true);
+                null, operation.Token, background: false);
             GroupMembership? result = new GroupMemberships(Store).Get(work.Account.Id, group.Id);
             // Only pending approval or joined counts as settled; a missing record also needs
             // attention.
@@ -255,7 +255,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             try
             {
                 await GroupJoinService.RunAsync(Store, account, [group], false,
-                    cancellationToken: stop.Token, foreground: true);
+                    null, stop.Token, background: false);
                 new CatalogJoinQueue(Store).ClearResolved(member.Id, account.Id);
                 CatalogStatus = $"{account.DisplayName} · {group.Name} · {GroupMemberships.Label(journal.Get(account.Id, group.Id)?.State)}";
             }
@@ -313,7 +313,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     await GroupJoinService.OpenManualAsync(Store, account, groups[0], reporter, operation.Token);
                 else
                     await GroupJoinService.RunAsync(Store, account, groups, false, reporter,
-                        cancellationToken: operation.Token, foreground: true);
+                        operation.Token, background: false);
                 // An empty owner id is used when no member is signed in.
                 new CatalogJoinQueue(Store).ClearResolved(cloud.Member?.Id ?? "", account.Id);
                 outcomes.Add(account.DisplayName);

@@ -345,7 +345,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             // A cancelled or closed dialog sets opened.
             if (OpenFieldEditor(document))
             {
-                await AdoptFieldDraftAsync(document.Id);
+                await ConvertFieldDraftAsync(document.Id);
                 return;
             }
             opened = true;
@@ -411,7 +411,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
             FieldCache.Edit(member, document.Id, DataJson.Serialize(document));
             await EditAndSyncFieldDraftAsync(document);
         });
-        AdoptFieldDraftCommand = Command(AdoptFieldDraftAsync);
+        AdoptFieldDraftCommand = Command(AdoptSelectedFieldDraftAsync);
         // Built directly rather than through Command: it takes the semaphore itself and turns
         // cancellation into the stop message.
         DeleteFieldDraftCommand = new ActionCommand(async () =>
@@ -470,7 +470,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     async Task EditAndSyncFieldDraftAsync(FieldPropertyDocument document)
     {
         ShowFieldDrafts = true;
-        if (OpenFieldEditor(document)) await AdoptFieldDraftAsync(document.Id);
+        if (OpenFieldEditor(document)) await ConvertFieldDraftAsync(document.Id);
         else await SyncFieldDraftsAsync();
     }
 
@@ -494,7 +494,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     FieldCache.Edit(member, edited.Id, DataJson.Serialize(edited));
                     RefreshFieldRows();
                 },
-                importPhoto: (photo, path) =>
+                addPhoto: (photo, path) =>
                 {
                     // Imported photos are copied under the workspace, in a folder named by the
                     // hashed member and the draft id. Because overwrite is false, a copy that
@@ -505,10 +505,10 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     File.Copy(path, copy, overwrite: false);
                     FieldCache.Media(member, doc.Id, photo, copy);
                 },
-                mediaPath: photo => FieldCache.Media(member, doc.Id, photo),
-                traditionalEditRequest: () => FieldCache.Get(member, doc.Id)?.ConflictJson is null ? null
+                photoPath: photo => FieldCache.Media(member, doc.Id, photo),
+                localSaveNotice: () => FieldCache.Get(member, doc.Id)?.ConflictJson is null ? null
                     : "已存到這台電腦，兩端版本都已保留。請關閉此視窗，按「處理手機／電腦修改衝突」選擇保留的內容；目前不會上傳或覆蓋雲端。",
-                editTraditionalFacts: Store.GetProperties(includeArchived: true).Any(p => p.Id == doc.Id))
+                editingFormal: Store.GetProperties(includeArchived: true).Any(p => p.Id == doc.Id))
             {
                 DataContext = this,
                 Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)

@@ -84,7 +84,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         Replace(Groups, rows);
         // The summary counts every joined group but only the rows that pass the filters, so the
         // two totals differ whenever a filter is active.
-        MyGroupsSummary = $"已加入 {forAccount.Length} 個 · 目前顯示 {rows.Count} 個 · 顯示中已啟用 {rows.Count(row => row.Enabled)} 個";
+        MyGroupsSummary = $"已加入 {forAccount.Length} 個 · 目前顯示 {rows.Count} 個 · 顯示中已啟用 {rows.Count(row => row.Group.Enabled)} 個";
         Changed(nameof(MyGroupsSummary));
         var publishIds = SelectedAccount is null ? [] : Store.EnabledGroupIds(SelectedAccount.Id);
         var publishable = groups.Where(x => joined.Contains(x.Id)).ToArray();

@@ -219,8 +219,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // against plain continuation.
         Run591BackfillCommand = Command(() => Run591BackfillAsync(false));
         Verify591BackfillCommand = Command(() => Run591BackfillAsync(true));
-        Continue591BackfillCommand = Command(() => Continue591BackfillOrPhotosAsync(false));
-        Rebuild591PhotosCommand = Command(() => Continue591BackfillOrPhotosAsync(true));
+        Continue591BackfillCommand = Command(() => IdentifyCurrent591Async(false));
+        Rebuild591PhotosCommand = Command(() => IdentifyCurrent591Async(true));
         Resume591ResolvedSaveCommand = Command(async () =>
         {
             // The selection is validated while the dialog is built, so an invalid plan throws
