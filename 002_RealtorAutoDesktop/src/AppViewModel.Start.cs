@@ -24,7 +24,7 @@ public sealed partial class AppViewModel
         nextProfileRead = []; catalogRows = []; joinReadbacks = []; firstGroupScans = []; pendingScheduleChecks = [];
         Properties = []; Accounts = []; Intents = []; Tasks = []; PortalHistory = []; PortalUploadHistory = [];
         PortalRakuyaItems = []; PortalRakuyaCandidates = []; PortalRakuyaOriginalRows = []; RakuyaPhotoChoices = [];
-        PropertyRows = []; PublishGroups = []; TimelineHistory = []; RecoveryAccounts = []; Portal591FieldRows = [];
+        PropertyRows = []; PublishGroups = []; TimelineHistory = []; RecoveryAccounts = []; Portal591FieldRows = []; Portal591Items = [];
         PortalTargets = [new(PropertyPortal.Sale591, "591"), new(PropertyPortal.Rakuya, "樂屋網")];
         PortalEntrustments = [new(PortalEntrustment.General, "一般委託"), new(PortalEntrustment.Exclusive, "專任委託")];
         CatalogRegions = ["全部地區", .. BundledGroupCatalog.Regions];
