@@ -26,12 +26,11 @@ public sealed partial class AppViewModel : Notify, IDisposable
         var account = Choose591CreationAccount();
         if (account == null) return;
         var identity = new PortalIdentity(PropertyPortal.Sale591, account);
-        // A plan counts as the same listing only when its type, source signature and portal slug
-        // all match.
+        // A plan counts as the same listing when it is a live creation plan of this property on the
+        // same portal account.
         var existing = PortalHistory.FirstOrDefault(plan =>
-            plan.Origin.Type == PlanType.Creation &&
-            plan.Origin.SourceSignature == PortalSourcePack.SourceSignature(property) &&
-            plan.PortalSlug == identity.Slug);
+            plan.CreateNew && plan.State != PortalDraftState.Cancelled &&
+            plan.PropertyId == property.Id && plan.Identity == identity);
         if (existing?.State == PortalDraftState.CreationVerified)
         {
             Message = $"已上拋至{existing.PortalLabel}，新編號 {existing.ExternalId}。";
@@ -68,7 +67,8 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     PortalJournal.Cancel(existing.Id);
                     existing = null;
                 }
-                existing ??= await Task.Run(() => planner.Prepare(property, identity, 1, BuildCreationPhotos()), stop.Token);
+                existing ??= await Task.Run(() => PortalJournal.Prepare(property.Id, identity, PortalEntrustment.General, DateTimeOffset.UtcNow,
+                    layoutPhotoIndex: PortalPhotoSections.LayoutForCreation(property), createNew: true), stop.Token);
                 if (existing.State == PortalDraftState.Prepared) existing = PortalJournal.Confirm(existing.Id, DateTimeOffset.UtcNow);
                 existing = await planner.RunAsync(
                     existing.Id,

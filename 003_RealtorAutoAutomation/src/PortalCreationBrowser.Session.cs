@@ -1,7 +1,9 @@
 /*
  * Opens the portal account of a creation plan for checking: the account's inventory as the journal
- * compares it, and one saved listing read back from its editor with its photos frozen.
+ * compares it, and one saved listing read back from its editor with its photos frozen. RunAsync
+ * sends one confirmed creation plan through that session.
  */
+using System.Globalization;
 using Microsoft.Playwright;
 using RealtorAuto.Core;
 
@@ -58,6 +60,82 @@ public sealed partial class PortalCreationBrowser
                 await ReadAddressAsync(page, false), await DescriptionInput(page, false).InnerTextAsync(),
                 await ReadPhotos(sources, PropertyPortal.Rakuya, token), LayoutPhotoCount: edit.LayoutPhotoUrls.Length);
         });
+    }
+
+    /// <summary>
+    /// Sends one confirmed creation plan. The baseline inventory is recorded before anything is
+    /// typed; the form is filled and the photos uploaded; the person fills the address and looks
+    /// the form over; every field and photo is read back against the plan, and the save is stamped
+    /// in the journal before the single save click. The new listing is then looked up and read back
+    /// as VerifyAsync does.
+    /// </summary>
+    public async Task<PortalDraftPlan> RunAsync(Guid planId, Func<string, CancellationToken, Task> askUser,
+        Action<string> progress, CancellationToken ct)
+    {
+        var journal = new PortalDrafts(store);
+        var plan = journal.Get(planId);
+        if (!plan.CreateNew || plan.State != PortalDraftState.Confirmed)
+            throw new NeedsUserException("請先核對這筆上拋預覽。");
+        var sale591 = plan.Identity.Portal == PropertyPortal.Sale591;
+        var session = await OpenAsync(plan, ct);
+        await using var owned = session.Owned;
+        progress("正在記錄網站目前的物件清單…");
+        plan = journal.BeginCreation(plan.Id, await session.Inventory(ct), DateTimeOffset.UtcNow);
+        var page = session.Page();
+        void Guard() => RequireCreationPage(page.Url, plan.Identity.Portal);
+        if (sale591)
+        {
+            var selection = Portal591SaleSelection.FromFacts(plan.Facts)
+                ?? throw new NeedsUserException("這筆物件的 591 分類無法確認。");
+            await page.GotoAsync(Sale591Picker, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
+            await Select591SaleCategoryAsync(page, selection, ct);
+        }
+        else
+        {
+            await page.GotoAsync(RakuyaCreate, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
+            Guard();
+        }
+        progress("正在填入標題、價格、說明與固定欄位…");
+        await (await TitleInput(page, sale591)).FillAsync(plan.Facts.Title);
+        await PriceInput(page, sale591).FillAsync(plan.Facts.SalePriceWan?.ToString(CultureInfo.InvariantCulture) ?? "");
+        await DescriptionInput(page, sale591).FillAsync(plan.Description);
+        string? direction = null;
+        if (sale591)
+        {
+            await CheckFixed591SaleFieldsAsync(page, plan.Facts.AdditionalFacts.GetValueOrDefault("房屋現況"), fill: true, Guard);
+            await Check591ParkingChoicesAsync(page, plan.Facts, fill: true);
+            direction = await Check591DirectionAsync(page, plan.Facts.Orientation, fill: true, Guard);
+            await Check591SingleFloorHomeAsync(page, plan.Facts, (input, value) => input.FillAsync(value), Guard);
+        }
+        else await GeneralRakuyaEntrustmentAsync(page, fill: true);
+        progress("正在上傳照片…");
+        var (staged, received) = await UploadPhotosAsync(page, plan, ct);
+        await askUser($"請在網站填入地址「{plan.Facts.Address}」與樓層，並看過整份表單；完成後按繼續。尚未儲存。", ct);
+        var parking = await RequirePreparedContent(page, plan, sale591, staged, received);
+        if (sale591)
+        {
+            var initial = await ReadReady591SaveViewAsync(page);
+            var save = SaveControl(page, PropertyPortal.Sale591);
+            await RequireSaveControlReadyAsync(save, ct);
+            var thumbnails = await Capture591ThumbnailsAsync(plan, staged, ct)
+                ?? throw new NeedsUserException("591 的照片縮圖無法核對，這次沒有儲存。");
+            plan = journal.RecordCreationSave(plan.Id, DateTimeOffset.UtcNow,
+                await Read591BuyerFeeAsync(page, Portal591Defaults.BuyerPaysServiceFee(plan.Disclosure)), parking, thumbnails, direction);
+            await save.ClickSpacedAsync(null, ct);
+            await WaitFor591SaveAsync(page, initial, ct);
+        }
+        else
+        {
+            var stock = await RakuyaStockControlAsync(page);
+            await RequireSaveControlReadyAsync(stock, ct);
+            plan = journal.RecordCreationSave(plan.Id, DateTimeOffset.UtcNow, null);
+            await SubmitRakuyaStockAsync(page, stock, () =>
+            {
+                if (page.IsClosed) throw new NeedsUserException("樂屋視窗已關閉，請查證這次上拋。");
+            }, progress, ct);
+        }
+        progress("正在核對網站新增的物件…");
+        return await VerifyAsync(journal, plan, session, ct);
     }
 
     /// <summary>The 591 form's photos in section order: housing photos, then the layout photo when the plan has one.</summary>
