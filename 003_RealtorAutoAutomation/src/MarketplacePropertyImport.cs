@@ -59,6 +59,68 @@ public static class MarketplacePropertyImport
                 new PropertyDraft { Facts = facts, OriginalPhotos = photos }, out _, expectedProperty: draft.Id);
     }
 
+    /// <summary>
+    /// Sweeps the account's "Your listings" page into the properties. Every card whose caption reads
+    /// as a title and a price is opened on its own listing page, and its details, photos and photo
+    /// text are read as RefreshImportedDraftAsync reads them. A listing already mapped to a property
+    /// counts as existing, or as repaired when its missing facts or photos were filled in. The page
+    /// is scrolled until its bottom shows; Complete tells whether it was reached.
+    /// </summary>
+    public static async Task<MarketplaceImportResult> ReadAsync(LocalStore store, FacebookAccount account,
+        Action<string> progress, CancellationToken ct)
+    {
+        await using var session = await BrowserSession.OpenAsync(store, account, true, ct);
+        IPage page = session.WorkPage;
+        var guard = new HardStopGuard(session);
+        progress("正在讀取 " + account.DisplayName + " 的 Marketplace 刊登清單…");
+        await page.GotoAsync(Seller, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
+        await guard.VerifyAsync(ct);
+        var links = page.Locator("a[href*='/marketplace/item/']").Filter(new() { Visible = true });
+        var listings = new Dictionary<string, (string Title, long Price)>();
+        int skipped = 0, rounds = 0;
+        bool complete;
+        do
+        {
+            ct.ThrowIfCancellationRequested();
+            var count = await links.CountAsync();
+            for (var i = 0; i < count; i++)
+            {
+                var link = links.Nth(i);
+                var href = await link.GetAttributeAsync("href");
+                var id = href is null ? null : FacebookUrls.ListingId(new Uri(new Uri(page.Url), href).AbsoluteUri);
+                if (id is null || listings.ContainsKey(id)) continue;
+                var caption = Card.Match((await link.GetAttributeAsync("aria-label") ?? await link.InnerTextAsync()).Trim());
+                if (!caption.Success) { skipped++; continue; }
+                listings[id] = (caption.Groups["title"].Value.Trim(), long.Parse(caption.Groups["price"].Value.Replace(",", "")));
+            }
+            complete = count == 0 || await ScrollInventoryAsync(links.Last, ct);
+        } while (!complete && ++rounds < 60);
+        int imported = 0, existing = 0, incomplete = 0, withoutPhoto = 0, repairedCount = 0, ambiguous = 0;
+        foreach (var (id, (title, price)) in listings)
+        {
+            progress($"正在讀取「{title}」（{imported + existing + repairedCount + incomplete + ambiguous + 1}／{listings.Count}）…");
+            var url = "https://www.facebook.com/marketplace/item/" + id + "/";
+            await page.GotoAsync(url, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
+            await guard.VerifyAsync(ct);
+            var heading = await FindListingTitleAsync(page, id, title);
+            var (description, details) = await ReadDetailsAsync(page, heading);
+            var photos = await ReadPhotosAsync(page, session.Context, await heading.InnerTextAsync(), store.Workspace, ct);
+            var facts = MarketplaceImportFacts.ReadWithPhotoText(title, price, description, url, details,
+                await MarketplacePhotoText.ReadAsync(photos, ct));
+            if (facts is null) { incomplete++; continue; }
+            if (photos.Length == 0) withoutPhoto++;
+            try
+            {
+                if (store.ImportMarketplaceProperty(account.Id, id, new PropertyDraft { Facts = facts, OriginalPhotos = photos },
+                    out var repaired, sellerTitle: title)) imported++;
+                else if (repaired) repairedCount++;
+                else existing++;
+            }
+            catch (MarketplaceImportAmbiguousException) { ambiguous++; }
+        }
+        return new(imported, existing, skipped, incomplete, withoutPhoto, complete, repairedCount, ambiguous);
+    }
+
     internal static async Task<ILocator> FindListingTitleAsync(IPage page, string listingId,
         params string[] titles)
     {
