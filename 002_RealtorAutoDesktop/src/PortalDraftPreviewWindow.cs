@@ -1,9 +1,8 @@
 /*
  * Builds a review window in code: a column of wrapped text lines and photo thumbnail grids,
- * followed by a checkbox, a confirm button and a close button. The `rakuyaExecution` flag switches
- * between a short pre-publish notice and a detailed comparison view, which adds stored review
- * data, optional price, area and yield lines, and photo groups taken from the plan's reorder
- * indexes. The confirm button is enabled only while the checkbox is ticked. A click sets
+ * followed by a checkbox, a confirm button and a close button. The plan's text and photos are shown
+ * by section, with a notice for each change the caller allows. A Rakuya plan with a frozen review
+ * (`rakuyaExecution`) adds the review's field rows, notes and original photos. The confirm button is enabled only while the checkbox is ticked. A click sets
  * DialogResult to true unless one of the 30-minute age checks stops it first.
  */
 using System.Windows;
@@ -13,12 +12,15 @@ using RealtorAuto.Core;
 namespace RealtorAuto.Desktop;
 public sealed class PortalDraftPreviewWindow:Window
 {
-    public PortalDraftPreviewWindow(PortalDraftPlan plan,bool rakuyaExecution=false)
+    public PortalDraftPreviewWindow(PortalDraftPlan plan,bool includeOverwriteField=false,bool includeAddress=false,bool includeRakuyaDiscard=false,bool saveRenewalAsAuthorized=false)
     {
-        // Evaluated once, when the window is built. Content validation must pass, and in
-        // `rakuyaExecution` mode one more condition must also hold: the filler can execute, the
-        // photos are not ready, or publishing is blocked.
-        var canContinue=PublicationService.ValidatePortalDraftContent(plan.Content)&&(!rakuyaExecution||RakuyaDraftFiller.CanExecute(plan)||!plan.PhotosReady||plan.PublishingBlockedByRakuya);
+        // A Rakuya plan with a frozen review shows the detailed comparison view.
+        var rakuyaExecution=plan.Identity.Portal==PropertyPortal.Rakuya&&plan.RakuyaReview is not null;
+        // Evaluated once, when the window is built: every frozen photo and the frozen review must
+        // still match their files.
+        var canContinue=true;
+        try{foreach(var photo in plan.Photos)PublicationService.VerifyPhoto(photo);plan.RakuyaReview?.Verify();}
+        catch(Exception ex) when(ex is InvalidOperationException or InvalidDataException or IOException){canContinue=false;}
         var body=new StackPanel{Margin=new Thickness(24)};
         // Start time for the 30-minute limit on how long the window may stay open before
         // confirming.
@@ -54,47 +56,32 @@ public sealed class PortalDraftPreviewWindow:Window
                 stack.Children.Add(new TextBlock{Text=plan.PhotoLabel(index),Margin=new Thickness(0,6,0,0)});panel.Children.Add(stack);
             }
         }
-        line(rakuyaExecution?"就到這裡，樂屋已經填上、尚未發布":"就到這裡，我還沒有發布",22);
-        line(rakuyaExecution
-            ?"我已經依 Phase0 路線與原網站資料填上並圈選房屋。請開啟此分頁檢查價格、定期收益、建物面積、地址、建築年月、備註與照片。確認無誤後按「檢查完畢，可以送出審查」；輸入、登入或驗證界面會取代填寫區，圈選與填色也會顯示目前頁面狀態。發布將另行啟用。"
-            :"我還沒有把內容送到房仲王。請先檢查價格、定期收益、建物面積、地址、建築年月、備註與照片；確認無誤後，才請我準備發布。");
+        line(rakuyaExecution?"就到這裡，樂屋原物件已讀取並固定、尚未回填":"就到這裡，我還沒有送出",22);
+        line($"{plan.PortalLabel}｜{plan.EntrustmentLabel}｜{plan.Facts.Title}｜{plan.Facts.DisplayPrice}");
+        line(plan.Description);
+        if(!string.IsNullOrWhiteSpace(plan.Disclosure))line(plan.Disclosure);
+        if(!canContinue)line("照片或原網站資料已與準備時不同，請關閉後重新核對。");
+        // The notices name what this continuation is allowed to change on the portal.
+        if(includeOverwriteField)line("網站上的原欄位會改成以上內容。");
+        if(includeAddress)line($"地址會填入「{plan.Facts.Address}」。");
+        if(includeRakuyaDiscard)line("樂屋原有的房屋照片與格局圖會被以下照片取代。");
+        if(saveRenewalAsAuthorized)line("核對完成後按下確認，即同意這次回填的儲存。");
+        if(plan.PhotoSections is {} sections)
+        {
+            selected(sections.HousingIndexes,"房屋照片");
+            if(sections.LayoutIndex is {} layout)selected([layout],"格局圖");
+        }
+        else selected(Enumerable.Range(0,plan.Photos.Length),"照片");
         if(rakuyaExecution)
         {
-            // The review comes from the filler when it can execute and otherwise from the plan,
-            // and it may be null; a null review skips the summary and photo sections.
-            PortalRakuyaFrozenReview? review=RakuyaDraftFiller.CanExecute(plan)?RakuyaDraftFiller.FrozenReview():plan.RakuyaReview;
-            string mismatch="原網站資料需要覆蓋或補讀，我會先停下來等新核對結果。";
-            if(review is not null)
-            {
-                line($"原網站資料摘要（7月重新核對：{review.CheckedAt:yyyy/MM/dd HH:mm}）：");
-                line($"仲介會社：{review.BrokerInformation.Lines[0]}");
-                line($"物件編號 {review.BrokerInformation.ManagementNumber}｜管理分類「{review.BrokerInformation.ClassificationBookDescription}」｜內部登錄 {review.ComparisonResult!.InternalRecordDate:M}/{review.ComparisonResult.InternalRecordDate.Day}");
-                line($"屋名「{plan.OriginalPropertyNameSummary}」→「{plan.ComparisonResult!.SuggestedDraftPropertyName}」");
-                line($"本次核對橋中心：{review.Bridge.Lines[0]}");
-                // The price, area and yield lines each appear only when the matching plan.Include
-                // flag is set.
-                if(plan.Include.RentSwitch)line($"房賃料「{plan.OriginalPriceSummary}」沿用");
-                if(plan.Include.BuildingArea)line($"延床建物面積「{plan.OriginalAreaSummary}」沿用");
-                string construction=new ConstructionDateRange(review.ComparisonResult.ExistingConstructionDate!).ToSuumoRange();
-                line($"建物年月「{review.ComparisonResult.ExistingConstructionDate!.Summary}」沿用（SUUMO {construction}）");
-                if(plan.Include.RentalYield)line($"年間収入「{plan.OriginalYieldSummary}」沿用");
-                photos(review.Photos,"原網站維護照片順序");
-                selected(plan.RakuyaPhotoReorder!.BookBoundaries,"房賃料調書邊界：第 1 / 2 / 3 / 4 / 5 張，以下原頁順序不變");
-                selected(plan.RakuyaPhotoReorder.BuildingInformationBoundaries,"建物調書邊界：共 9 或 10 張；編號回到第 1 張後開始；末張專有部分");
-                selected(plan.RakuyaPhotoReorder.BuildingOutdoor,"房仲網新順序：レイアウト一式 → 建物調書邊界 → 夜景 → エントランス・エレベーター");
-                photos(review.ExitPhotos,"原網站的退室清掃照片，本次不送出");
-            }
-            else mismatch+="\r\n核對資料不存在。";
-            // When the comparison has a summary, the mismatch notice is appended to it; otherwise
-            // a fully-matching message is shown.
-            line(plan.ComparisonResult?.Summary!=null?plan.ComparisonResult.Summary+"（請以房仲網畫面上的3.9萬円為準）"+"\r\n"+mismatch:"原網站與房仲王內容完全一致。");
-            line("物件名稱有略過旁線型時SUUMO會自動刪掉，所以原網站不會拿屋名當基準；看原網站和房仲王的寫法一致就是正確。冒號一定照原樣；屋名真的改寫才會停下來，確認新稱呼或請房東簽名後才放行。");
-            line("審查結果會寫入 RakuyaReviewResult.json；同時製作封面、06、XX/樓層與圖集建物照。原網站資料或照片歸類任一項未符時，會先打開房仲王由我填上並圈選房賃料調書邊界後停下，等你看完再放行。");
-            // If review is null, the map-point part of this line comes out empty.
-            line($"地址「{plan.ComparisonResult!.DraftAddress}」會依原網站的都府県/市区郡/以下填入；{review?.MapPoint.Lines[0]}；橋下隅田川、三ツ目通り與清澄通り會停下；本頁面生命週期內不重複寫入。");
-            line(plan.Include.OldPhotoLabels?"舊編號將繼續當SUUMO備註，但需先補入siミ記懋ス|i宝く記ミ保懋つ」與時期".Replace("ミ","のの").Replace("懋","は").Replace("つ","に").Replace("宝","ん").Replace("|","・")+"替代，紙本備份才不會缺少資訊。":"封面留空；照片區已再次核對「1F」字樣後，只製作房仲網可接受的預設照片名稱；要保留舊編號請打勾、先補上格式，再重新預覽。");
-            line(plan.Include.OriginalConstructionDate?"只有年月的建年月日與原web一致；沒有日期時SUUMO送出15號。的確月份一致時允許，日期不一致仍會停下。":"舊建年月日可作修理年月，核對過再由纭佹櫥再放。");
-            line("彌生的發音「懋samusuke，讀作yayoi」會完整保留，供人看名稱了解現狀；內容以房賃料調書、我的資料與建物調書為準。套房／洋室不是房號，不會被當成成5最後留下的部分專有。送出前會確認9/10張、房賃料調書邊界1/2/3/4/5、維護照片10/1/2/3/4/5…/8，以及新頁面為9/10、1-10，單號或同單號不同照片會停下。");
+            var review=plan.RakuyaReview!;
+            line($"原網站資料摘要（核對時間：{review.CheckedAt.ToOffset(TimeSpan.FromHours(8)):yyyy/MM/dd HH:mm}）：原編號 {review.ExistingId}｜{review.MemberEmail}");
+            // Changed rows first, each with its original and proposed value.
+            foreach(var field in review.Fields.OrderByDescending(f=>f.Changed))
+                line(field.Changed?$"{field.Label}：「{field.Original}」→「{field.Proposed}」{field.Note}":$"{field.Label}：「{field.Original}」沿用 {field.Note}",15);
+            foreach(var note in review.Notes)line(note,15);
+            photos(review.OriginalHousing,"原網站房屋照片");
+            photos(review.OriginalLayouts,"原網站格局圖");
         }
         var confirm=new Button{Content="檢查完畢，可以送出審查",IsEnabled=false,Padding=new Thickness(18,10,18,10)};
         // Unticking disables confirm again, so confirm is enabled only while the checkbox is
