@@ -20,6 +20,27 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void RecoveryCheckIsClaimedOnceAndOnlyTheClaimedRevisionResumes()
+    {
+        var store = new LocalStore(workspace);
+        var reason = FacebookAccountPause.Encode("held", FacebookAccountPause.Locked);
+        store.SetPaused(true, reason);
+        var queue = new FacebookRecoveryQueue(store, "held");
+        var due = DateTimeOffset.UtcNow + FacebookRecoveryQueue.RestrictionCheckInterval + TimeSpan.FromMinutes(1);
+        Assert.Null(queue.Claim(reason, DateTimeOffset.UtcNow));
+        Assert.Null(queue.Claim(FacebookAccountPause.Encode("held", "Facebook 要求登入或完成安全驗證。"), due));
+        var claim = queue.Claim(reason, due)!.Value;
+        Assert.Null(queue.Claim(reason, due));
+        queue.Wait(claim, due, "查證中", "held");
+        Assert.Equal(("查證中", "held"), (queue.State().Note, queue.State().HumanAccount));
+        FacebookAccount[] accounts = [new("held", "https://www.facebook.com/profile.php?id=1", "Held", workspace)];
+        Assert.False(queue.ResumeVerified(claim - 1, reason, FacebookAccountPause.Locked, accounts, due));
+        Assert.False(queue.ResumeVerified(claim, reason, FacebookAccountPause.Locked, [], due));
+        Assert.True(queue.ResumeVerified(claim, reason, FacebookAccountPause.Locked, accounts, due));
+        Assert.False(store.IsFacebookAccountHeld("held"));
+    }
+
+    [Fact]
     public async Task SourceImportReadsListingDataAndSavesDraft()
     {
         const string url = "https://sale.591.com.tw/home/house/detail/2/12345678.html";
