@@ -41,6 +41,25 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void FieldDraftNeedsConsentAClassificationAndAnUploadedAdvertisingPhoto()
+    {
+        var blank = new FieldPropertyDocument();
+        Assert.Contains("請先確認屋主允許網路廣告。", FieldSchema.AdvertisingIssues(blank));
+        Assert.Contains("此分類與房屋型態組合尚未確認，請補齊或重新選擇。", FieldSchema.AdvertisingIssues(blank));
+        var classified = blank with
+        {
+            Facts = new() { Kind = PropertyKind.Sale, Template = PropertyTemplate.SaleHome },
+            Classification = new() { LegalUse = "住家用", Category = "住宅", BuildingForm = "公寓" },
+            Details = new() { ["onlineAdPermission"] = new() { State = FieldAnswerState.Yes } },
+            Photos = [new() { Purpose = FieldPhotoPurpose.Advertisement, Uploaded = true }],
+        };
+        var issues = FieldSchema.AdvertisingIssues(classified);
+        Assert.DoesNotContain("請先確認屋主允許網路廣告。", issues);
+        Assert.DoesNotContain("此分類與房屋型態組合尚未確認，請補齊或重新選擇。", issues);
+        Assert.DoesNotContain("至少選一張已同步的廣告照片。", issues);
+    }
+
+    [Fact]
     public async Task SourceImportReadsListingDataAndSavesDraft()
     {
         const string url = "https://sale.591.com.tw/home/house/detail/2/12345678.html";
