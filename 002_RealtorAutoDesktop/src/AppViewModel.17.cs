@@ -145,6 +145,20 @@ public sealed partial class AppViewModel : Notify, IDisposable
             }
             Message = "已查證原貼文。";
         });
+        // A post made by hand uses the publication the property is enabled with, on the selected
+        // Facebook account, and is sent only after its preview is confirmed.
+        PublishTimelineCommand = Command(async () =>
+        {
+            var property = SelectedProperty ?? throw new InvalidOperationException("請先選擇物件。");
+            var account = SelectedAccount ?? throw new InvalidOperationException("請先選擇 Facebook 帳號。");
+            if (!new PropertyAutomation(Store).EnabledSnapshots(SocialJournal().MemberKey).TryGetValue(property.Id, out var snapshotId))
+                throw new InvalidOperationException("請先啟用這筆物件，再發到個人動態牆。");
+            var item = new TimelinePosts(Store).Prepare(snapshotId, account.Id, DateTimeOffset.UtcNow);
+            RefreshTimeline();
+            var preview = new TimelinePreviewWindow(item, new PublicationService(Store).GetSnapshot(snapshotId)) { Owner = Application.Current.MainWindow };
+            if (preview.ShowDialog() != true) { Message = "已關閉預覽，沒有發到個人動態牆。"; return; }
+            await RunTimelineAsync(item, false);
+        });
         OpenTimelineCommand = Command(() =>
         {
             var item = SelectedTimeline ?? throw new InvalidOperationException("請先選擇一筆紀錄。");
@@ -163,6 +177,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     }
     public bool ShowTimelinePostLink => SelectedTimeline is { State: IntentState.Verified, PostUrl: not null };
     public bool ShowTimelineRecovery => SelectedTimeline?.State == IntentState.Failed;
+    public ActionCommand PublishTimelineCommand { get; private set; }
     public ActionCommand ReconcileTimelineCommand { get; private set; }
     public ActionCommand OpenTimelineCommand { get; private set; }
     private async Task RunDailyTimelineRotationAsync(DateTimeOffset now)
