@@ -180,16 +180,16 @@ public sealed class CloudClient : IDisposable
         throw new InvalidOperationException(error ?? $"同步未完成（HTTP {(int)response.StatusCode}），本機草稿仍保留。");
     }
 
-    /// <summary>
-    /// Reports current usage as three counts: non-archived accounts, enabled listings and enabled
-    /// groups. It sends these with the binding's Id and Secret, and adopts the ticket's Member as
-    /// the new status.
-    /// </summary>
     private static ResourceUsage Usage(LocalStore store) => new(
         store.GetAccounts(includeRemoved: false).Count,
         new PropertyAutomation(store).EnabledIds().Count,
         store.GetGroups().Count(g => g.Enabled));
 
+    /// <summary>
+    /// Reports current usage as three counts: non-archived accounts, enabled listings and enabled
+    /// groups. It sends these with the binding's Id and Secret, and adopts the ticket's Member as
+    /// the new status.
+    /// </summary>
     public async Task<ExecutionTicket> AuthorizeAsync(LocalStore store, CancellationToken ct)
     {
         var binding = Binding ?? throw new InvalidOperationException("請先在「我的」綁定這台電腦。");
