@@ -36,22 +36,12 @@ public static class MarketplacePropertyImport
         string listingId = FacebookUrls.ListingId(listingUrl);
         // The session is disposed when the method exits, including when a later step throws.
         await using var session = await BrowserSession.OpenAsync(store, account, true, ct);
-        IPage page = session.WorkPage;
-        await page.GotoAsync(listingUrl, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
-        await new HardStopGuard(session).VerifyAsync(ct);
         // The stored seller title is preferred over the draft's listing title, and the draft's own
-        // title is passed as a further accepted form.
+        // title is passed as a further accepted form. Existing original photos are kept as they
+        // are, so a refresh does not download them again.
         string expectedTitle = store.ImportedSellerTitle(listingId) ?? draft.Facts.ListingTitle;
-        var title = await FindListingTitleAsync(page, listingId, expectedTitle, draft.Facts.Title);
-        var (description, details) = await ReadDetailsAsync(page, title);
-        // Existing original photos are kept as they are, so a refresh does not download them
-        // again. The visible title text is what ReadPhotosAsync matches against image alt text.
-        var photos = draft.OriginalPhotos.Length > 0 ? draft.OriginalPhotos
-            : await ReadPhotosAsync(page, session.Context, await title.InnerTextAsync(),
-                store.Workspace, ct);
-        var facts = MarketplaceImportFacts.ReadWithPhotoText(draft.Facts.ListingTitle,
-            draft.Facts.PriceYuan, description, listingUrl, details,
-            await MarketplacePhotoText.ReadAsync(photos, ct));
+        var (facts, photos) = await ReadListingAsync(session, listingUrl, listingId, draft.Facts.ListingTitle,
+            draft.Facts.PriceYuan, draft.OriginalPhotos, store.Workspace, ct, expectedTitle, draft.Facts.Title);
         // When no facts can be read, the draft is left unchanged. Otherwise the new draft replaces
         // the old one under its id.
         if (facts != null)
@@ -99,14 +89,8 @@ public static class MarketplacePropertyImport
         foreach (var (id, (title, price)) in listings)
         {
             progress($"正在讀取「{title}」（{imported + existing + repairedCount + incomplete + ambiguous + 1}／{listings.Count}）…");
-            var url = "https://www.facebook.com/marketplace/item/" + id + "/";
-            await page.GotoAsync(url, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
-            await guard.VerifyAsync(ct);
-            var heading = await FindListingTitleAsync(page, id, title);
-            var (description, details) = await ReadDetailsAsync(page, heading);
-            var photos = await ReadPhotosAsync(page, session.Context, await heading.InnerTextAsync(), store.Workspace, ct);
-            var facts = MarketplaceImportFacts.ReadWithPhotoText(title, price, description, url, details,
-                await MarketplacePhotoText.ReadAsync(photos, ct));
+            var (facts, photos) = await ReadListingAsync(session, "https://www.facebook.com/marketplace/item/" + id + "/",
+                id, title, price, [], store.Workspace, ct, title);
             if (facts is null) { incomplete++; continue; }
             if (photos.Length == 0) withoutPhoto++;
             try
@@ -119,6 +103,27 @@ public static class MarketplacePropertyImport
             catch (MarketplaceImportAmbiguousException) { ambiguous++; }
         }
         return new(imported, existing, skipped, incomplete, withoutPhoto, complete, repairedCount, ambiguous);
+    }
+
+    /// <summary>
+    /// Opens one listing page behind the hard-stop guard and reads its facts: the title found
+    /// among the accepted forms, the details, the photos (kept photos are not downloaded again;
+    /// the visible title text is what ReadPhotosAsync matches against image alt text) and the
+    /// photos' text. Facts is null when the listing can't be read as a property.
+    /// </summary>
+    static async Task<(PublicProperty? Facts, string[] Photos)> ReadListingAsync(BrowserSession session, string listingUrl,
+        string listingId, string listingTitle, long priceYuan, string[] keptPhotos, string workspace, CancellationToken ct,
+        params string[] titles)
+    {
+        IPage page = session.WorkPage;
+        await page.GotoAsync(listingUrl, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
+        await new HardStopGuard(session).VerifyAsync(ct);
+        var title = await FindListingTitleAsync(page, listingId, titles);
+        var (description, details) = await ReadDetailsAsync(page, title);
+        var photos = keptPhotos.Length > 0 ? keptPhotos
+            : await ReadPhotosAsync(page, session.Context, await title.InnerTextAsync(), workspace, ct);
+        return (MarketplaceImportFacts.ReadWithPhotoText(listingTitle, priceYuan, description, listingUrl, details,
+            await MarketplacePhotoText.ReadAsync(photos, ct)), photos);
     }
 
     internal static async Task<ILocator> FindListingTitleAsync(IPage page, string listingId,
