@@ -269,8 +269,8 @@ public sealed partial class AppViewModel : Notify, IDisposable {
             if (!string.IsNullOrWhiteSpace(PortalExistingId) && PortalExistingId.Trim().ToLowerInvariant() != existingId)
                 throw new InvalidOperationException("原編號欄與剛讀取的原關閉物件不同，請先核對，不會改寫其他物件。");
             RakuyaFieldStatus = Message = "正在固定原網站欄位、完整清單與原照片，完成後會開啟完整核對預覽；尚未送出網站…";
-            // The review is captured again from the read listing's editor page.
-            var source = new Uri(input.Original.Before.Items.Single(item => item.Id == existingId).EditUrl);
+            // The review is captured again from the listing as the original read listed it.
+            var source = input.Original.Before.Items.Single(item => item.Id == existingId);
             var plan = await PrepareRakuyaDraftFrozenAsync((input.Draft, source, input.Account, layout), entrustment, existingId, preserveOriginal);
             RefreshPortalHistory();
             // If the agent switched property, portal or account while the draft was built, the

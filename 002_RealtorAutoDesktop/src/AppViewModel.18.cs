@@ -15,7 +15,7 @@ namespace RealtorAuto.Desktop;
 
 public sealed partial class AppViewModel : Notify, IDisposable
 {
-    public async Task<PortalDraftPlan> PrepareRakuyaDraftFrozenAsync((PropertyDraft Item, Uri? Source, PortalRakuyaAccount Alias, int? Layout) input,
+    public async Task<PortalDraftPlan> PrepareRakuyaDraftFrozenAsync((PropertyDraft Item, PortalRakuyaInventoryItem? Source, PortalRakuyaAccount Alias, int? Layout) input,
         PortalEntrustment entrustment, string? existingId, bool preserveOriginal = false)
     {
         var journal = new PortalDrafts(Store);

@@ -14,26 +14,18 @@ public sealed class PortalRakuyaReviewPreparation(LocalStore store)
     public PhotoFile Freeze(byte[] bytes) => new PublicationService(store).FreezePhoto(bytes);
 
     /// <summary>
-    /// Reads the closed listing whose editor page is <paramref name="source"/> through the account's
-    /// session (inventory, editor twice, inventory again), builds the fields to fill from the
+    /// Reads the closed listing <paramref name="source"/>, as the inventory listed it, again through
+    /// the account's session (inventory, editor twice, inventory again; a changed listing stops it), builds the fields to fill from the
     /// property and brand, and freezes every original housing and layout photo. With the original
     /// preserved, the expected values are the original ones and no row is marked changed; otherwise
     /// the built fields must be ready. The layout choice itself is applied by PortalDrafts.Prepare.
     /// </summary>
-    public async Task<PortalRakuyaFrozenReview> CaptureAsync(PublicProperty facts, Uri? source, PortalRakuyaAccount account,
+    public async Task<PortalRakuyaFrozenReview> CaptureAsync(PublicProperty facts, PortalRakuyaInventoryItem? source, PortalRakuyaAccount account,
         int? layoutPhotoIndex, DateTimeOffset now, Action<string> progress, CancellationToken ct, bool preserveOriginal = false)
     {
         if (source is null) throw new NeedsUserException("請先讀取要回填的樂屋原關閉物件。");
         var reader = await PortalRakuyaSession.OpenAsync(store, account.Alias, ct);
-        PortalRakuyaInventoryItem selected;
-        try
-        {
-            var inventory = await reader.ReadInventoryAsync(account.Email, progress, ct);
-            selected = inventory.Items.SingleOrDefault(item => Uri.TryCreate(item.EditUrl, UriKind.Absolute, out var edit) && edit == source)
-                ?? throw new NeedsUserException("樂屋清單已沒有這筆原物件，請重新讀取清單。");
-        }
-        catch { await reader.DisposeAsync(); throw; }
-        var original = await PortalRakuyaOriginalRead.ReadAsync(reader, account.Email, selected, progress, ct);
+        var original = await PortalRakuyaOriginalRead.ReadAsync(reader, account.Email, source, progress, ct);
         var fields = PortalRakuyaFields.Build(facts, store.GetBrand(), account.Email, original.Editor);
         if (!preserveOriginal && !fields.Ready) throw new NeedsUserException(string.Join("\n", fields.Issues));
         progress("正在固定樂屋原照片…");
@@ -52,7 +44,7 @@ public sealed class PortalRakuyaReviewPreparation(LocalStore store)
         var rows = fields.Rows.Select(row => preserveOriginal
             ? new PortalRakuyaReviewField(row.Key, row.Label, row.Original, row.Original, row.Note, false)
             : new PortalRakuyaReviewField(row.Key, row.Label, row.Original, row.Proposed, row.Note, row.Changed)).ToArray();
-        return new PortalRakuyaFrozenReview(selected.Id, account.Email, original.CheckedAt, DataJson.Serialize(original.After),
+        return new PortalRakuyaFrozenReview(source.Id, account.Email, original.CheckedAt, DataJson.Serialize(original.After),
             new Dictionary<string, string>(original.Editor.Values), expected, rows,
             await Photos(original.Editor.PhotoUrls), await Photos(original.Editor.LayoutPhotoUrls),
             [.. fields.Notes, .. preserveOriginal ? fields.Issues : []], preserveOriginal);
