@@ -21,7 +21,7 @@ namespace RealtorAuto.Automation;
 /// the jitter used when a deletion intent is begun, and an optional single post that limits
 /// deletion to one selected renewal.
 /// </summary>
-public sealed class FacebookWorker
+public sealed partial class FacebookWorker
 {
     private LocalStore store;
     private BrowserSession session;
