@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RealtorAuto.Automation;
 using RealtorAuto.Core;
 using SkiaSharp;
 using Xunit;
@@ -118,6 +119,41 @@ public sealed class ProgramTests : IDisposable
         new ActionLedger(store).Begin(confirmed, publications.GetSnapshot(confirmed.SnapshotId), ActionKind.Publish, null, DateTimeOffset.UtcNow);
         var resume = await Run(null, "resume");
         Assert.Equal((1, true), (resume.Code, resume.Out.Contains("對帳")));
+    }
+
+    [Fact]
+    public async Task ConfirmedPlanTasksAreDispatchedBehindTheMemberCheck()
+    {
+        var id = await SetupAsync();
+        var plan = await Ok(null, "plan", id, "primary", "123456789");
+        var planId = DataJson.Deserialize<PublicationPlan>(plan[..plan.IndexOf("預覽：")]).Id;
+        await Ok($"PUBLISH {planId}\n", "confirm", planId.ToString());
+        await Ok(null, "run", planId.ToString());
+        var store = new LocalStore(Path.Combine(root, "ws"));
+        var queue = new SchedulerQueue(store);
+        ScheduledTask Task(ActionKind kind) => queue.Tasks().Single(t => t.Kind == kind);
+        // The member service's ticket comes first: an unbound device is refused and nothing is taken.
+        using var cloud = new CloudClient("http://localhost:5000/");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new AutomationScheduler(store, ct => cloud.AuthorizeAsync(store, ct)).DispatchNextAsync(default, WorkQueue.All));
+        Assert.Equal("Queued", Task(ActionKind.Publish).State);
+        // Test code alone stands in for a granted ticket from here on.
+        var scheduler = new AutomationScheduler(store, _ => System.Threading.Tasks.Task.CompletedTask);
+        store.SetPaused(true, "測試暫停");
+        Assert.Equal(DispatchOutcome.Idle, await scheduler.DispatchNextAsync(default, WorkQueue.All));
+        store.SetPaused(false);
+        // Both tasks are taken, in the queue's order. The publish step opens its session and stops at
+        // its first request to Facebook, recorded on the task; shares wait for a verified listing.
+        var outcomes = new List<DispatchOutcome>();
+        for (var i = 0; i < 2; i++) { outcomes.Add(await scheduler.DispatchNextAsync(default, WorkQueue.All)); store.SetPaused(false); }
+        Assert.Equal([DispatchOutcome.Handled, DispatchOutcome.ShareSkipped], outcomes.Order());
+        Assert.Equal("NeedsUser", Task(ActionKind.Publish).State);
+        Assert.Contains("net::ERR_", Task(ActionKind.Publish).Error);
+        Assert.Equal(("Queued", "等待 Marketplace 刊登查證後再分享。"), (Task(ActionKind.Share).State, Task(ActionKind.Share).Error));
+        Assert.True(Task(ActionKind.Share).NotBefore > DateTimeOffset.UtcNow);
+        queue.RetryNotSubmitted(Task(ActionKind.Publish).Id);
+        store.SetPaused(true, FacebookAccountPause.Encode("primary", FacebookAccountPause.Locked));
+        Assert.Equal(DispatchOutcome.Idle, await scheduler.DispatchNextAsync(default, WorkQueue.All));
+        Assert.Equal("AccountHeld", Task(ActionKind.Publish).State);
     }
 
     [Fact]
