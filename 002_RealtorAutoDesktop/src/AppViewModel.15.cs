@@ -247,6 +247,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
     void InitializeSocialCommands()
     {
         InitializeSocialPublishCommands();
+        InitializeSocialPostCommands();
         ConnectInstagramCommand = Command(() => ConnectSocialPlatformAsync(SocialPlatform.Instagram));
         ConnectThreadsCommand = Command(() => ConnectSocialPlatformAsync(SocialPlatform.Threads));
         // Needs a login token, and replaces the account list as a whole with the server's answer.

@@ -87,6 +87,7 @@ public sealed partial class AppViewModel
                     }
                     await RunMarketplaceInspectionAsync(now);
                     await RunDailyTimelineRotationAsync(now);
+                    await RunDailySocialRotationAsync(now);
                 }
             }
             catch (OperationCanceledException) when (StopDispatch) { break; }
