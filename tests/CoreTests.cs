@@ -76,4 +76,26 @@ public sealed class CoreTests : IDisposable
             (draft.Facts.Kind, draft.Facts.SalePriceWan, draft.Facts.Region, draft.Facts.Layout, draft.Facts.SourceUrl));
         Assert.Equal(draft.Id, store.GetProperties().Single().Id);
     }
+
+    [Fact]
+    public void SocialSendIsBlockedWhilePendingAndRotationTakesTheLongestUnposted()
+    {
+        var journal = new SocialLocalJournal(workspace, "http://localhost:5000/", "member");
+        var now = DateTimeOffset.UtcNow;
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+        SocialLocalDraft Draft(Guid property, DateTimeOffset created) => new(Guid.NewGuid(), SocialPlatform.Instagram, property, "信義區三房", 12880000,
+            "文案", "揭露", [], "agent", "https://www.instagram.com/agent/", created);
+        SocialJobInfo Job(Guid property, SocialJobState state, DateTimeOffset submitted) => new(Guid.NewGuid(), SocialPlatform.Instagram, property, "信義區三房",
+            12880000, "agent", "https://www.instagram.com/agent/", "文案", "揭露", [], "", state, submitted, submitted.AddDays(1), SubmittedAt: submitted);
+        journal.Save(Draft(a, now));
+        Assert.True(journal.Pending(SocialPlatform.Instagram, a, "agent", now));
+        Assert.False(journal.Pending(SocialPlatform.Threads, a, "agent", now));
+        journal.Save(Draft(b, now.AddHours(-2)) with { Job = Job(b, SocialJobState.Unknown, now.AddHours(-2)) });
+        Assert.True(journal.Pending(SocialPlatform.Instagram, b, "agent", now));
+        SocialRotationEntry Entry(Guid property, DateTimeOffset approved) => new(Draft(property, approved), "", approved);
+        // A was posted yesterday and B a week ago: B goes next, though A was approved first.
+        SocialJobInfo[] history = [Job(a, SocialJobState.Verified, now.AddDays(-1)), Job(b, SocialJobState.Verified, now.AddDays(-7))];
+        Assert.Equal(b, SocialRotation.Next([Entry(a, now.AddDays(-9)), Entry(b, now.AddDays(-8))], history)!.Content.PropertyId);
+        Assert.Equal(a, SocialRotation.Next([Entry(a, now.AddDays(-9)), Entry(b, now.AddDays(-8))], [history[0] with { State = SocialJobState.Failed }, history[1]])!.Content.PropertyId);
+    }
 }
