@@ -1,7 +1,8 @@
 /*
- * The queued dispatch path: one due task at a time, claimed on the queue, run in a background
- * browser session of the plan's account, then completed, or moved to NeedsUser with the worker
- * paused when the worker stops on something a person must look at.
+ * The queued dispatch path: one due task at a time, claimed on the queue (a share batch claims its
+ * own tasks when sent), run in a background browser session of the plan's account (a cleanup
+ * deletion in its own visible one), then completed, or moved to NeedsUser with the worker paused
+ * when the worker stops on something a person must look at or on a browser error.
  */
 using RealtorAuto.Core;
 

@@ -148,8 +148,9 @@ public sealed partial class FacebookWorker
         var cleanup = new PropertyCleanup(store);
         if (cleanup.DeletionsPaused) throw new NeedsUserException("已暫停 Facebook 刪除。");
         var listingId = cleanup.BoundListing(task) ?? throw new NeedsUserException("原清理目標已變更，已保留原刊登。");
-        var whole = cleanup.Target(task) is not null;
-        var url = cleanup.Target(task) ?? $"https://www.facebook.com/marketplace/item/{listingId}/";
+        var target = cleanup.Target(task);
+        var whole = target is not null;
+        var url = target ?? $"https://www.facebook.com/marketplace/item/{listingId}/";
         var sellerTitle = store.ImportedSellerTitle(listingId) ?? snapshot.Title;
         var page = session.WorkPage;
         await page.GotoAsync(url, new() { WaitUntil = WaitUntilState.DOMContentLoaded });
