@@ -185,9 +185,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         // Wait(0) is last in the chain, so the semaphore is acquired only after all other checks
         // pass and never blocks. Any early return here therefore needs no Release. The hour check
         // uses the Taiwan zone: hour 8 returns, while 9 and later continue.
-        if (!TimelineRotationEnabled || cloud.Token is null || cloud.Member?.Active != true ||
-            cloud.Binding?.Id is null || cloud.Binding.Id != cloud.Member.DeviceBindingId ||
-            TimeZoneInfo.ConvertTime(now, TaiwanClock.Zone).Hour < 9 || !commands.Wait(0)) return;
+        if (!TimelineRotationEnabled || !CanRunRotation(now) || !commands.Wait(0)) return;
         try
         {
             var journal = new TimelinePosts(Store);
@@ -209,6 +207,14 @@ public sealed partial class AppViewModel : Notify, IDisposable
         }
         finally { commands.Release(); }
     }
+
+    /// <summary>
+    /// A rotation runs only for an active, signed-in member on the device it is bound to, from 09:00
+    /// Taiwan time.
+    /// </summary>
+    private bool CanRunRotation(DateTimeOffset now) => cloud.Token is not null && cloud.Member?.Active == true &&
+        cloud.Binding?.Id is not null && cloud.Binding.Id == cloud.Member.DeviceBindingId &&
+        TimeZoneInfo.ConvertTime(now, TaiwanClock.Zone).Hour >= 9;
 
     private async Task RunTimelineAsync(TimelineAction item, bool reconcile, string knownUrl = null)
     {

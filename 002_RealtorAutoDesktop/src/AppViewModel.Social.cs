@@ -99,9 +99,7 @@ public sealed partial class AppViewModel
     /// </summary>
     private async Task RunDailySocialRotationAsync(DateTimeOffset now)
     {
-        if (!(rotationSettings.Instagram || rotationSettings.Threads) || cloud.Token is null || cloud.Member?.Active != true ||
-            cloud.Binding?.Id is null || cloud.Binding.Id != cloud.Member.DeviceBindingId ||
-            TimeZoneInfo.ConvertTime(now, TaiwanClock.Zone).Hour < 9 || !commands.Wait(0)) return;
+        if (!(rotationSettings.Instagram || rotationSettings.Threads) || !CanRunRotation(now) || !commands.Wait(0)) return;
         try
         {
             var journal = SocialJournal();

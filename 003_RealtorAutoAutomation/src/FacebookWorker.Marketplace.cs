@@ -62,8 +62,7 @@ public sealed partial class FacebookWorker
         {
             var message = submitted && error is PlaywrightException or System.TimeoutException
                 ? "剛才可能已送出，但還沒找到可確認的 Marketplace 刊登網址。請先到 Facebook 查看結果，軟體不會直接重送。" : error.Message;
-            ledger.Fail(intent.Id, message, error is AccountVerificationException);
-            if (error is AccountVerificationException) store.SetPaused(true, FacebookAccountPause.Encode(session.Account.Id, error.Message));
+            FailIntent(intent.Id, error, message);
             if (message != error.Message) throw new NeedsUserException(message);
             throw;
         }
@@ -186,9 +185,18 @@ public sealed partial class FacebookWorker
         }
         catch (Exception error)
         {
-            ledger.Fail(intent.Id, error.Message, error is AccountVerificationException);
-            if (error is AccountVerificationException) store.SetPaused(true, FacebookAccountPause.Encode(session.Account.Id, error.Message));
+            FailIntent(intent.Id, error);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Marks the intent failed (unknown once sent) with the message, the error's own by default; an
+    /// account verification failure also pauses the store with the encoded account reason.
+    /// </summary>
+    private void FailIntent(Guid intentId, Exception error, string? message = null)
+    {
+        ledger.Fail(intentId, message ?? error.Message, error is AccountVerificationException);
+        if (error is AccountVerificationException) store.SetPaused(true, FacebookAccountPause.Encode(session.Account.Id, error.Message));
     }
 }

@@ -459,8 +459,7 @@ public sealed partial class FacebookWorker
         {
             // Every failure marks the intent failed. An account verification failure also pauses
             // the store with an encoded account reason before the exception is rethrown.
-            ledger.Fail(intent.Id, error.Message, error is AccountVerificationException);
-            if (error is AccountVerificationException) store.SetPaused(true, FacebookAccountPause.Encode(session.Account.Id, error.Message));
+            FailIntent(intent.Id, error);
             throw;
         }
     }
