@@ -527,12 +527,18 @@ public static class MarketingMedia
             Task.Run(() => ListingCover.RenderAsync(facts, brand, version, coverSources, style, directory,
                 squareCover, illustrated)).GetAwaiter().GetResult();
 
-        // The cover comes first, so lines.Count doubles as the current photo's index. Example:
-        // OriginalPhotos[1] becomes photo-01, and that index is also what portalLayoutIndex is
-        // compared against.
+        // The cover comes first, and the photo it was made from is not exported again. Each
+        // photo's index in OriginalPhotos is what portalLayoutIndex is compared against.
         var lines = new List<string> { cover };
-        foreach (string path in property.OriginalPhotos.Skip(1))
+        bool coverSkipped = illustrated;
+        for (int index = 0; index < property.OriginalPhotos.Length; index++)
         {
+            string path = property.OriginalPhotos[index];
+            if (!coverSkipped && index != portalLayoutIndex && string.Equals(path, coverSources[0], StringComparison.Ordinal))
+            {
+                coverSkipped = true;
+                continue;
+            }
             string output = Path.Combine(directory, $"photo-{lines.Count:D2}.jpg");
             using SKBitmap original = ReadPhoto(path);
             // Caps the longest side at 1800 px. Example: 4000×3000 gives scale 0.45 and a
@@ -544,11 +550,13 @@ public static class MarketingMedia
             canvas.DrawBitmap(original, new SKRect(0, 0, resized.Width, resized.Height), new SKSamplingOptions(SKFilterMode.Linear), null);
             // The portal layout photo is only resized and saved at JPEG 95, with no logo or
             // caption.
-            if (portalLayoutIndex == lines.Count)
+            if (portalLayoutIndex == index)
             {
                 string layoutOutput = Path.Combine(directory, $"layout-{lines.Count:D2}.jpg");
                 Save(resized, layoutOutput, SKEncodedImageFormat.Jpeg, 95);
-                lines.Add(layoutOutput);
+                // A portal plan reads the layout at its own index, also when it came before the
+                // cover's photo.
+                lines.Insert(index, layoutOutput);
             }
             else
             {
