@@ -84,8 +84,10 @@ public static class MarketplaceImportFacts
         var signal = title + "\n" + content;
         var renting = Regex.IsMatch(signal, "出租|招租|月租|租金|/月|per month|for rent", RegexOptions.IgnoreCase);
         var selling = Regex.IsMatch(signal, "出售|售價|總價|開價|待售|for sale", RegexOptions.IgnoreCase);
-        // A leading 【租】 or [售] tag overrides the word signals. Otherwise the signals must point
-        // one way only: a post that mentions both 租金 and 售價, or neither, returns null.
+        if (renting && selling && !Regex.IsMatch(signal, "出租|招租|for rent", RegexOptions.IgnoreCase)) renting = false;
+        // A leading 【租】 or [售] tag overrides the word signals. Monthly amounts such as 租金 or /月
+        // give way to a sale word. Otherwise the signals must point one way only: a post that
+        // mentions both 出租 and 售價, or neither, returns null.
         if (Regex.IsMatch(title, "^[【\\[]租[】\\]]")) { renting = true; selling = false; }
         else if (Regex.IsMatch(title, "^[【\\[]售[】\\]]")) { selling = true; renting = false; }
         if (renting == selling) return null;
