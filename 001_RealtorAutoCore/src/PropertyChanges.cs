@@ -13,10 +13,10 @@ public static class PropertyChanges
         var current = after.Facts().ToDictionary();
         current["行銷文案"] = after.MarketingCopy;
 
-        // A key missing on one side compares as empty, so absent and empty are equal; blank values
-        // print as the placeholder.
+        // A key missing on one side, or a null, empty or blank value, compares and prints as the
+        // placeholder, so absent and blank values are equal.
         return prior.Keys.Union(current.Keys)
-            .Where(key => prior.GetValueOrDefault(key, "") != current.GetValueOrDefault(key, ""))
+            .Where(key => Value(prior, key) != Value(current, key))
             .Select(key => $"{key}：{Value(prior, key)} → {Value(current, key)}")
             .ToArray();
     }
