@@ -860,7 +860,7 @@ public sealed class PropertyCleanup
         // check is rejected. Example: checked at 10:05 and observed at 10:00 yields no row.
         // Another Running or Queued task on the same listing also blocks.
         using var found = LocalStore.Command(db, tx, """
-            SELECT t.id,t.intent_id FROM TaskQueue t JOIN CleanupTargets c ON c.task_id=t.id
+            SELECT DISTINCT t.id,t.intent_id FROM TaskQueue t JOIN CleanupTargets c ON c.task_id=t.id
             JOIN DeletionTaskSources d ON d.task_id=t.id JOIN MarketplaceListings l ON l.id=d.listing_id AND l.url=c.url
             JOIN PublicationPlans p ON p.id=t.plan_id AND p.account_id=l.account_id
             JOIN PublicationSnapshots s ON s.id=p.snapshot_id AND s.property_id=l.property_id
