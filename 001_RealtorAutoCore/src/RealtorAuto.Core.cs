@@ -284,8 +284,11 @@ public sealed class SocialLocalJournal
     /// <summary>
     /// If the entry file is absent, this does nothing.
     /// </summary>
-    public void RemoveRotation(SocialPlatform platform, Guid propertyId) =>
-        File.Delete(RotationPath(platform, propertyId));
+    public void RemoveRotation(SocialPlatform platform, Guid propertyId)
+    {
+        var path = RotationPath(platform, propertyId);
+        if (File.Exists(path)) File.Delete(path);
+    }
 
     public SocialRotationSettings ReadRotationSettings()
     {
