@@ -78,7 +78,7 @@ public static partial class SocialStreetAddress
         var city=regional.Location.Length>0?regional.Location:concrete.Location;
         var road=concrete.RemainingAddress.Length>0?concrete.RemainingAddress:regional.RemainingAddress;
         // The address's own city wins when the region names a different city.
-        if(concrete.Location.Length>0&&City().IsMatch(concrete.Location)&&!city.StartsWith(concrete.Location,StringComparison.Ordinal))city=concrete.Location;
+        if(concrete.Location.Length>0&&City().IsMatch(concrete.Location)&&!city.Replace('臺','台').StartsWith(concrete.Location.Replace('臺','台'),StringComparison.Ordinal))city=concrete.Location;
         // When the address gave only a district and the region gave a bare city, the district is
         // appended.
         if(concrete.Location.Length>0&&!City().IsMatch(concrete.Location)&&city==City().Match(city).Value)city+=concrete.Location;
