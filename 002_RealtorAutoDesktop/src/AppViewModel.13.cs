@@ -248,7 +248,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         ExportDmCommand = Command(async () =>
         {
             var draft = SaveEditor(false);
-            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "A4 PDF 與 PNG|*.pdf", FileName = draft.Facts.Title + ".pdf" };
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "A4 PDF 與 PNG|*.pdf", FileName = string.Concat(draft.Facts.Title.Split(Path.GetInvalidFileNameChars())) + ".pdf" };
             if (dialog.ShowDialog() != true) return;
             var stem = Path.Combine(Path.GetDirectoryName(dialog.FileName)!, Path.GetFileNameWithoutExtension(dialog.FileName));
             var brand = Store.GetBrand();
