@@ -247,7 +247,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
 			// and the notice text must not be blank.
 			if (listingId is null || CleanupReceiptListingId.Trim() != listingId || string.IsNullOrWhiteSpace(CleanupReceiptText)) throw new InvalidOperationException("請輸入刪除完成通知對應的商品編號與通知原文。");
 			if (MessageBox.Show($"你已親自核對 Facebook 的刪除完成通知嗎？\n\n{property.Facts.Title}\n{CleanupAccountName(entry.Account)} · 商品 {listingId}\n{CleanupReceiptText}\n\n登記後只結束這筆 Marketplace 刊登的待確認狀態。", "登記刪除完成通知", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return Task.CompletedTask;
-			new PropertyCleanup(Store).RecordOwnerDeletionNotice(member.Id, property.Id, entry.Account, entry.Target, CleanupReceiptListingId, CleanupReceiptText, DateTimeOffset.UtcNow);
+			new PropertyCleanup(Store).RecordOwnerDeletionNotice(member.Id, property.Id, entry.Account, entry.Target, listingId, CleanupReceiptText, DateTimeOffset.UtcNow);
 			// These are plain properties, so clearing them needs explicit Changed calls for the
 			// inputs to empty.
 			CleanupReceiptListingId = CleanupReceiptText = ""; Changed(nameof(CleanupReceiptListingId)); Changed(nameof(CleanupReceiptText)); RefreshLocal(); Message = "已登記這筆原刊登的刪除完成通知。"; return Task.CompletedTask;
