@@ -230,7 +230,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
                     // failed, so this successful cycle calls UpdateQr.
                     if (PhoneStatus.StartsWith("手機同步暫停", StringComparison.Ordinal)) UpdateQr();
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException) { PhoneStatus = "手機同步暫停：" + ex.Message; }
+                catch (Exception ex) when (!stop.IsCancellationRequested) { PhoneStatus = "手機同步暫停：" + ex.Message; }
                 // The next heartbeat is set 30 seconds ahead after success or failure, so failures
                 // retry at that spacing.
                 Interlocked.Exchange(ref nextHeartbeat, DateTimeOffset.UtcNow.AddSeconds(30).ToUnixTimeMilliseconds());
