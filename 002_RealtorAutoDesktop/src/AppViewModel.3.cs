@@ -139,6 +139,11 @@ public sealed partial class AppViewModel : Notify, IDisposable
             queue.Defer(member.Id, work);
             CatalogStatus = exception.Message;
         }
+        catch (OperationCanceledException)
+        {
+            queue.Defer(member.Id, work);
+            throw;
+        }
         catch (Exception exception)
         {
             CatalogStatus = $"{work.Account.DisplayName} · {group?.Name} · {PlainMessage.ForUser(exception.Message)}";
