@@ -87,7 +87,7 @@ public sealed partial class AppViewModel : Notify, IDisposable
         MyGroupsSummary = $"已加入 {forAccount.Length} 個 · 目前顯示 {rows.Count} 個 · 顯示中已啟用 {rows.Count(row => row.Group.Enabled)} 個";
         Changed(nameof(MyGroupsSummary));
         var publishIds = SelectedAccount is null ? [] : Store.EnabledGroupIds(SelectedAccount.Id);
-        var publishable = groups.Where(x => joined.Contains(x.Id)).ToArray();
+        var publishable = groups.Where(x => publishIds.Contains(x.Id)).ToArray();
         // Rebuilds the publish list only when its groups change, and keeps earlier checkbox
         // choices by group id.
         if (!PublishGroups.Select(x => x.Group)
