@@ -189,7 +189,7 @@ public sealed class MonsterScene : FrameworkElement
             var progress = (Time * 4 + i * .113) % 1;
             // Streaks sweep across the band in the facing direction, and each tail points back
             // against the motion.
-            var x = p.Flip ? left + progress * (right - left) : right - progress * (right - left);
+            var x = p.Flip ? right - progress * (right - left) : left + progress * (right - left);
             // Fourteen rows, 13 apart, starting at y = 78.
             var y = 78 + i * 13;
             dc.PushOpacity(Math.Sin(progress * Math.PI));
