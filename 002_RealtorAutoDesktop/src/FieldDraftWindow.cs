@@ -158,6 +158,7 @@ public sealed class FieldDraftWindow : Window
     private void Render()
     {
         conditionalRows.Clear();
+        invalidInputs.Clear();
         form.Children.Clear();
         var doc = Read();
         form.Children.Add(new TextBlock { Text = "手機與電腦共用同一筆現場草稿", FontSize = 24, FontWeight = FontWeights.Bold, Margin = new Thickness(8) });
