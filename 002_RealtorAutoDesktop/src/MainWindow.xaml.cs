@@ -457,8 +457,9 @@ public sealed partial class AppViewModel : Notify, IDisposable
                         if (b.Id == me.DeviceBindingId) LocalCredentials.RememberBinding(Store.Workspace, cloud.BaseUrl, me.Id, b);
                     } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or HttpRequestException or InvalidOperationException or System.Security.Cryptography.CryptographicException || ex is OperationCanceledException && !stop.IsCancellationRequested) { bindingSaved = false; }
                 }
-                // If this request throws, the local clearing on the next line does not run.
-                await cloud.RequestAsync<object>("api/auth/logout", new { }, stop.Token);
+                // A network or server failure here still lets the local clearing below run.
+                try { await cloud.RequestAsync<object>("api/auth/logout", new { }, stop.Token); }
+                catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidOperationException || ex is OperationCanceledException && !stop.IsCancellationRequested) { }
             }
             // The order is: clear the stored credentials, dispose the old client, create a new
             // client for ServerUrl with no token or binding, refresh the member view and drop the
