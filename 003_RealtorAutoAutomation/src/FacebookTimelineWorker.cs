@@ -234,9 +234,9 @@ public sealed class FacebookTimelineWorker(LocalStore store, BrowserSession sess
         requireRotationEnabled?.Invoke();
         // From Begin on, any exception marks the entry Failed in the catch block below.
         item = journal.Begin(id, DateTimeOffset.UtcNow);
-        var snapshot = SnapshotFor(item);
         try
         {
+            var snapshot = SnapshotFor(item);
             if (item.Kind == TimelineActionKind.Publish)
             {
                 // Canonical links of earlier posts with the same text, used later to exclude them
