@@ -103,11 +103,11 @@ public static class GroupPostIdentity
 
         // Facebook draws normalised title text with combining marks
         // ("Zuo̍-chē-kha̍k"), which no longer byte-matches the string
-        // we typed. Try the composed form as well.
+        // we typed. Try the decomposed form as well.
         ILocator text = scope.GetByText(
             FacebookUi.Names([
                 title,
-                title.Normalize(System.Text.NormalizationForm.FormKC)])
+                title.Normalize(System.Text.NormalizationForm.FormD)])
         ).Filter(new LocatorFilterOptions { Visible = true });
         // The "content unavailable" notice, only within the chosen scope
         // and only next to a visible link back to the feed.
