@@ -36,7 +36,7 @@ public static class MarketplaceDeleteFeedback
                 string visible = (await dialog.InnerTextAsync())
                     .Normalize(NormalizationForm.FormKC).Replace(",", "", StringComparison.Ordinal);
                 // The digit lookarounds stop 120 from matching inside 1200.
-                if (!visible.Contains(title.Normalize(NormalizationForm.FormKC), StringComparison.Ordinal) ||
+                if (!visible.Contains(title.Normalize(NormalizationForm.FormKC).Replace(",", "", StringComparison.Ordinal), StringComparison.Ordinal) ||
                     !Regex.IsMatch(visible, $@"(?<!\d){priceYuan.ToString(CultureInfo.InvariantCulture)}(?!\d)"))
                     throw new NeedsUserException("刪除後續視窗的標題或售價不符，已停止。");
                 await decline.CheckFacebookAsync();
