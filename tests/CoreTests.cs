@@ -1,4 +1,5 @@
 using RealtorAuto.Core;
+using SkiaSharp;
 using Xunit;
 
 namespace RealtorAuto.Tests;
@@ -97,5 +98,38 @@ public sealed class CoreTests : IDisposable
         SocialJobInfo[] history = [Job(a, SocialJobState.Verified, now.AddDays(-1)), Job(b, SocialJobState.Verified, now.AddDays(-7))];
         Assert.Equal(b, SocialRotation.Next([Entry(a, now.AddDays(-9)), Entry(b, now.AddDays(-8))], history)!.Content.PropertyId);
         Assert.Equal(a, SocialRotation.Next([Entry(a, now.AddDays(-9)), Entry(b, now.AddDays(-8))], [history[0] with { State = SocialJobState.Failed }, history[1]])!.Content.PropertyId);
+    }
+
+    [Fact]
+    public void MarketplaceSalePostWithAMonthlyFeeIsReadAsASale()
+    {
+        const string url = "https://www.facebook.com/marketplace/item/1/";
+        var sale = MarketplaceImportFacts.Read("信義區電梯大樓出售", 12880000, "售價 1288 萬\n管理費 3000/月", url);
+        Assert.Equal((PropertyKind.Sale, 1288m), (sale!.Kind, sale.SalePriceWan));
+        Assert.Null(MarketplaceImportFacts.Read("信義區電梯大樓", 12880000, "出租或出售，售價 1288 萬", url));
+    }
+
+    [Fact]
+    public void PortalMediaKeepsEveryPhotoAndTheLayoutAtItsIndex()
+    {
+        Directory.CreateDirectory(workspace);
+        string Photo(string name, int width, int height)
+        {
+            var path = Path.Combine(workspace, name);
+            using var bitmap = new SKBitmap(width, height); using var canvas = new SKCanvas(bitmap);
+            canvas.Clear(new SKColor((byte)width, 90, 140));
+            using var image = SKImage.FromBitmap(bitmap); using var data = image.Encode(SKEncodedImageFormat.Jpeg, 90);
+            File.WriteAllBytes(path, data.ToArray());
+            return path;
+        }
+        var draft = new PropertyDraft { Facts = new() { Kind = PropertyKind.Sale, Template = PropertyTemplate.SaleHome, Title = "信義區景觀三房",
+            SalePriceWan = 1288, Region = "台北市信義區", Address = "台北市信義區松仁路1號", Layout = "3房2廳2衛" },
+            OriginalPhotos = [Photo("plan.jpg", 400, 200), Photo("room.jpg", 1200, 900)] };
+        var brand = new BrandProfile { AgentName = "王小明", Contact = "0912-345-678", Brokerage = "好房仲介",
+            LicenseNumber = "(113)北市經字第001號", ServiceFeeNotice = "買方服務費 2%" };
+        var assets = MarketingMedia.Generate(draft, brand, Path.Combine(workspace, "rendered"), portalLayoutIndex: 0);
+        Assert.Equal(2, assets.Photos.Length);
+        using (var layout = SKBitmap.Decode(assets.Photos[0])) Assert.Equal((400, 200), (layout.Width, layout.Height));
+        Assert.Equal(assets.Cover, assets.Photos[1]);
     }
 }
