@@ -1,5 +1,5 @@
 /*
- * Names the desktop imports by alias for the photo-cleanup quality screen (AppViewModel.12.cs).
+ * Names the desktop imports by alias in AppViewModel.RakuyaReview.cs.
  * No caller reads a member of them yet, so they carry none.
  */
 namespace RealtorAuto.Core;

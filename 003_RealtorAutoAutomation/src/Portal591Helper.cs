@@ -28,5 +28,5 @@ public sealed record Portal591InventorySnapshot(
     int Points,
     Portal591InventoryItem[] Items);
 
-/// <summary>Name the desktop imports by alias (AppViewModel.12.cs); no caller reads a member of it yet.</summary>
+/// <summary>Name the desktop imports by alias (AppViewModel.RakuyaReview.cs); no caller reads a member of it yet.</summary>
 public sealed record Portal591RawFieldReadback;
