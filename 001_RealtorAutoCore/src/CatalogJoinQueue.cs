@@ -13,9 +13,9 @@ namespace RealtorAuto.Core;
 /// <summary>隨附目錄社團的自動加入佇列。</summary>
 public sealed class CatalogJoinQueue
 {
-    readonly LocalStore sg;
+    readonly LocalStore store;
 
-    public CatalogJoinQueue(LocalStore store) => sg = store;
+    public CatalogJoinQueue(LocalStore store) => this.store = store;
 
     /// <summary>一次排所有還沒進過的帳號 × 指定社團。已 Attention 的項目會重新排隊。</summary>
     public int Enqueue(string owner, IEnumerable<string> groupIds)
@@ -26,7 +26,7 @@ public sealed class CatalogJoinQueue
         var groups = groupIds.Distinct().ToArray();
         var catalog = BundledGroupCatalog.Groups.Select(g => g.Id).ToHashSet();
         if (groups.Length == 0 || groups.Any(id => !catalog.Contains(id))) throw new ArgumentException("請先在內建清單勾選社團。");
-        using var c = sg.Open();
+        using var c = store.Open();
         // The account check and all inserts share one transaction, so a thrown check leaves
         // nothing queued.
         using var t = c.BeginTransaction();
@@ -54,7 +54,7 @@ WHERE CatalogJoinQueue.state='Attention'",
 
     public int Count(string owner, string state)
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         using var cmd = LocalStore.Command(c, null,
             "SELECT COUNT(*) FROM CatalogJoinQueue WHERE owner=$o AND state=$s", ("$o", owner), ("$s", state));
         return Convert.ToInt32(cmd.ExecuteScalar());
@@ -64,8 +64,8 @@ WHERE CatalogJoinQueue.state='Attention'",
     {
         // This count uses its own connection, before the transaction below.
         if (Count(owner, "Queued") == 0) return null; // 無佇列就不必探帳號
-        var accounts = sg.GetAccounts(false);
-        using var c = sg.Open();
+        var accounts = store.GetAccounts(false);
+        using var c = store.Open();
         using var t = c.BeginTransaction();
         using var paused = LocalStore.Command(c, t,
             "SELECT 1 FROM WorkerState,QueueControl WHERE paused=1 OR cancel_until>$now", ("$now", LocalStore.Ms(now)));
@@ -99,7 +99,7 @@ ORDER BY ordinal,group_id LIMIT 1", ("$o", owner), ("$a", a.Id), ("$url", a.Prof
 
     public void Finish(string owner, CatalogJoinWork work, bool needsAttention)
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         var state = needsAttention ? "UPDATE CatalogJoinQueue SET state='Attention'" : "DELETE FROM CatalogJoinQueue";
         // Only Running rows match, so a row already flagged by Recover or cancelled is left
         // untouched.
@@ -109,7 +109,7 @@ ORDER BY ordinal,group_id LIMIT 1", ("$o", owner), ("$a", a.Id), ("$url", a.Prof
 
     public void Defer(string owner, CatalogJoinWork work)
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         // The ordinal is kept, so the deferred group stays first in line for that account.
         LocalStore.Execute(c, null, "UPDATE CatalogJoinQueue SET state='Queued' WHERE owner=$o AND account_id=$a AND group_id=$g AND state='Running'",
             ("$o", owner), ("$a", work.Account.Id), ("$g", work.GroupId));
@@ -117,7 +117,7 @@ ORDER BY ordinal,group_id LIMIT 1", ("$o", owner), ("$a", a.Id), ("$url", a.Prof
 
     public void Recover()
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         // This covers every owner. Items interrupted mid-run become Attention, which Enqueue can
         // requeue.
         LocalStore.Execute(c, null, "UPDATE CatalogJoinQueue SET state='Attention' WHERE state='Running'");
@@ -126,7 +126,7 @@ ORDER BY ordinal,group_id LIMIT 1", ("$o", owner), ("$a", a.Id), ("$url", a.Prof
     /// <summary>取消等待中的項目。</summary>
     public int CancelWaiting(string owner)
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         // Running and Attention rows are kept.
         return LocalStore.Execute(c, null, "DELETE FROM CatalogJoinQueue WHERE owner=$o AND state IN ('Queued','AccountHeld')", ("$o", owner));
     }
@@ -134,7 +134,7 @@ ORDER BY ordinal,group_id LIMIT 1", ("$o", owner), ("$a", a.Id), ("$url", a.Prof
     /// <summary>移除已確認加入或待審的 Attention 項目。</summary>
     public void ClearResolved(string owner, string accountId)
     {
-        using var c = sg.Open();
+        using var c = store.Open();
         // Only Attention rows whose membership is confirmed and needs no reconciliation are
         // removed.
         LocalStore.Execute(c, null, @"DELETE FROM CatalogJoinQueue WHERE owner=$o AND account_id=$a AND state='Attention'

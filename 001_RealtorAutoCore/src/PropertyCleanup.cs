@@ -25,7 +25,7 @@ public sealed class PropertyCleanup
     /// Store used to open connections and to locate the workspace folder; each public method opens
     /// and disposes its own connection rather than sharing one.
     /// </summary>
-    private LocalStore sh;
+    private LocalStore store;
 
     /// <summary>
     /// Must stay identical to the literal inside the LIKE pattern of DispatchableListingState, and
@@ -86,14 +86,14 @@ public sealed class PropertyCleanup
 
     /// <summary>本機跨行程暫停旗標。</summary>
     public bool DeletionsPaused
-        => File.Exists(Path.Combine(sh.Workspace, "pause-facebook-deletions"));
+        => File.Exists(Path.Combine(store.Workspace, "pause-facebook-deletions"));
 
     /// <summary>完全綁定時回傳 Facebook 商品編號；清理網址與來源編號不符時回傳 null。</summary>
     public string? BoundListing(Guid task)
     {
         // The source id comes from DeletionTaskSources here, while the URL comes from Target,
         // which opens its own connection.
-        using var db = sh.Open();
+        using var db = store.Open();
         using var command = LocalStore.Command(db, null, "SELECT listing_id FROM DeletionTaskSources WHERE task_id=$id", ("$id", task.ToString()));
         var listing = command.ExecuteScalar() as string;
         var target = Target(task);
@@ -110,7 +110,7 @@ public sealed class PropertyCleanup
     /// <summary>有刪除執行、清理目標或停用清理請求的舊刊登，阻擋同帳號重新刊登。</summary>
     public bool BlocksRelist(string account, string listing)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Any string with a non-digit character is treated as a manual record whose title sits
         // before the first U+001F separator. An empty string passes All and takes the id path
         // below.
@@ -150,7 +150,7 @@ public sealed class PropertyCleanup
     /// <summary>來自任務、紀錄或應有社團貼文藍圖；沒有永久網址或 Facebook 確認的一律列出。</summary>
     public CleanupRemainder[] Remainders(Guid property)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Runs outside a transaction; RestartWaiting calls the private overload with its own
         // transaction instead.
         return Remainders(db, null, property);
@@ -248,11 +248,11 @@ public sealed class PropertyCleanup
     /// <summary>
     /// The store is the only state the instance holds.
     /// </summary>
-    public PropertyCleanup(LocalStore store) => sh = store;
+    public PropertyCleanup(LocalStore store) => this.store = store;
 
     public bool IsPriorityListing(ScheduledTask task)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Called with running false, so Queued and dispatchable AccountHeld tasks that have no
         // intent also count.
         return IsPriorityListing(db, null, task.Id, task.PlanId);
@@ -274,7 +274,7 @@ public sealed class PropertyCleanup
 
     public CleanupSummary Start(Guid propertyId, DateTimeOffset now, string member)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Task cancellation, target reading, enqueuing and the request upsert share one
         // transaction, so nothing is kept unless the commit at the end is reached.
         using var tx = db.BeginTransaction();
@@ -507,7 +507,7 @@ public sealed class PropertyCleanup
     /// <summary>物件已停用且有清理請求，尚未安排清理後啟用。</summary>
     public bool HasStoppedRequest(Guid property, string member)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Limited to this member's request and to properties that have no after-cleanup activation
         // yet.
         using var command = LocalStore.Command(db, null, """
@@ -521,7 +521,7 @@ public sealed class PropertyCleanup
     /// <summary>停用清理請求仍有效時安排清理完成後自動啟用；已有安排則更新。</summary>
     public bool RequestRestartAfterCleanup(Guid property, string member, DateTimeOffset now)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         using var tx = db.BeginTransaction();
         // Requires this member's request, a property that is not archived, disabled and not
         // removed; requested_at is read back as the cut.
@@ -591,7 +591,7 @@ public sealed class PropertyCleanup
             "Deleted from Marketplace"];
         if (!accepted.Contains(normalized, StringComparer.OrdinalIgnoreCase))
             throw new InvalidOperationException("請登記 Facebook 明確回報這筆商品已刪除的原文。「無法購買」或找不到商品時，請保留待確認。");
-        using var db = sh.Open();
+        using var db = store.Open();
         using var tx = db.BeginTransaction();
         // The task must be an open DeleteListing task awaiting the user, bound to this listing's
         // id and URL, on this account and property, with the property disabled and this member's
@@ -626,7 +626,7 @@ public sealed class PropertyCleanup
 
     public Guid[] Pending(string member)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Lists this member's properties whose social check is still pending, including those that
         // SocialResult set to retry.
         using var command = LocalStore.Command(db, null,
@@ -640,7 +640,7 @@ public sealed class PropertyCleanup
 
     public DateTimeOffset? PendingCutoff(string member, Guid property)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Returns null once the check is no longer pending; the value is the cutoff SocialResult
         // must echo back.
         using var command = LocalStore.Command(db, null,
@@ -652,7 +652,7 @@ public sealed class PropertyCleanup
     /// <summary>寫入 IG／Threads 核對結果；需重試時保留待處理。</summary>
     public void SocialResult(string member, Guid property, DateTimeOffset cutoff, bool retry, string status)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Matches requested_at exactly, so a result computed for an older cutoff updates nothing
         // after Start has run again; retry true keeps the request pending.
         LocalStore.Execute(db, null, """
@@ -664,7 +664,7 @@ public sealed class PropertyCleanup
     /// <summary>畫面狀態只回頭查仍影響物件清理的 Marketplace 舊刊登。</summary>
     public string PendingListingStatus(string member, Guid? property, Func<string, string> accountName, bool activeOnly = false)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Each row is an open DeleteListing cleanup task whose source listing is live and matches
         // the URL, account and property; Unconfirmed is also listed, and activeOnly keeps only
         // Queued, AccountHeld and Running.
@@ -747,7 +747,7 @@ public sealed class PropertyCleanup
 
     public string Status(string member, Guid property, bool paused, Func<string, string>? accountName = null)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Columns are social status, attention count, live listing count, live group post count
         // and the most urgent open cleanup-task state, with Running ahead of NeedsUser ahead of
         // the rest.
@@ -813,7 +813,7 @@ public sealed class PropertyCleanup
         // With both ids null nothing is queried. Otherwise the first URL of a task matching either
         // id is returned; a null intent never matches because intent_id=NULL is false.
         if (task is null && intent is null) return null;
-        using var db = sh.Open();
+        using var db = store.Open();
         using var command = LocalStore.Command(db, null, """
             SELECT c.url FROM CleanupTargets c JOIN TaskQueue t ON t.id=c.task_id
             WHERE t.id=$task OR t.intent_id=$intent
@@ -823,7 +823,7 @@ public sealed class PropertyCleanup
 
     public PublicationPlan? OriginalPlan(ScheduledTask task)
     {
-        using var db = sh.Open();
+        using var db = store.Open();
         // Yields the plan only for a delete task that has a cleanup target, is not a reshare, and
         // whose account is not removed.
         return LocalStore.ReadJson<PublicationPlan>(db, null, """
@@ -854,7 +854,7 @@ public sealed class PropertyCleanup
         // Both checks run before any connection is opened.
         var listing = FacebookUrls.ListingId(url) ?? throw new InvalidOperationException("這筆舊刊登缺少原商品編號。");
         if (observed > now) throw new ArgumentOutOfRangeException(nameof(observed));
-        using var db = sh.Open();
+        using var db = store.Open();
         using var tx = db.BeginTransaction();
         // last_checked_at must not be later than the observation, so a view older than the last
         // check is rejected. Example: checked at 10:05 and observed at 10:00 yields no row.
