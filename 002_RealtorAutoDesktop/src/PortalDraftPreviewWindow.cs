@@ -3,7 +3,8 @@
  * followed by a checkbox, a confirm button and a close button. The plan's text and photos are shown
  * by section, with a notice for each change the caller allows. A Rakuya plan with a frozen review
  * (`rakuyaExecution`) adds the review's field rows, notes and original photos. The confirm button is enabled only while the checkbox is ticked. A click sets
- * DialogResult to true unless one of the 30-minute age checks stops it first.
+ * DialogResult to true only while the frozen photos and review still match, and unless one of
+ * the 30-minute age checks stops it first.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -87,14 +88,14 @@ public sealed class PortalDraftPreviewWindow:Window
         // Unticking disables confirm again, so confirm is enabled only while the checkbox is
         // ticked.
         var agree=new CheckBox{Content="我已核對以上內容"};agree.Checked+=(_,_)=>confirm.IsEnabled=true;agree.Unchecked+=(_,_)=>confirm.IsEnabled=false;
-        // The age checks run only when canContinue is true or in `rakuyaExecution` mode; otherwise
-        // the click goes straight to setting DialogResult to true.
-        confirm.Click+=(_,_)=>{if(canContinue|rakuyaExecution)
+        // A click does nothing unless canContinue is true; the age checks then run before
+        // DialogResult is set to true.
+        confirm.Click+=(_,_)=>{if(canContinue)
             {if(DateTimeOffset.UtcNow-openedAt>TimeSpan.FromMinutes(30)||rakuyaExecution&&DateTimeOffset.UtcNow-plan.PreparedAt>TimeSpan.FromMinutes(30)){confirm.IsEnabled=false;MessageBox.Show(this,"這個已開啟的核對畫面超過30分鐘；為避免照片、價格或位置在等待時改變，請關閉後再開啟。","請重新核對");return;}
             // This check reads plan.RakuyaReview at click time, which may not be the review shown
             // above.
             var currentReview=plan.RakuyaReview;if(currentReview!=null&&DateTimeOffset.UtcNow-currentReview.CheckedAt>TimeSpan.FromMinutes(30)){confirm.IsEnabled=false;MessageBox.Show(this,"原網站資料的核對已超過30分鐘；請重新讀取並產生預覽。","請重新核對");return;}
-            }DialogResult=true;};
+            DialogResult=true;}};
         // IsCancel lets Esc trigger this button; closing without setting DialogResult means
         // ShowDialog does not return true.
         var cancel=new Button{Content=rakuyaExecution?"關閉":"先不發布",Margin=new Thickness(10,0,0,0),Padding=new Thickness(16,10,16,10),IsCancel=true,Name="Cancel"};
